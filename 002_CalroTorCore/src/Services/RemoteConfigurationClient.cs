@@ -130,7 +130,7 @@ public sealed record RemoteConfiguration(
 /// </summary>
 public sealed class RemoteConfigurationException(
     RemoteConfigurationError kind,
-    Exception innerException
+    Exception? innerException = null
 ) : Exception(null, innerException)
 {
     public RemoteConfigurationError Kind { get; } = kind;
