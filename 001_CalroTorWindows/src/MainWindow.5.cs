@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using CalroTor.Core.Client;
 using CalroTor.Core.Connection;
 using CalroTor.Core.Services;
 
@@ -41,6 +40,11 @@ internal sealed partial class MainWindow : Window
     private sealed record NodeRow(Button Button, Border Badge, TextBlock Result);
 
     private readonly record struct UpdateScope(PanelClient Client, AccountSession Account, long Revision);
+
+    /// <summary>
+    /// A release found by the background check, waiting to be offered on the overview page.
+    /// </summary>
+    private sealed record AutomaticUpdate(UpdateScope Scope, UpdateRoute Route, ReleaseVersion Version, WindowsRelease Release);
 
     private readonly record struct UpdateRoute(
         DateTimeOffset ConnectedAt,

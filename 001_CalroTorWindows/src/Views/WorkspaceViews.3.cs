@@ -28,13 +28,13 @@ internal sealed partial class WorkspaceViews : IDisposable
         var states = orders.Select(EffectiveStatus).ToArray();
         if (states.Contains(PanelOrderStatus.Unpaid))
         {
-            return L(
+            return Localize(
                 "请先完成支付或取消待支付订单，再创建新订单。",
                 "Pay or cancel your unpaid order before creating a new one.");
         }
 
         return states.Contains(PanelOrderStatus.Activating)
-            ? L(
+            ? Localize(
                 "有订单正在开通。请等待开通完成后再创建新订单。",
                 "An order is being activated. Wait for it to finish before creating a new one.")
             : null;
@@ -58,19 +58,19 @@ internal sealed partial class WorkspaceViews : IDisposable
     }
 
     string OrderName(PanelOrder order) =>
-        order.PlanName ?? L("套餐订单", "Plan order");
+        order.PlanName ?? Localize("套餐订单", "Plan order");
 
     /// <summary>
     /// Any status not listed is shown as unconfirmed.
     /// </summary>
     string StatusText(PanelOrderStatus value) => value switch
     {
-        PanelOrderStatus.Unpaid => L("待支付", "Pending payment"),
-        PanelOrderStatus.Activating => L("订单处理中", "Order processing"),
-        PanelOrderStatus.Canceled => L("订单已取消", "Order canceled"),
-        PanelOrderStatus.Paid => L("支付已完成", "Payment complete"),
-        PanelOrderStatus.Credit => L("订单已折抵", "Order applied as credit"),
-        _ => L("暂时无法确认订单状态", "Order status unconfirmed")
+        PanelOrderStatus.Unpaid => Localize("待支付", "Pending payment"),
+        PanelOrderStatus.Activating => Localize("订单处理中", "Order processing"),
+        PanelOrderStatus.Canceled => Localize("订单已取消", "Order canceled"),
+        PanelOrderStatus.Paid => Localize("支付已完成", "Payment complete"),
+        PanelOrderStatus.Credit => Localize("订单已折抵", "Order applied as credit"),
+        _ => Localize("暂时无法确认订单状态", "Order status unconfirmed")
     };
 
     /// <summary>
@@ -136,7 +136,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         // Compared with ==. An equal ticket means the row already shows it.
         if (row.Ticket == ticket) return;
 
-        var label = L($"工单 #{ticket.Id}", $"Ticket #{ticket.Id}");
+        var label = Localize($"工单 #{ticket.Id}", $"Ticket #{ticket.Id}");
         // Falls back to CreatedAt; with neither date the subtitle is the label alone.
         var updated = ticket.UpdatedAt ?? ticket.CreatedAt;
         row.Subject.Text = ticket.Subject;
@@ -158,12 +158,12 @@ internal sealed partial class WorkspaceViews : IDisposable
 
     string SupportTicketStatusText(PanelSupportTicketStatus status) => status switch
     {
-        PanelSupportTicketStatus.AwaitingSupport => L(
+        PanelSupportTicketStatus.AwaitingSupport => Localize(
             "待客服回复",
             "Awaiting Support"),
-        PanelSupportTicketStatus.Answered => L("已回复", "Answered"),
-        PanelSupportTicketStatus.Closed => L("已关闭", "Closed"),
-        _ => L("状态未知", "Unknown")
+        PanelSupportTicketStatus.Answered => Localize("已回复", "Answered"),
+        PanelSupportTicketStatus.Closed => Localize("已关闭", "Closed"),
+        _ => Localize("状态未知", "Unknown")
     };
 
     Border SupportTicketStatusBadge(PanelSupportTicketStatus status)
@@ -215,7 +215,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         if (!MayOpenSupportTicket(activeClient, activeSession, pageToken))
             return false;
 
-        var title = L("提交工单", "Submit a Ticket");
+        var title = Localize("提交工单", "Submit a Ticket");
         var (window, conversation) = Dialog(owner, title, 550, 490);
         using var request = CancellationTokenSource.CreateLinkedTokenSource(
             lifetime.Token, pageToken);
@@ -225,9 +225,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         var message = TicketEditor(138);
         var validation = Feedback();
         var feedback = Feedback();
-        var close = ButtonFor(L("取消", "Cancel"), window.Close, false);
-        var submit = MakeButton(L("提交", "Submit"));
-        var history = ButtonFor(L("查看工单记录", "View Ticket History"), window.Close);
+        var close = ButtonFor(Localize("取消", "Cancel"), window.Close, false);
+        var submit = MakeButton(Localize("提交", "Submit"));
+        var history = ButtonFor(Localize("查看工单记录", "View Ticket History"), window.Close);
         var actions = Actions(close, submit, history);
         actions.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         var submitting = false;
@@ -238,8 +238,8 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         conversation.Children.Add(Card(Column(
             WorkspaceStyle.WorkspaceSectionHeader("\uE8BD", title, null, null),
-            Field(L("标题", "Subject"), subject),
-            Field(L("问题描述", "Issue Description"), message),
+            Field(Localize("标题", "Subject"), subject),
+            Field(Localize("问题描述", "Issue Description"), message),
             validation,
             feedback,
             actions)));
@@ -251,7 +251,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             message.IsEnabled = !inProgress;
             submit.IsEnabled = !inProgress;
             submit.Content = Busy(
-                inProgress ? L("提交中", "Submitting") : L("提交", "Submit"),
+                inProgress ? Localize("提交中", "Submitting") : Localize("提交", "Submit"),
                 inProgress);
             history.IsEnabled = !inProgress && !uncertain;
             close.IsEnabled = !inProgress;
@@ -262,21 +262,21 @@ internal sealed partial class WorkspaceViews : IDisposable
             // each CRLF counts as one character. This method only sets the status line; Submit
             // stays enabled.
             if (subject.Text.Length > 160)
-                status(L("标题不能超过 160 个字符。", "Subject must be 160 characters or fewer."), true);
+                status(Localize("标题不能超过 160 个字符。", "Subject must be 160 characters or fewer."), true);
             else if (message.Text.Length > 5000)
-                status(L("问题描述不能超过 5,000 个字符。", "Issue description must be 5,000 characters or fewer."), true);
+                status(Localize("问题描述不能超过 5,000 个字符。", "Issue description must be 5,000 characters or fewer."), true);
             else if (string.IsNullOrWhiteSpace(subject.Text)
                 || string.IsNullOrWhiteSpace(message.Text))
-                status(L("请填写标题和问题描述。", "Enter a subject and issue description."), false);
+                status(Localize("请填写标题和问题描述。", "Enter a subject and issue description."), false);
             else
-                status(L("准备就绪。", "Ready to submit."), false);
+                status(Localize("准备就绪。", "Ready to submit."), false);
         }
 
         void rememberClosed()
         {
             closed = true;
             submit.IsEnabled = false;
-            close.Content = L("完成", "Done");
+            close.Content = Localize("完成", "Done");
         }
 
         void status(string message, bool error)
@@ -373,7 +373,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 token.ThrowIfCancellationRequested();
                 refreshHistory = true;
                 feedback.Foreground = Brush("MutedBrush");
-                feedback.Text = L(
+                feedback.Text = Localize(
                     $"工单 #{ticket.Id} 已提交。",
                     $"Ticket #{ticket.Id} submitted.");
                 rememberClosed();
@@ -394,7 +394,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 history.IsEnabled = !closed && !uncertain;
                 close.IsEnabled = true;
                 // Borrows the Content of a fresh Submit button to replace the busy indicator.
-                submit.Content = MakeButton(L("提交", "Submit")).Content;
+                submit.Content = MakeButton(Localize("提交", "Submit")).Content;
                 subject.Focus();
                 // The server may or may not have created the ticket. The form stays locked, Cancel
                 // and history are disabled, and the caller is told to refresh history.
@@ -443,7 +443,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         if (!MayOpenSupportTicket(activeClient, activeSession, pageToken))
             return;
 
-        var title = L("工单详情", "Ticket Details");
+        var title = Localize("工单详情", "Ticket Details");
         var (window, conversation) = Dialog(owner, title, 650, 620);
         using var request = CancellationTokenSource.CreateLinkedTokenSource(
             lifetime.Token, pageToken);
@@ -456,8 +456,8 @@ internal sealed partial class WorkspaceViews : IDisposable
         window.MinHeight = 430;
         var subject = Heading(ticket.Subject, 20);
         var badge = new ContentControl { Content = SupportTicketStatusBadge(ticket.Status) };
-        var refresh = MakeButton(L("刷新", "Refresh"), false);
-        var metadata = Ui.Row(badge, Ui.Gap(Note(L($"工单 #{ticket.Id}", $"Ticket #{ticket.Id}")), 0, 8, 0, 0));
+        var refresh = MakeButton(Localize("刷新", "Refresh"), false);
+        var metadata = Ui.Row(badge, Ui.Gap(Note(Localize($"工单 #{ticket.Id}", $"Ticket #{ticket.Id}")), 0, 8, 0, 0));
         var header = Card(Column(Across(subject, refresh), metadata));
         header.Margin = new Thickness(24, 18, 24, 0);
         DockPanel.SetDock(header, System.Windows.Controls.Dock.Top);
@@ -466,10 +466,10 @@ internal sealed partial class WorkspaceViews : IDisposable
         var availability = Feedback();
         var validation = Feedback();
         var reply = TicketEditor(82);
-        var editor = Field(L("回复内容", "Reply Message"), reply);
-        var done = ButtonFor(L("完成", "Done"), window.Close, false);
-        var resolve = MakeButton(L("关闭工单", "Close Ticket"), false);
-        var send = MakeButton(L("发送回复", "Send Reply"));
+        var editor = Field(Localize("回复内容", "Reply Message"), reply);
+        var done = ButtonFor(Localize("完成", "Done"), window.Close, false);
+        var resolve = MakeButton(Localize("关闭工单", "Close Ticket"), false);
+        var send = MakeButton(Localize("发送回复", "Send Reply"));
         var footer = Actions(resolve, done, send);
         footer.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         var composer = Column(availability, editor, validation, loadFeedback, feedback, footer);
@@ -623,12 +623,12 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (detail!.Status == PanelSupportTicketStatus.Closed)
             {
                 acknowledged = true;
-                resolve.Content = L("Reopen Ticket", "Reopen Ticket");
+                resolve.Content = Localize("Reopen Ticket", "Reopen Ticket");
                 reply.IsEnabled = true;
                 send.IsEnabled = !reading;
-                send.Content = L("发送回复", "Send Reply");
+                send.Content = Localize("发送回复", "Send Reply");
                 validation.Foreground = Brush("MutedBrush");
-                validation.Text = L(
+                validation.Text = Localize(
                     "This ticket is closed. Reopen it or send a reply.",
                     "This ticket is closed. Reopen it or send a reply.");
             }
@@ -676,12 +676,12 @@ internal sealed partial class WorkspaceViews : IDisposable
                 {
                     rememberClosed();
                     loadFeedback.Foreground = Brush("MutedBrush");
-                    loadFeedback.Text = L("工单已关闭。", "Closed.");
+                    loadFeedback.Text = Localize("工单已关闭。", "Closed.");
                 }
                 else
                 {
                     loadFeedback.Foreground = Brush("MutedBrush");
-                    loadFeedback.Text = L("工单已重新打开。", "Ticket reopened.");
+                    loadFeedback.Text = Localize("工单已重新打开。", "Ticket reopened.");
                 }
             }
             catch (OperationCanceledException) { await expire(); }
@@ -727,7 +727,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 renderDetail(detail);
                 await gate.MarkTicketRepliesSeenAsync(detail, token);
                 loadFeedback.Foreground = Brush("MutedBrush");
-                loadFeedback.Text = L("回复已发送。", "Sent.");
+                loadFeedback.Text = Localize("回复已发送。", "Sent.");
                 reply.Focus();
             }
             catch (OperationCanceledException) { await expire(); }
@@ -808,7 +808,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     {
         var customer = message.IsFromCurrentUser;
         var sender = Text(
-            customer ? L("你", "You") : L("客服", "Support"),
+            customer ? Localize("你", "You") : Localize("客服", "Support"),
             12,
             "AccentTextBrush",
             true);
@@ -864,7 +864,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             "\n",
             StringComparison.Ordinal));
 
-    string SupportTicketScopeChanged() => L(
+    string SupportTicketScopeChanged() => Localize(
         "登录状态已更改，请重新打开工单。",
         "Your sign-in changed. Open the ticket again.");
 
@@ -954,19 +954,5 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// Does nothing when no handler is attached.
         /// </summary>
         public void Update() => Changed?.Invoke();
-    }
-
-    private sealed partial record SupportTicketHistoryRow(
-        Button Button,
-        TextBlock Subject,
-        TextBlock Subtitle,
-        ContentControl Badge,
-        FrameworkElement Unread)
-    {
-        /// <summary>
-        /// The last ticket rendered into the row. Null until the first update, which forces a full
-        /// render and badge.
-        /// </summary>
-        public PanelSupportTicket? Ticket { get; set; }
     }
 }

@@ -5,9 +5,7 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using System.Windows.Automation;
-using CalroTor.Core.Integrations;
 using CalroTor.Core.Services;
-using CalroTor.MaterialDesign;
 using Brush = System.Windows.Media.Brush;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -27,6 +25,17 @@ internal sealed partial class WorkspaceViews : IDisposable
 {
     private sealed partial record SupportTicketHistoryRow
     {
+        private Button button;
+        private TextBlock rowSubject;
+        private TextBlock rowSubtitle;
+        private ContentControl badge2;
+        private System.Windows.FrameworkElement rowDot;
+        /// <summary>
+        /// The last ticket rendered into the row. Null until the first update, which forces a full
+        /// render and badge.
+        /// </summary>
+        private PanelSupportTicket? rowTicket;
+
         public SupportTicketHistoryRow(Button Button, TextBlock Subject, TextBlock Subtitle, ContentControl Badge, System.Windows.FrameworkElement Dot)
         {
             button = Button;

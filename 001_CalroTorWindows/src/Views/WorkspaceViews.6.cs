@@ -17,7 +17,7 @@ sealed partial class WorkspaceViews : IDisposable
         {
             loadedLine = null;
             renewal = false;
-            notice = L("请先登录后查看可购买套餐。", "Sign in to view available plans.");
+            notice = Localize("请先登录后查看可购买套餐。", "Sign in to view available plans.");
             render();
             return;
         }
@@ -61,20 +61,20 @@ sealed partial class WorkspaceViews : IDisposable
         var activeOrders = orders.ToArray();
         if (plans.Count == 0 || loadedLine != activeClient.Line)
         {
-            notice = L("当前线路没有开通的套餐，请切换线路后重试。", "No plan is available for the current line. Switch the line and try again.");
-            Failure(root, L("暂无可用套餐", "No Plans Available"), notice, Button(L("重新加载套餐", "Reload Plans"), () => RequestRefresh(true)), ReloadStatusButton("plans-" + activeClient.Line, Workspace.ReloadPlans));
+            notice = Localize("当前线路没有开通的套餐，请切换线路后重试。", "No plan is available for the current line. Switch the line and try again.");
+            Failure(root, Localize("暂无可用套餐", "No Plans Available"), notice, Button(Localize("重新加载套餐", "Reload Plans"), () => RequestRefresh(true)), ReloadStatusButton("plans-" + activeClient.Line, Workspace.ReloadPlans));
             return;
         }
 
-        Add(root, Group(Icons.Cart, L("续费", "Renewal"), renewal ? L("选择续费周期和套餐。", "Choose a renewal period and plan.") : L("选择周期和套餐后继续结算。", "Choose a period and plan, then continue to checkout.")));
+        Add(root, Group(Icons.Cart, Localize("续费", "Renewal"), renewal ? Localize("选择续费周期和套餐。", "Choose a renewal period and plan.") : Localize("选择周期和套餐后继续结算。", "Choose a period and plan, then continue to checkout.")));
 
         void RenderActiveOrders()
         {
             if (activeOrders.Length == 0) return;
-            var continueGroup = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", L("继续处理订单", "Resume an Order")));
+            var continueGroup = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", Localize("继续处理订单", "Resume an Order")));
             foreach (var order in activeOrders)
             {
-                var openOrder = CommerceAction(ActionButton(L("查看订单", "View Order"), async () =>
+                var openOrder = CommerceAction(ActionButton(Localize("查看订单", "View Order"), async () =>
                 {
                     ShowCheckout(Owner(root), activeClient, activeSession, null, null, 0, order);
                     // Reflect a paid order on this screen once the checkout window returns.
@@ -135,16 +135,16 @@ sealed partial class WorkspaceViews : IDisposable
                 // In renewal mode, only plans in the current family get the Renew action; the rest
                 // show Choose Plan.
                 var renewPlan = renewal && preferred;
-                var select = CommerceAction(ActionButton(renewPlan ? L("续费", "Renew") : L("选择套餐", "Choose Plan"), async () =>
+                var select = CommerceAction(ActionButton(renewPlan ? Localize("续费", "Renew") : Localize("选择套餐", "Choose Plan"), async () =>
                 {
-                    ShowCheckout(Owner(root), activeClient, activeSession, plan, period, price, null, OrderBlock(activeOrders), renewPlan ? L("确认续费", "Confirm Renewal") : null);
+                    ShowCheckout(Owner(root), activeClient, activeSession, plan, period, price, null, OrderBlock(activeOrders), renewPlan ? Localize("确认续费", "Confirm Renewal") : null);
                     await LoadPlansAsync();
                 }, true), "\uE76C");
-                AutomationProperties.SetName(select, renewPlan ? L($"续费 {plan.Name}", $"Renew {plan.Name}") : L($"选择套餐 {plan.Name}", $"Choose plan {plan.Name}"));
+                AutomationProperties.SetName(select, renewPlan ? Localize($"续费 {plan.Name}", $"Renew {plan.Name}") : Localize($"选择套餐 {plan.Name}", $"Choose plan {plan.Name}"));
                 string? badge = null;
                 if (preferred)
                 {
-                    badge = renewPlan ? L("当前套餐", "Current plan") : L("推荐", "Recommended");
+                    badge = renewPlan ? Localize("当前套餐", "Current plan") : Localize("推荐", "Recommended");
                 }
 
                 var cardContent = new Grid();
@@ -177,7 +177,7 @@ sealed partial class WorkspaceViews : IDisposable
         RebuildCards();
         Add(root, picker);
         Add(root, cards);
-        Add(root, Catalog(L("支持支付宝和微信支付。", "Alipay and WeChat Pay are supported."), L("支付方式在下一步选择。", "Choose a payment method on the next step.")));
+        Add(root, Catalog(Localize("支持支付宝和微信支付。", "Alipay and WeChat Pay are supported."), Localize("支付方式在下一步选择。", "Choose a payment method on the next step.")));
     }
 
     void RenderAnnouncements(StackPanel root, string title, Window window)
@@ -199,24 +199,24 @@ sealed partial class WorkspaceViews : IDisposable
         {
             showingDetail = false;
             root.Children.Clear();
-            Add(root, Across(Heading(title, 24), ButtonFor(L("关闭", "Close"), window.Close)), 10);
+            Add(root, Across(Heading(title, 24), ButtonFor(Localize("关闭", "Close"), window.Close)), 10);
             // The empty message appears only once paging has finished with nothing loaded.
             if (notices.Count == 0 && nextPage is null)
             {
-                Add(root, Message(L("暂无公告", "No announcements"), L("新公告会显示在这里。", "New announcements will appear here.")), 10);
+                Add(root, Message(Localize("暂无公告", "No announcements"), Localize("新公告会显示在这里。", "New announcements will appear here.")), 10);
             }
 
             foreach (var notice in notices.Values)
             {
-                var name = string.IsNullOrWhiteSpace(notice.Title) ? L("公告", "Announcement") : PlainText(notice.Title);
+                var name = string.IsNullOrWhiteSpace(notice.Title) ? Localize("公告", "Announcement") : PlainText(notice.Title);
                 var content = PlainText(notice.Content);
                 // Content longer than 124 characters is cut to 124 and followed by an ellipsis.
                 // For example, 300 characters become 124 plus "…".
                 var snippet = content.Length > 124 ? content[..124] + "…" : content;
                 var copy = Column(Heading(name, 16), Note(DateText(notice.PublishedAt)));
                 if (snippet.Length > 0) Add(copy, Note(snippet), 6);
-                var open = ButtonFor(L("查看", "Read"), () => ShowDetail(name, content, notice.PublishedAt));
-                AutomationProperties.SetName(open, L($"查看公告 {name}", $"Read announcement {name}"));
+                var open = ButtonFor(Localize("查看", "Read"), () => ShowDetail(name, content, notice.PublishedAt));
+                AutomationProperties.SetName(open, Localize($"查看公告 {name}", $"Read announcement {name}"));
                 Add(root, Card(Across(copy, open), 15), 10);
             }
 
@@ -227,7 +227,7 @@ sealed partial class WorkspaceViews : IDisposable
             {
                 // If the first page never loaded, the button retries; otherwise it fetches the
                 // next page.
-                var load = ActionButton(notices.Count == 0 ? L("重试", "Try Again") : L("加载更多", "Load More"), LoadPageAsync, false);
+                var load = ActionButton(notices.Count == 0 ? Localize("重试", "Try Again") : Localize("加载更多", "Load More"), LoadPageAsync, false);
                 load.IsEnabled = !loading;
                 Add(root, Actions(load), 10);
             }
@@ -237,7 +237,7 @@ sealed partial class WorkspaceViews : IDisposable
         {
             showingDetail = true;
             root.Children.Clear();
-            Add(root, Actions(ButtonFor(L("返回公告", "Back to Announcements"), ShowList)), 10);
+            Add(root, Actions(ButtonFor(Localize("返回公告", "Back to Announcements"), ShowList)), 10);
             Add(root, Card(Column(Heading(name, 24), Note(DateText(published)), Text(content)), 20), 10);
         }
 
@@ -248,7 +248,7 @@ sealed partial class WorkspaceViews : IDisposable
             var current = CurrentAccount();
             if (current == null)
             {
-                MissingAccount(root, L("登录后可查看服务公告。", "Sign in to read service announcements."), window);
+                MissingAccount(root, Localize("登录后可查看服务公告。", "Sign in to read service announcements."), window);
                 return;
             }
 
@@ -259,11 +259,11 @@ sealed partial class WorkspaceViews : IDisposable
             {
                 root.Children.Clear();
                 Add(root, Heading(title, 24), 10);
-                Add(root, Note(L("正在加载公告…", "Loading announcements…")), 10);
+                Add(root, Note(Localize("正在加载公告…", "Loading announcements…")), 10);
             }
             else
             {
-                Report(feedback!, L("正在加载…", "Loading…"), false);
+                Report(feedback!, Localize("正在加载…", "Loading…"), false);
             }
 
             try
@@ -288,7 +288,7 @@ sealed partial class WorkspaceViews : IDisposable
                     showingDetail = true;
                     // Setting showingDetail stops the finally block from redrawing the list over
                     // this failure.
-                    Failure(root, L("登录已过期", "Session expired"), ApiMessage(error), SignInButton(window), null);
+                    Failure(root, Localize("登录已过期", "Session expired"), ApiMessage(error), SignInButton(window), null);
                 }
             }
             catch (Exception error)
