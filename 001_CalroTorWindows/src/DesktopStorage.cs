@@ -7,7 +7,7 @@ using CalroTor.Core.Services;
 namespace CalroTor.Windows;
 
 // Saves, loads and forgets a session (DPAPI-sealed for the current user)
-// and writes preferences as JSON.
+// and writes and reads preferences as JSON.
 internal sealed class DesktopStorage
 {
     private readonly string directory;
@@ -21,6 +21,20 @@ internal sealed class DesktopStorage
 
     public void SavePreferences(Preferences value) => WriteAtomically(
         Path.Combine(directory, "preferences.json"), JsonSerializer.SerializeToUtf8Bytes(value));
+
+    // A missing or unreadable file gives the defaults, so a damaged file never blocks the start.
+    public Preferences ReadPreferences()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<Preferences>(File.ReadAllBytes(Path.Combine(directory, "preferences.json")))
+                ?? new Preferences();
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return new Preferences();
+        }
+    }
 
     public AccountSession? ReadSession(Uri origin)
     {

@@ -288,12 +288,12 @@ internal sealed partial class MainWindow : Window
     private static async Task<(T? Value, bool Expired)> ReadUsageAsync<T>(Func<Task<T?>> read) where T : class
     {
         // Cancellation is rethrown so it is not shown as missing data. An authentication failure
-        // reports Expired, and any other PanelFailure yields a null value, so the caller warns
+        // reports Expired, and any other PanelException yields a null value, so the caller warns
         // about just that part. Exceptions of other types propagate.
         try { return (await read(), false); }
         catch (OperationCanceledException) { throw; }
-        catch (PanelAuthenticationException) { return (null, true); }
-        catch (PanelFailure) { return (null, false); }
+        catch (PanelException error) when (error.Kind == PanelErrorKind.SignInRequired) { return (null, true); }
+        catch (PanelException) { return (null, false); }
     }
 
     private FrameworkElement BuildSettings()
@@ -321,7 +321,7 @@ internal sealed partial class MainWindow : Window
         AutomationProperties.SetLiveSetting(portStatus, AutomationLiveSetting.Polite);
         portStatus.Visibility = Visibility.Collapsed;
         string saveLabel = Localize("保存", "Save");
-        Button saveProxy = Ui.Button(WorkspaceStyle.WorkspaceActionLabel("\uE74E", saveLabel), async () =>
+        Button saveProxy = Ui.Button(WorkspaceStyle.WorkspaceActionLabel("\uE74E", saveLabel), () =>
         {
             int? value = null;
             // Blank input means automatic and stores null. Otherwise the trimmed text must parse
@@ -336,8 +336,8 @@ internal sealed partial class MainWindow : Window
                 SetSettingsStatus(portStatus, Localize("端口必须是 1–65535，或留空以自动分配", "Port must be 1–65535, or blank for automatic"), announceAgain: true);
                 return;
             }
+            // The next connect passes the saved port to ToggleAsync.
             SavePreferences(preferences with { ProxyPort = value }, persistHighPriority: true);
-            await connection.SetProxyPortAsync(value, lifetime.Token);
             SetSettingsStatus(portStatus, Localize("已保存；更改会在下次连接时生效", "Saved; the change takes effect on next connection"), announceAgain: true);
         }, null, saveLabel);
         port.KeyDown += (_, e) =>
@@ -352,28 +352,23 @@ internal sealed partial class MainWindow : Window
             Ui.Gap(portStatus, 8, 0, 0, 0));
         Button restore = Ui.Button("", async () =>
         {
+            // While the network needs restoring, the same button restores it instead.
+            if (connection.State == ConnectionState.RestorationRequired)
+            {
+                await RunConnectionAsync(connection.DisconnectAsync);
+                return;
+            }
             WinForms.DialogResult result = WinForms.MessageBox.Show(
-                Localize("这会清除已保存的 Clash 偏好，下次连接时使用默认配置。继续吗？", "This clears saved Clash preferences and restores defaults on the next connection. Continue?"),
+                Localize("这会恢复默认代理设置（自动分配端口），下次连接时生效。继续吗？", "This restores the default proxy settings (an automatic port) for the next connection. Continue?"),
                 brand.DisplayName, WinForms.MessageBoxButtons.OKCancel, WinForms.MessageBoxIcon.Warning);
             // Anything but OK, including closing the dialog, leaves the settings untouched.
             if (result != WinForms.DialogResult.OK) return;
-            // Theme and language are kept. Only proxy preferences return to defaults, with the
-            // system proxy on and LAN and TUN off.
+            // Theme and language are kept. Only the proxy port returns to automatic; the connection
+            // reads it at the next connect.
             SavePreferences(preferences with
             {
                 ProxyPort = null,
-                ConfigurationPath = null,
-                AllowLan = false,
-                Tun = false,
-                SystemProxy = true,
-                LogLevel = ClashPreferenceStore.DefaultLogLevel,
-                Dns = ClashPreferenceStore.DefaultDns,
             }, persistHighPriority: true);
-            // The connection gets the same defaults: an automatic port, no configuration path with
-            // default DNS, and TUN off.
-            await connection.SetProxyPortAsync(null, lifetime.Token);
-            await connection.SetConfigurationAsync(null, ClashPreferenceStore.DefaultDns, lifetime.Token);
-            await connection.SetTunAsync(false, lifetime.Token);
             port.Text = "";
             SetSettingsStatus(portStatus, Localize("已恢复默认代理设置", "Default proxy settings restored"), announceAgain: true);
             RenderPage();

@@ -82,7 +82,7 @@ internal sealed partial class MainWindow : Window
             if (updated is null)
             {
                 throw new RemoteConfigurationException(
-                    RemoteConfigurationError.ConfigurationUnavailable);
+                    RemoteConfigurationError.MissingGatewayKey);
             }
 
             var previousGateway = panel?.GatewayOrigin;
@@ -176,7 +176,7 @@ internal sealed partial class MainWindow : Window
         RefreshConnectedUpdateCheck();
     }
 
-    // Ambiguous failures must not sign out. Unauthorized is the only error that
+    // Ambiguous failures must not sign out. SignInRequired is the only error that
     // clears the saved session of this gateway.
     private async Task RestoreSessionAsync()
     {
@@ -225,9 +225,9 @@ internal sealed partial class MainWindow : Window
             UpdateConfigurationUi();
             await nodeLoad;
         }
-        catch (PanelException error) when (error.Kind == PanelErrorKind.Unauthorized)
+        catch (PanelException error) when (error.Kind == PanelErrorKind.SignInRequired)
         {
-            // A stale Unauthorized must not delete a record that may now belong to a newer sign-in
+            // A stale SignInRequired must not delete a record that may now belong to a newer sign-in
             // or gateway.
             if (revision != sessionRevision || panel?.GatewayOrigin != client.GatewayOrigin ||
                 session is not null)
@@ -472,7 +472,7 @@ internal sealed partial class MainWindow : Window
                 starting
                     ? () =>
                     {
-                        CompleteStartupStep(StartupStep.SubscriptionFetched);
+                        CompleteStartupStep(StartupStep.TicketReceived);
                         // The ticket refresh is awaited before ProfileFetched, keeping startup
                         // steps in order.
                         ticketCompletion = supportTickets.RefreshAfterAccountActivityAsync(request.Token);
@@ -505,7 +505,7 @@ internal sealed partial class MainWindow : Window
                 await ticketCompletion;
                 request.Token.ThrowIfCancellationRequested();
                 // CompleteStartupStep accepts only the next step, so this counts only after
-                // SubscriptionFetched.
+                // TicketReceived.
                 CompleteStartupStep(StartupStep.ProfileFetched);
                 var visibility = currentConfiguration.NodeVisibility;
                 profile = await Task.Run(

@@ -110,222 +110,46 @@ internal sealed partial class MainWindow : Window
         layout.Children.Add(footer);
         layout.Children.Add(content);
         dialog.Content = layout;
-        // Holds the running check so it is awaited before the download is installed or disposed.
-        var pending = Task.CompletedTask;
-        WindowsUpdateDownload? download = null;
-        (string Version, string Executable)? install = null;
-        var downloading = false;
-        var restoring = false;
+        // The coordinator holds the dialog's controls and state, and runs its check, download and
+        // install. Its pending task holds the running work, so it is awaited before the download
+        // is installed or disposed.
+        var coordinator = new UpdateCoordinator
+        {
+            Owner = this, token = token, scope = scope, request = request, dialog = dialog, initialRoute = initialRoute,
+            close = close, initialRelease = initialRelease, pending = Task.CompletedTask, action = action,
+            headline = headline, notice = notice, publishedVersion = publishedVersion, publishedRow = publishedRow,
+            notesText = notesText, notes = notes, progress = progress, checking = checking
+        };
         var transferred = false;
-        var holdingHandoff = false;
-        async Task CheckAsync()
-        {
-            downloading = true;
-            action.Content = Ui.Primary(Localize("重新检查", "Check Again"), () => _ = ShowUpdateDialogAsync(), false);
-            headline.Text = checking;
-            AutomationProperties.SetName(progress, checking);
-            progress.Visibility = Visibility.Visible; notice.Visibility = Visibility.Collapsed;
-            publishedRow.Visibility = Visibility.Collapsed; notes.Visibility = Visibility.Collapsed;
-            notesText.Text = "";
-            try
-            {
-                var preflight = await UpdatePreflight.CreateAsync(priority: RequestPriority.UserInitiated, ct: token);
-                // A scope change is raised as cancellation. The catch below then returns silently
-                // because the scope is no longer current.
-                if (!IsCurrentUpdateScope(scope)) throw new OperationCanceledException(CancellationToken.None);
-                var platform = WindowsUpdateClient.CurrentRelease();
-                await preflight.Client.VerifyWindowsReleaseAsync(platform, token);
-                // When nothing is newer, an automatic prompt closes itself and a manual check
-                // stays open to report it.
-                if (!platform.IsNewer(brand.Version))
-                {
-                    install = null; headline.Text = Localize("已是最新版本", "You're Up to Date");
-                    AutomationProperties.SetName(progress, headline.Text);
-                    progress.Visibility = Visibility.Collapsed; close.Content = Localize("关闭", "Close"); action.Content = null;
-                    if (initialRelease is not null) dialog.Close();
-                    return;
-                }
-                // An automatic prompt proceeds only while the verified release still matches the
-                // one it offered. Otherwise it takes the cancellation path.
-                if (initialRelease is not null && !MatchingUpdateRelease(platform, initialRelease, initialRoute!.Value))
-                    throw new OperationCanceledException(CancellationToken.None);
-                download?.Dispose();
-                // While restoring is set, the Closing handler refuses to close the dialog, so
-                // closing can't interrupt the download inside the handoff scope.
-                restoring = true;
-                // When an install handoff is already pending, that handoff is taken over instead
-                // of preparing a new network repair. Either handoff is disposed when the download
-                // finishes or throws.
-                using (WindowsNetworkRestore.InstallHandoff handoff = updateHandoffPending ? WindowsNetworkRestore.TransferInstallHandoff() :
-                    await NetworkRepair.PrepareForInstallerHandoffAsync(brand.InstallationId, preflight.GatewayOrderTrace, token))
-                {
-                    // Only a handoff prepared here counts as held by this dialog. holdingHandoff
-                    // is reset on every failure path below.
-                    holdingHandoff = !updateHandoffPending;
-                    download = await WindowsUpdateClient.DownloadAsync(preflight.Client, platform, token, preflight.IPData, preflight.SignedNodes);
-                }
-                restoring = false;
-                // A handoff prepared here is followed by restoring the host network before install
-                // is offered.
-                if (!updateHandoffPending)
-                {
-                    var hostRestored = await NetworkRepair.RestoreHostNetworkAsync(brand.InstallationId);
-                    holdingHandoff = false;
-                    if (!hostRestored.HasValue || hostRestored.Value)
-                        throw new WindowsUpdateDownloadException(WindowsUpdateDownloadError.DownloadFailed);
-                }
-                if (!IsCurrentUpdateScope(scope) || download.Release != platform)
-                    throw new OperationCanceledException(CancellationToken.None);
-                // With a pending handoff, nothing is saved and no install button is offered.
-                if (updateHandoffPending) return;
-                WindowsReleaseUpdate.SaveApplied(brand.InstallationId, platform);
-                OfflineCache.Save(OfflineCache.Version, new { version = platform.Version, channel = "Stable", windows = platform });
-                headline.Text = Localize("新版本已下载", "Update Ready to Install");
-                AutomationProperties.SetName(progress, headline.Text);
-                downloading = false; progress.Visibility = Visibility.Collapsed; close.Content = Localize("稍后安装", "Install Later");
-                // The executable path is captured now and compared again on click and in
-                // InstallUpdateAsync, so an executable replaced or moved meanwhile is not used.
-                // The comparison ignores case, as Windows paths do.
-                var executable = GetInstalledExecutable();
-                action.Content = Ui.Primary(Localize("退出并安装", "Close and Install"), () =>
-                {
-                    // Install is allowed only while disconnected, with the same scope and the same
-                    // installed executable.
-                    if (!IsCurrentUpdateScope(scope) || connection.State != ConnectionState.Disconnected ||
-                        !string.Equals(GetInstalledExecutable(), executable, StringComparison.OrdinalIgnoreCase))
-                    {
-                        action.Content = null;
-                        headline.Text = Localize("更新信息已变更，请重新检查更新。", "The update information changed. Check for updates again.");
-                        AutomationProperties.SetName(progress, headline.Text);
-                        ShowFeedback(headline.Text, true);
-                        return;
-                    }
-                    // This only records the choice. The installer is started after ShowDialog
-                    // returns and this method resumes.
-                    install = (platform.Version, executable);
-                    action.Content = null;
-                    headline.Text = Localize("正在退出并安装更新…", "Closing the client and installing the update…");
-                    AutomationProperties.SetName(progress, headline.Text);
-                    notice.Visibility = Visibility.Collapsed;
-                    close.IsEnabled = false;
-                    action.IsEnabled = false;
-                });
-            }
-            catch (OperationCanceledException)
-            {
-                if (token.IsCancellationRequested || !IsCurrentUpdateScope(scope)) return;
-                headline.Text = Localize("已中断", "Update check interrupted");
-                AutomationProperties.SetName(progress, headline.Text);
-                // Every failure path resets the flags so closing is no longer blocked.
-                // holdingHandoff then follows updateHandoffPending.
-                downloading = false; restoring = false; holdingHandoff = updateHandoffPending; progress.Visibility = Visibility.Collapsed;
-                notice.Text = Localize("检查或下载已中断，请检查网络后重试。", "The check or download was interrupted. Check your network and try again.");
-                notice.Visibility = Visibility.Visible; close.Content = Localize("关闭", "Close");
-            }
-            catch (WindowsUpdateDownloadException error)
-            {
-                downloading = false; restoring = false; holdingHandoff = updateHandoffPending; progress.Visibility = Visibility.Collapsed;
-                headline.Text = Localize("自动更新已暂停", "Automatic update paused");
-                AutomationProperties.SetName(progress, headline.Text);
-                notice.Text = DownloadErrorMessage(error); notice.Visibility = Visibility.Visible;
-                action.Content = Ui.Primary(Localize("重新检查", "Check Again"), () => _ = ShowUpdateDialogAsync(), false);
-                close.Content = Localize("关闭", "Close");
-            }
-            catch (ConnectionCoreException error)
-            {
-                headline.Text = Localize("当前网络无法检查更新", "Can't check for updates on this network");
-                AutomationProperties.SetName(progress, headline.Text);
-                downloading = false; restoring = false; holdingHandoff = updateHandoffPending; progress.Visibility = Visibility.Collapsed;
-                notice.Text = error.Message; notice.Visibility = Visibility.Visible;
-                action.Content = Ui.Primary(Localize("重新检查", "Check Again"), () => _ = ShowUpdateDialogAsync(), false);
-                close.Content = Localize("关闭", "Close");
-            }
-            catch (PanelException error)
-            {
-                headline.Text = Localize("无法检查更新", "Couldn't check for updates");
-                AutomationProperties.SetName(progress, headline.Text);
-                downloading = false; restoring = false; holdingHandoff = updateHandoffPending; progress.Visibility = Visibility.Collapsed;
-                notice.Text = error.Message; notice.Visibility = Visibility.Visible;
-                action.Content = Ui.Primary(Localize("重新检查", "Check Again"), () => _ = ShowUpdateDialogAsync(), false);
-                close.Content = Localize("关闭", "Close");
-            }
-        }
-        // Releases the update handoff only when no install handoff is pending, so a handoff kept
-        // for the installer survives the dialog closing.
-        void ReleaseHandoffHold()
-        {
-            if (!updateHandoffPending) ReleaseUpdateHandoff();
-        }
         if (initialRelease is null)
         {
             // A manual check starts on load. An automatic prompt waits for ContentRendered and
             // shows its download button disabled at first.
-            dialog.Loaded += (_, _) => pending = CheckAsync();
+            dialog.Loaded += (_, _) => coordinator.RetryCheckIfIdle();
         }
         else
         {
             dialog.ContentRendered += (_, _) =>
             {
                 if (initialRelease is not { } release || initialRoute is not { } route) return;
-                // Replacing checking also renames the progress bar the next time CheckAsync sets
-                // it.
+                // Only this prompt's labels change; the coordinator keeps its own checking text
+                // for a later check.
                 checking = Localize("发现新版本", "Update Available");
                 headline.Text = checking;
                 AutomationProperties.SetName(progress, checking);
                 progress.Visibility = Visibility.Collapsed;
                 close.Content = Localize("稍后安装", "Install Later");
                 action.Content = Ui.Primary(Localize("下载并安装", "Download and Install"),
-                    () => _ = ShowUpdateDialogAsync(), false).Also(control => control.IsEnabled = false);
-                // holdingHandoff is passed as a getter so the callee reads its current value
-                // rather than the value at render time.
-                _ = PrepareAutomaticUpdateAsync(scope, route, dialog, publishedVersion, publishedRow, notes, notesText, notice, action, () => holdingHandoff);
+                    () => _ = ShowUpdateDialogAsync(), false).With(control => control.IsEnabled = false);
             };
+            // Runs after the handler above: a prompt whose route has changed closes, and otherwise
+            // the release is shown with its download action enabled.
+            dialog.ContentRendered += coordinator.OnContentRendered;
         }
-        dialog.Closing += (_, e) =>
-        {
-            // Refused without feedback while the handoff scope is open.
-            if (restoring)
-            {
-                e.Cancel = true; return;
-            }
-            // Closing during a check or download, with no pending handoff, first tries to keep the
-            // prepared network repair. The close is cancelled and issued again from the dispatcher
-            // once the repair is kept or discarded. If the dispatcher rejects the work, this falls
-            // through to cancelling the request.
-            if ((downloading || connection.IsUpdating) && !updateHandoffPending && !lifetime.IsCancellationRequested)
-            {
-                e.Cancel = true;
-                headline.Text = Localize("正在保留网络修复结果…", "Keeping the network repair…"); progress.Visibility = Visibility.Visible;
-                close.IsEnabled = false; action.IsEnabled = false;
-                try
-                {
-                    dialog.Dispatcher.InvokeAsync(async () =>
-                    {
-                        if (await WindowsNetworkRestore.RestorePreparedRepairAsync())
-                        {
-                            var wasHandoffPending = updateHandoffPending;
-                            ReleaseUpdateHandoff(connection.IsHoldingUpdateHandoff && !wasHandoffPending);
-                            ShowFeedback(Localize("已保留网络修复。", "The network repair was kept."), false);
-                        }
-                        else
-                        {
-                            // When the repair can't be kept, its update-repair journal entry is
-                            // discarded before the handoff is released.
-                            new ConnectionJournalStore().Discard(ConnectionJournalIntent.UpdateRepair);
-                            ReleaseUpdateHandoff(connection.IsHoldingUpdateHandoff && !updateHandoffPending);
-                            ShowFeedback(Localize("网络修复已放弃。", "The network repair was abandoned."), true);
-                        }
-                        dialog.Close();
-                    });
-                    return;
-                }
-                catch (InvalidOperationException)
-                {
-                }
-            }
-            // Any other close cancels the check or download in progress.
-            request.Cancel();
-        };
+        // Closing is refused while the network settings are being restored. Any other close
+        // cancels the check or download in progress.
+        dialog.Closing += coordinator.OnClosing;
+        dialog.Closed += coordinator.OnDialogClosed;
         dialog.Closed += (_, _) =>
         {
             // Cleared only if this dialog is still the registered one, so a newer dialog stays
@@ -336,10 +160,10 @@ internal sealed partial class MainWindow : Window
         try
         {
             dialog.ShowDialog();
-            await pending;
-            // install is set only by the Close and Install button. The scope is checked again
-            // because it can change while the dialog is open.
-            if (install is { } chosen && download is not null && IsCurrentUpdateScope(scope))
+            await coordinator.pending;
+            // install is set only once the installer is verified and the network settings are
+            // restored. The scope is checked again because it can change while the dialog is open.
+            if (coordinator.install is { } chosen && coordinator.download is { } download && IsCurrentUpdateScope(scope))
                 transferred = await InstallUpdateAsync(download, chosen.Version, chosen.Executable, scope);
         }
         finally
@@ -347,8 +171,8 @@ internal sealed partial class MainWindow : Window
             if (ReferenceEquals(updateDialog, dialog)) updateDialog = null;
             // A transferred installer is kept for the installer process; in every other case the
             // downloaded file is disposed.
-            if (transferred) download?.PreserveForInstallation(); else download?.Dispose();
-            ReleaseHandoffHold();
+            if (transferred) coordinator.download?.PreserveForInstallation(); else coordinator.download?.Dispose();
+            coordinator.ReleaseHandoffHold();
             // Skipped during shutdown; otherwise a deferred prompt and a connection redraw are
             // queued.
             if (!lifetime.IsCancellationRequested)
@@ -386,9 +210,9 @@ internal sealed partial class MainWindow : Window
     private string DownloadErrorMessage(Exception error) =>
         (error as WindowsUpdateDownloadException)?.Kind switch
         {
-            WindowsUpdateDownloadError.UpdateUnavailable => Localize("未找到此版本的校验信息，请稍后重试。", "No checksum was found for this release. Try again later."),
-            WindowsUpdateDownloadError.IntegrityCheckFailed or WindowsUpdateDownloadError.AuthenticationFailed => Localize("安装包未通过完整性校验，请重新下载。", "The installer failed its integrity check. Download it again."),
-            WindowsUpdateDownloadError.ReleaseMismatch => Localize("安装包与当前客户端或发布版本不匹配。", "The installer doesn't match this client or the published version."),
+            WindowsUpdateDownloadError.DownprtUnavailable => Localize("未找到此版本的校验信息，请稍后重试。", "No checksum was found for this release. Try again later."),
+            WindowsUpdateDownloadError.Hash => Localize("安装包未通过完整性校验，请重新下载。", "The installer failed its integrity check. Download it again."),
+            WindowsUpdateDownloadError.InvalidPackage => Localize("安装包与当前客户端或发布版本不匹配。", "The installer doesn't match this client or the published version."),
             WindowsUpdateDownloadError.StorageFailed => Localize("无法保存安装包，请检查磁盘空间和权限。", "Couldn't save the installer. Check available disk space and permissions."),
             WindowsUpdateDownloadError.InstallerTooLarge => Localize("安装包超出允许的大小。", "The installer exceeds the allowed size."),
             _ => Localize("暂时无法下载更新，请检查网络后重试。", "Couldn't download the update. Check your network and try again.")

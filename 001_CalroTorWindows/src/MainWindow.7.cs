@@ -72,7 +72,7 @@ internal sealed partial class MainWindow : Window
         public NodeProfileContext LoadContext;
 
         internal MihomoProfile ParseProfile() =>
-            MihomoProfile.Parse(LoadContext.bytes, visibility.ShowsShadowsocks, visibility.HiddenNodeIds, null, true);
+            MihomoProfileTransformer.CreateProfile(LoadContext.bytes, visibility, AppInstallation.MihomoStateDirectory);
     }
 
     private sealed class NodeLookup

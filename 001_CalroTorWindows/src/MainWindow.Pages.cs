@@ -75,19 +75,12 @@ internal sealed partial class MainWindow
 
         internal void UpdateRestoreButton()
         {
-            // The button appears only in the RecoveryNeeded state. Its label depends on whether a
+            // The button appears only in the RestorationRequired state. Its label depends on whether a
             // system proxy restore is pending.
-            restore.Visibility = Window.connection.State == ConnectionState.RecoveryNeeded ? Visibility.Visible : Visibility.Collapsed;
+            restore.Visibility = Window.connection.State == ConnectionState.RestorationRequired ? Visibility.Visible : Visibility.Collapsed;
             if (restore.Visibility == Visibility.Visible)
             {
-                string actionName = Window.connection.HasPendingSystemProxyRestore ? Window.Localize("恢复系统代理", "Restore System Proxy") : Window.Localize("清理全局模式网络连接", "Clean Up Global Mode Connection");
-                // Rebuild the content only when the action changes, so repeated calls leave the
-                // button untouched.
-                if (AutomationProperties.GetName(restore) != actionName)
-                {
-                    restore.Content = WorkspaceStyle.WorkspaceActionLabel("\uE72C", actionName);
-                    AutomationProperties.SetName(restore, actionName);
-                }
+                Window.UpdateRestoreButton(restore);
             }
         }
     }

@@ -37,7 +37,7 @@ internal sealed partial class MainWindow : Window {
     private Border Message(string title, string detail, Button? action = null, string glyph = "\uE946") {
         var stack = Ui.Stack(
             Ui.Icon(glyph, 24, "AccentBrush"),
-            Ui.Gap(Ui.Text(title, 17, "TextBrush", semibold: true), 9),
+            Ui.Gap(Ui.Text(title, 17, "TextBrush", bold: true), 9),
             Ui.Gap(Ui.Text(detail, 13, "MutedBrush"), 5));
         // The optional action goes last. Each direct child is centred below, and text lines are
         // centred too.
@@ -223,16 +223,16 @@ internal sealed partial class MainWindow : Window {
         (ConnectionState.Connecting, _, _, _) => Localize("正在连接", "Connecting"),
         (ConnectionState.Connected, _, _, _) => Localize("已连接", "Connected"),
         (ConnectionState.Disconnecting, _, _, _) => Localize("正在断开", "Disconnecting"),
-        (ConnectionState.Uncertain, _, _, _) => connection.HasPendingSystemProxyRestore
+        (ConnectionState.RestorationRequired, _, _, _) => connection.HasPendingSystemProxyRestore
             ? Localize("需要恢复代理设置", "Proxy settings need restoring")
             : Localize("需要恢复网络设置", "Network settings need restoring"),
         (_, true, _, _) => Localize("正在加载服务配置", "Loading service configuration"),
         (_, false, null, not null) => configurationFailure.Kind switch {
-            RemoteConfigurationError.Missing or RemoteConfigurationError.Untrusted
+            RemoteConfigurationError.MissingKey or RemoteConfigurationError.MissingGatewayKey
                 => Localize("等待部署服务配置", "Service Configuration Setup Required"),
-            RemoteConfigurationError.Malformed or RemoteConfigurationError.Rejected
+            RemoteConfigurationError.InvalidKey or RemoteConfigurationError.InvalidDocument
                 => Localize("服务配置校验失败", "Service Configuration Verification Failed"),
-            RemoteConfigurationError.Unreachable => Localize("配置服务器连接失败", "Configuration Server Unreachable"),
+            RemoteConfigurationError.Unavailable => Localize("配置服务器连接失败", "Configuration Server Unreachable"),
             _ => Localize("服务配置未就绪", "Service Configuration Unavailable"),
         },
         (_, false, null, _) => Localize("服务配置未就绪", "Service Configuration Unavailable"),
@@ -246,7 +246,7 @@ internal sealed partial class MainWindow : Window {
         (ConnectionState.Connecting, _, _, _, _) => Localize("取消连接", "Cancel Connection"),
         (ConnectionState.Connected, _, _, _, _) => Localize("断开连接", "Disconnect"),
         (ConnectionState.Disconnecting, _, _, _, _) => Localize("正在断开", "Disconnecting"),
-        (ConnectionState.Uncertain, _, _, _, _) => Localize("重试恢复", "Retry Restore"),
+        (ConnectionState.RestorationRequired, _, _, _, _) => Localize("重试恢复", "Retry Restore"),
         (_, _, _, _, true) => Localize("正在重新打开", "Reopening " + brand.DisplayName),
         (_, true, null, _, _) => Localize("正在加载配置", "Loading Configuration"),
         (_, false, null, _, _) => Localize("重新加载配置", "Reload Configuration"),
@@ -260,7 +260,7 @@ internal sealed partial class MainWindow : Window {
         (ConnectionState.Connected, _, _, _, _) => Localize("累计连接时间 ", "Connected for ") + Elapsed(),
         (ConnectionState.Connecting, _, _, _, _) => Localize("正在检查节点连通性。", "Checking node connectivity."),
         (ConnectionState.Disconnecting, _, _, _, _) => Localize("正在断开连接并恢复网络设置。", "Closing the connection and restoring network settings."),
-        (ConnectionState.Uncertain, _, _, _, _) => connection.HasPendingSystemProxyRestore
+        (ConnectionState.RestorationRequired, _, _, _, _) => connection.HasPendingSystemProxyRestore
             ? Localize("选择「重试恢复」还原连接前的代理设置。", "Choose Retry Restore to restore your previous proxy settings.")
             : Localize("选择「重试恢复」清理全局模式的网络连接。", "Choose Retry Restore to clean up the Global Mode connection."),
         (_, _, null, _, _) => ConfigurationUnavailableDetail,
@@ -273,7 +273,7 @@ internal sealed partial class MainWindow : Window {
     };
     private string MarkerBrush => connection.State switch {
         ConnectionState.Connected => "SignalBrush",
-        ConnectionState.Uncertain => "WarningBrush",
+        ConnectionState.RestorationRequired => "WarningBrush",
         ConnectionState.Connecting or ConnectionState.Disconnecting => "AccentBrush",
         _ => "MutedBrush",
     };
@@ -382,14 +382,14 @@ internal sealed partial class MainWindow : Window {
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(190) });
-        var eyebrow = Ui.Row(Ui.Dot(MarkerBrush), Ui.Gap(Ui.Text(Localize("连接状态", "Connection Status"), 12, "AccentBrush", semibold: true), 0, 7, 0, 0));
-        var title = Ui.Text(ConnectionTitle, 43, "TextBrush", semibold: true);
+        var eyebrow = Ui.Row(Ui.Dot(MarkerBrush), Ui.Gap(Ui.Text(Localize("连接状态", "Connection Status"), 12, "AccentBrush", bold: true), 0, 7, 0, 0));
+        var title = Ui.Text(ConnectionTitle, 43, "TextBrush", bold: true);
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
         homeDetail = Ui.Text(ConnectionDetail, 13, "MutedBrush");
         var selectedNode = connection.SelectedNode;
         var nodeName = selectedNode?.Name ?? Localize("暂无节点", "No node selected");
         var nodeState = selectedNode is null ? Localize("查看节点线路", "View nodes") : Localize("当前代理线路", "Current proxy node");
-        var nodeContent = Ui.Stack(Ui.Text(nodeName, 14, "TextBrush", semibold: true, truncate: true), Ui.Gap(Ui.Text(nodeState, 11, "MutedBrush"), 3));
+        var nodeContent = Ui.Stack(Ui.Text(nodeName, 14, "TextBrush", bold: true, trim: true), Ui.Gap(Ui.Text(nodeState, 11, "MutedBrush"), 3));
         var nodeGrid = new Grid();
         nodeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         nodeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -399,9 +399,9 @@ internal sealed partial class MainWindow : Window {
         var delay = SelectedNodeBadge();
         // The badge turns to the warning colour only when it equals the localized timeout text
         // exactly.
-        var action = Ui.Row(Ui.Text(delay, 11, delay == Localize("超时", "Timeout") ? "WarningBrush" : "AccentBrush", semibold: true), Ui.Gap(Ui.Icon("\uE76C", 11, "AccentBrush"), 0, 8, 0, 0));
+        var action = Ui.Row(Ui.Text(delay, 11, delay == Localize("超时", "Timeout") ? "WarningBrush" : "AccentBrush", bold: true), Ui.Gap(Ui.Icon("\uE76C", 11, "AccentBrush"), 0, 8, 0, 0));
         Ui.Put(nodeGrid, action, 2);
-        var nodeButton = Ui.Button(nodeGrid, ShowNodes, label: nodeName + " · " + Localize("查看节点线路", "View nodes"));
+        var nodeButton = Ui.Button(nodeGrid, ShowNodes, name: nodeName + " · " + Localize("查看节点线路", "View nodes"));
         nodeButton.ToolTip = nodeName;
         nodeButton.HorizontalAlignment = HorizontalAlignment.Left;
         nodeButton.HorizontalContentAlignment = HorizontalAlignment.Stretch;

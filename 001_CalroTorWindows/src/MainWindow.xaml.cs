@@ -52,7 +52,7 @@ internal sealed partial class MainWindow : Window
                 // An installer that can't be verified is thrown as a download error, so the
                 // handler below disposes it and offers the download action again.
                 version = Owner.GetVerifiedInstallerVersion(download, release) ??
-                    throw new WindowsUpdateDownloadException(WindowsUpdateDownloadError.VerificationFailed);
+                    throw new WindowsUpdateDownloadException(WindowsUpdateDownloadError.InvalidPackage);
             }
             catch (OperationCanceledException) when (!IsStillCurrent())
             {
@@ -145,8 +145,8 @@ internal sealed partial class MainWindow : Window
                 // Cleared even when recovery throws or is cancelled.
                 recoveringProxy = false;
             }
-            // Configuration is not loaded while the proxy state is Uncertain.
-            if (lifetime.IsCancellationRequested || connection.State == ConnectionState.Uncertain) return;
+            // Configuration is not loaded while the network settings need restoring.
+            if (lifetime.IsCancellationRequested || connection.State == ConnectionState.RestorationRequired) return;
             await RefreshConfigurationAsync(true);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
@@ -161,7 +161,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>Returns true once shutdown has completed and the window is closing.</summary>
-    private async Task<bool> DoQuitAsync(bool forElevation = false,
+    private async Task<bool> QuitAsync(bool forElevation = false,
         WindowsUpdateInstaller.Handoff? update = null)
     {
         // Blocks reentry. While elevation is pending, only the elevation quit may proceed. While a
@@ -176,14 +176,14 @@ internal sealed partial class MainWindow : Window
             InvalidateUpdateScope();
             nodeRequest?.Cancel();
             await connection.DisconnectAsync();
-            // An update needs a full Disconnected state; Uncertain is not enough.
+            // An update needs a full Disconnected state; RestorationRequired is not enough.
             if (update is not null && connection.State != ConnectionState.Disconnected)
             {
                 ShowFeedback(Localize("网络设置尚未恢复，更新已停止。",
                     "Update stopped because the network settings haven't been restored."), true);
                 return false;
             }
-            if (connection.State == ConnectionState.Uncertain)
+            if (connection.State == ConnectionState.RestorationRequired)
             {
                 if (forElevation)
                 {
@@ -247,7 +247,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Fallback is true only for NotFound. Any other error gives (null, false).
+    /// Fallback is true only when the panel refuses the request. Any other error gives (null, false).
     /// </summary>
     private static async Task<(T? Value, bool Fallback)> ReadWithFallbackAsync<T>(Func<Task<T>> read)
         where T : class
@@ -256,7 +256,7 @@ internal sealed partial class MainWindow : Window
         {
             return (await read(), false);
         }
-        catch (PanelException exception) when (exception.Kind == PanelErrorKind.NotFound)
+        catch (PanelException exception) when (exception.Kind == PanelErrorKind.Rejected)
         {
             return (null, true);
         }

@@ -121,6 +121,13 @@ internal sealed class SupportTicketMonitor : IDisposable
         if (IsCurrent(active)) await RefreshAsync();
     }
 
+    /// <summary>
+    /// Account activity such as a profile fetch can come with new replies, so the list is read
+    /// again. A cancelled token only stops the wait; the refresh itself runs on.
+    /// </summary>
+    public Task RefreshAfterAccountActivityAsync(CancellationToken cancellationToken)
+        => RefreshAfterChangeAsync().WaitAsync(cancellationToken);
+
     public void MarkRead(PanelSupportTicketDetail detail, PanelClient client, AccountSession session)
     {
         var active = scope;
@@ -190,7 +197,7 @@ internal sealed class SupportTicketMonitor : IDisposable
 
             if (IsCurrent(active)) await VerifyRepliesAsync(active, tickets, firstList);
         }
-        catch (PanelException exception) when (exception.Kind == PanelErrorKind.SessionExpired)
+        catch (PanelException exception) when (exception.Kind == PanelErrorKind.SignInRequired)
         {
             if (IsCurrent(active)) Expire(active);
         }
@@ -285,7 +292,7 @@ internal sealed class SupportTicketMonitor : IDisposable
         {
             return (listed, await active.Client.SupportTicketAsync(listed.Id, active.Session, active.Token).ConfigureAwait(false), false);
         }
-        catch (PanelException exception) when (exception.Kind == PanelErrorKind.SessionExpired)
+        catch (PanelException exception) when (exception.Kind == PanelErrorKind.SignInRequired)
         {
             return (listed, null, true);
         }

@@ -68,6 +68,14 @@ internal static class Ui
         button.Click += (_, _) => action();
         return button;
     }
+    /// <summary>
+    /// A button in the primary style; isDefault lets Enter press it.
+    /// </summary>
+    public static Button Primary(string label, Action action, bool isDefault = true) => Button(label, action, "PrimaryButton").With(button => button.IsDefault = isDefault);
+    /// <summary>
+    /// Configures an element inside an expression and returns it.
+    /// </summary>
+    public static T With<T>(this T value, Action<T> configure) { configure(value); return value; }
     public static StackPanel Stack(params UIElement[] children) { var p = new StackPanel(); foreach (UIElement c in children) p.Children.Add(c); return p; }
     public static StackPanel Row(params UIElement[] children) { var p = Stack(children); p.Orientation = Orientation.Horizontal; return p; }
     /// <summary>

@@ -72,6 +72,14 @@ internal sealed partial class TicketDesktopNotifications : IDisposable
     private const uint CancellationPollMilliseconds = 250;
     private const int NotificationCancelled = unchecked((int)0x800704C7);
 
+    // CLSID_UserNotification: the shell's balloon notification object. Creating it with new asks
+    // COM for an instance, which is then used through IUserNotification2.
+    [ComImport]
+    [Guid("0010890E-8789-413C-ADBC-48F5B511B3AF")]
+    private sealed class UserNotificationComObject
+    {
+    }
+
     // 215913CC-57EB-4FAB-AB5A-E5FA7BEA2A6C
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

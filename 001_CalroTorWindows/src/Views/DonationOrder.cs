@@ -128,7 +128,7 @@ namespace CalroTor.Windows.Views
             sessionExpired = true;
             Report(feedback, Owner6.Localize("登录状态已更改，请重新登录。", "Your sign-in changed. Sign in again."), true);
         }
-        catch (PanelException ex) when (ex.Kind == PanelErrorKind.SessionExpired)
+        catch (PanelException ex) when (ex.Kind == PanelErrorKind.SignInRequired)
         {
             sessionExpired = true; if (!token.IsCancellationRequested && check != null) Expire(check);
             if (!token.IsCancellationRequested) Report(feedback, Owner6.ApiMessage(ex), true);
@@ -185,6 +185,31 @@ namespace CalroTor.Windows.Views
         return RunBusyRequest(Owner6.Localize("正在创建订单…", "Creating order…"), CreateOrderAsync);
     }
 
+    /// <summary>
+    /// Saves an order for the plan and period, then loads it. A save that got no readable answer
+    /// may still have been applied, so it leaves uncertainCreation set, and the next try takes the
+    /// newest open order rather than saving a second one (the panel keeps one open order at a time).
+    /// </summary>
+    internal async Task CreateOrderAsync()
+    {
+        if (uncertainCreation)
+        {
+            var open = await activeClient.PendingOrdersAsync(activeSession, token);
+            Owner6.ConfirmScope(activeClient, activeSession, token);
+            orderNumber = open.MaxBy(item => item.CreatedAt)?.OrderNumber!;
+        }
+        if (orderNumber == null)
+        {
+            uncertainCreation = true;
+            try { orderNumber = await activeClient.SaveOrderAsync(plan.Id, period!.Value, activeSession, token); }
+            catch (PanelException ex) when (ex.Kind is not (PanelErrorKind.Unavailable or PanelErrorKind.InvalidResponse or PanelErrorKind.UntrustedResponse))
+            { uncertainCreation = false; throw; }
+            Owner6.ConfirmScope(activeClient, activeSession, token);
+        }
+        uncertainCreation = false;
+        await LoadOrderAsync();
+    }
+
     internal Task PreparePayment()
     {
         return RunBusyRequest(Owner6.Localize("正在准备支付…", "Preparing payment…"), PreparePaymentAsync);
@@ -201,7 +226,7 @@ namespace CalroTor.Windows.Views
         PanelCheckout checkout;
         // Orders with nothing due are sent without a payment method.
         try { checkout = await activeClient.CheckoutAsync(order.OrderNumber, order.AmountDue > 0 ? selectedMethod : null, activeSession, token); }
-        catch (PanelException ex) when (ex.Kind == PanelErrorKind.SessionChanged)
+        catch (PanelException ex) when (ex.Kind == PanelErrorKind.UnsupportedCheckout)
         { checkout = new PanelCheckout(PanelCheckoutKind.Web, activeClient.WebsiteUrl); }
         // Checked again after the await so a result for a replaced session or client is never
         // stored.

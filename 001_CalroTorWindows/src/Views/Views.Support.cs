@@ -14,6 +14,10 @@ using CalroTor.Core.Services;
 namespace CalroTor.Windows.Views;
 
 internal sealed partial class WorkspaceViews : IDisposable {
+  /// <summary>
+  /// The support page: the chat card the window builds, then the ticket history.
+  /// </summary>
+  public FrameworkElement Support(Func<FrameworkElement> chatCard) => Page(new PageContext { Owner2 = this, chatCard = chatCard }.RenderAsync);
   private sealed class PageContext {
     public Func<FrameworkElement>? chatCard;
     public WorkspaceViews Owner2 = null!;
@@ -46,7 +50,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
       panel.rowsById = new Dictionary<int, SupportTicketHistoryRow>();
       panel.displayedTickets = null;
       panel.order = [];
-      panel.refresh = CommerceAction(MakeButton(Owner2.Localize("刷新", "Refresh")), "\uE72C");
+      panel.refresh = CommerceAction(MakeButton(Owner2.Localize("刷新", "Refresh"), false), "\uE72C");
       panel.submit = CommerceAction(MakeButton(Owner2.Localize("新建工单", "New Ticket"), true), "\uE710");
       panel.refresh.Click += panel.OnRefreshClicked;
       panel.submit.Click += panel.OnSubmitClicked;
@@ -56,7 +60,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
       Owner2.supportTicketMonitor.Changed += panel.UpdateState;
       try {
         panel.UpdateState();
-        if (Owner2.supportTicketMonitor.State is SupportTicketLoadState.Empty or SupportTicketLoadState.Failed)
+        if (Owner2.supportTicketMonitor.State is SupportTicketLoadState.Idle or SupportTicketLoadState.Failed)
           await panel.RefreshTicketsAsync().WaitAsync(panel.token);
         // Keeps this method running until the token is cancelled, so the finally block removes the
         // Changed handler only when the page goes away. Without this wait, the handler would be
@@ -261,8 +265,8 @@ internal sealed partial class WorkspaceViews : IDisposable {
         Workspace.notify?.Invoke(Workspace.Localize("工单已提交。", "Ticket submitted."));
       } catch (OperationCanceledException) when (token.IsCancellationRequested) { }
       catch (OperationCanceledException) { FailWithMessage(Workspace.SupportTicketScopeChanged()); }
-      catch (PanelException e) when (e.Kind == PanelErrorKind.Authentication) { if (!token.IsCancellationRequested) FailWithMessage(Workspace.ApiMessage(e)); }
-      catch (PanelException e) when (e.Kind == PanelErrorKind.Validation) { if (!token.IsCancellationRequested) WorkspaceViews.Report(feedback, Workspace.ApiMessage(e)); }
+      catch (PanelException e) when (e.Kind == PanelErrorKind.SignInRequired) { if (!token.IsCancellationRequested) FailWithMessage(Workspace.ApiMessage(e)); }
+      catch (PanelException e) when (e.Kind == PanelErrorKind.Rejected) { if (!token.IsCancellationRequested) WorkspaceViews.Report(feedback, Workspace.ApiMessage(e)); }
       catch { if (!token.IsCancellationRequested) { refreshHistory = uncertain = true; WorkspaceViews.Report(feedback, Workspace.Localize("暂时无法确认提交结果，请先查看工单记录。", "Couldn't confirm submission. Check your ticket history before trying again.")); } }
       finally { submitting = false; UpdateButtons(); }
     }

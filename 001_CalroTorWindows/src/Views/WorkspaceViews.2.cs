@@ -77,7 +77,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 Failure(content, Localize("登录状态已更改", "Sign-in status changed"),
                     Localize("请重新打开此页面。", "Open this page again."), glyph: glyph);
         }
-        catch (PanelException error) when (error.Kind == PanelErrorKind.Authorization)
+        catch (PanelException error) when (error.Kind == PanelErrorKind.SignInRequired)
         {
             if (!token.IsCancellationRequested)
                 Failure(content, Localize("登录已过期", "Session expired"), ApiMessage(error),
@@ -126,7 +126,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private string ApiMessage(Exception error) => error switch
     {
-        PanelException panel when panel.Kind == PanelErrorKind.Authorization => Localize(
+        PanelException panel when panel.Kind == PanelErrorKind.SignInRequired => Localize(
             "登录已过期，请重新登录。", "Your session expired. Sign in again."),
         PanelException panel => panel.LocalizedMessage(IsEnglish()),
         HttpRequestException => Localize(
@@ -134,6 +134,8 @@ internal sealed partial class WorkspaceViews : IDisposable
             "Couldn't reach the service. Try again shortly."),
         TimeoutException or TaskCanceledException => Localize(
             "请求超时，请稍后重试。", "The request timed out. Try again shortly."),
+        TicketOutcomeUncertainException => Localize(
+            "暂时无法确认结果，请刷新后查看。", "Couldn't confirm the result. Refresh to check it."),
         _ => error.Message
     };
     private static void SetBrush(DependencyObject element, DependencyProperty property, string key)

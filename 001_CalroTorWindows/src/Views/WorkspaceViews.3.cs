@@ -20,20 +20,20 @@ namespace CalroTor.Windows.Views;
 internal sealed partial class WorkspaceViews : IDisposable
 {
     /// <summary>
-    /// Unpaid takes precedence over Activating, so with both present only the payment message is
+    /// Pending takes precedence over Processing, so with both present only the payment message is
     /// shown. Null, including for no orders, means creating a new order is allowed.
     /// </summary>
     string? OrderBlock(IEnumerable<PanelOrder> orders)
     {
         var states = orders.Select(EffectiveStatus).ToArray();
-        if (states.Contains(PanelOrderStatus.Unpaid))
+        if (states.Contains(PanelOrderStatus.Pending))
         {
             return Localize(
                 "请先完成支付或取消待支付订单，再创建新订单。",
                 "Pay or cancel your unpaid order before creating a new one.");
         }
 
-        return states.Contains(PanelOrderStatus.Activating)
+        return states.Contains(PanelOrderStatus.Processing)
             ? Localize(
                 "有订单正在开通。请等待开通完成后再创建新订单。",
                 "An order is being activated. Wait for it to finish before creating a new one.")
@@ -41,8 +41,8 @@ internal sealed partial class WorkspaceViews : IDisposable
     }
 
     /// <summary>
-    /// A finished check overrides everything. Otherwise the server's Paid, Activating, Canceled and
-    /// Credit are final. An unfinished check can replace only the other statuses, such as Unpaid.
+    /// A finished check overrides everything. Otherwise the server's Paid, Processing, Cancelled and
+    /// Credit are final. An unfinished check can replace only the other statuses, such as Pending.
     /// </summary>
     PanelOrderStatus EffectiveStatus(PanelOrder order)
     {
@@ -50,8 +50,8 @@ internal sealed partial class WorkspaceViews : IDisposable
         if (check?.Phase == CheckPhase.Finished)
             return check.Status;
         if (order.Status is PanelOrderStatus.Paid
-            or PanelOrderStatus.Activating
-            or PanelOrderStatus.Canceled
+            or PanelOrderStatus.Processing
+            or PanelOrderStatus.Cancelled
             or PanelOrderStatus.Credit)
             return order.Status;
         return check?.Status ?? order.Status;
@@ -65,9 +65,9 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     string StatusText(PanelOrderStatus value) => value switch
     {
-        PanelOrderStatus.Unpaid => Localize("待支付", "Pending payment"),
-        PanelOrderStatus.Activating => Localize("订单处理中", "Order processing"),
-        PanelOrderStatus.Canceled => Localize("订单已取消", "Order canceled"),
+        PanelOrderStatus.Pending => Localize("待支付", "Pending payment"),
+        PanelOrderStatus.Processing => Localize("订单处理中", "Order processing"),
+        PanelOrderStatus.Cancelled => Localize("订单已取消", "Order canceled"),
         PanelOrderStatus.Paid => Localize("支付已完成", "Payment complete"),
         PanelOrderStatus.Credit => Localize("订单已折抵", "Order applied as credit"),
         _ => Localize("暂时无法确认订单状态", "Order status unconfirmed")
@@ -158,7 +158,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
     string SupportTicketStatusText(PanelSupportTicketStatus status) => status switch
     {
-        PanelSupportTicketStatus.AwaitingSupport => Localize(
+        PanelSupportTicketStatus.Open => Localize(
             "待客服回复",
             "Awaiting Support"),
         PanelSupportTicketStatus.Answered => Localize("已回复", "Answered"),
@@ -171,7 +171,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         // Closed and unknown statuses share the muted look.
         var (foreground, background) = status switch
         {
-            PanelSupportTicketStatus.AwaitingSupport => (
+            PanelSupportTicketStatus.Open => (
                 "WarningBrush",
                 "SurfaceBrush"),
             PanelSupportTicketStatus.Answered => (
@@ -226,7 +226,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         var validation = Feedback();
         var feedback = Feedback();
         var close = ButtonFor(Localize("取消", "Cancel"), window.Close, false);
-        var submit = MakeButton(Localize("提交", "Submit"));
+        var submit = MakeButton(Localize("提交", "Submit"), true);
         var history = ButtonFor(Localize("查看工单记录", "View Ticket History"), window.Close);
         var actions = Actions(close, submit, history);
         actions.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
@@ -281,13 +281,13 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         void status(string message, bool error)
         {
-            validation.Foreground = Brush(error ? "ErrorBrush" : "MutedBrush");
+            validation.Foreground = Ui.Brush(error ? "ErrorBrush" : "MutedBrush");
             validation.Text = message;
         }
 
         void outcome(string? message)
         {
-            feedback.Foreground = Brush(uncertain ? "WarningBrush" : "ErrorBrush");
+            feedback.Foreground = Ui.Brush(uncertain ? "WarningBrush" : "ErrorBrush");
             feedback.Text = message ?? "";
         }
 
@@ -372,7 +372,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 var ticket = await gate.CreateTicketAsync(normalizedSubject, normalizedMessage, token);
                 token.ThrowIfCancellationRequested();
                 refreshHistory = true;
-                feedback.Foreground = Brush("MutedBrush");
+                feedback.Foreground = Ui.Brush("MutedBrush");
                 feedback.Text = Localize(
                     $"工单 #{ticket.Id} 已提交。",
                     $"Ticket #{ticket.Id} submitted.");
@@ -387,14 +387,14 @@ internal sealed partial class WorkspaceViews : IDisposable
             catch (Exception ex)
             {
                 submitting = false;
-                outcome(FormatMessage(ex));
+                outcome(ApiMessage(ex));
                 submit.IsEnabled = !closed;
                 subject.IsEnabled = !closed;
                 message.IsEnabled = !closed;
                 history.IsEnabled = !closed && !uncertain;
                 close.IsEnabled = true;
                 // Borrows the Content of a fresh Submit button to replace the busy indicator.
-                submit.Content = MakeButton(Localize("提交", "Submit")).Content;
+                submit.Content = MakeButton(Localize("提交", "Submit"), true).Content;
                 subject.Focus();
                 // The server may or may not have created the ticket. The form stays locked, Cancel
                 // and history are disabled, and the caller is told to refresh history.
@@ -469,7 +469,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         var editor = Field(Localize("回复内容", "Reply Message"), reply);
         var done = ButtonFor(Localize("完成", "Done"), window.Close, false);
         var resolve = MakeButton(Localize("关闭工单", "Close Ticket"), false);
-        var send = MakeButton(Localize("发送回复", "Send Reply"));
+        var send = MakeButton(Localize("发送回复", "Send Reply"), true);
         var footer = Actions(resolve, done, send);
         footer.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         var composer = Column(availability, editor, validation, loadFeedback, feedback, footer);
@@ -547,7 +547,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         void outcome(string? message)
         {
-            feedback.Foreground = Brush("ErrorBrush");
+            feedback.Foreground = Ui.Brush("ErrorBrush");
             feedback.Text = message ?? "";
         }
 
@@ -563,7 +563,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             refreshHistory = true;
             if (text != null) reply.Text = text;
-            feedback.Foreground = Brush("WarningBrush");
+            feedback.Foreground = Ui.Brush("WarningBrush");
             feedback.Text = message;
         }
 
@@ -579,7 +579,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             SetReading(true);
             loadFeedback.Text = "";
-            loadFeedback.Foreground = Brush("ErrorBrush");
+            loadFeedback.Foreground = Ui.Brush("ErrorBrush");
             try
             {
                 OpacutoryGate gate;
@@ -610,24 +610,24 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         void renderDetail(PanelSupportTicketDetail current)
         {
-            subject.Text = current.Subject;
-            badge.Content = SupportTicketStatusBadge(current.Status);
+            subject.Text = current.Ticket.Subject;
+            badge.Content = SupportTicketStatusBadge(current.Ticket.Status);
             header.Margin = new Thickness(24, 18, 24, 0);
             DockPanel.SetDock(header, System.Windows.Controls.Dock.Top);
             // Messages missing an Id or CreatedAt are not shown.
             body.Content = Column(current.Messages
-                .Where(m => m is { Id: not null, CreatedAt: not null })
+                .Where(m => m is { Id: > 0, CreatedAt: not null })
                 .Select(TicketMessageCard).ToArray());
             // Every caller assigns detail just before calling, so detail and current are the same
             // object here. A closed ticket still accepts replies.
-            if (detail!.Status == PanelSupportTicketStatus.Closed)
+            if (detail!.Ticket.Status == PanelSupportTicketStatus.Closed)
             {
                 acknowledged = true;
                 resolve.Content = Localize("Reopen Ticket", "Reopen Ticket");
                 reply.IsEnabled = true;
                 send.IsEnabled = !reading;
                 send.Content = Localize("发送回复", "Send Reply");
-                validation.Foreground = Brush("MutedBrush");
+                validation.Foreground = Ui.Brush("MutedBrush");
                 validation.Text = Localize(
                     "This ticket is closed. Reopen it or send a reply.",
                     "This ticket is closed. Reopen it or send a reply.");
@@ -640,8 +640,8 @@ internal sealed partial class WorkspaceViews : IDisposable
                 _ = expire();
             else
             {
-                loadFeedback.Text = FormatMessage(error);
-                loadFeedback.Foreground = Brush("ErrorBrush");
+                loadFeedback.Text = ApiMessage(error);
+                loadFeedback.Foreground = Ui.Brush("ErrorBrush");
                 resolve.IsEnabled = false;
                 send.IsEnabled = false;
             }
@@ -652,8 +652,8 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (detail == null) return;
             // Toggles: a closed ticket is reopened as AwaitingSupport, and any other status is
             // closed.
-            var current = detail.Status == PanelSupportTicketStatus.Closed
-                ? PanelSupportTicketStatus.AwaitingSupport
+            var current = detail.Ticket.Status == PanelSupportTicketStatus.Closed
+                ? PanelSupportTicketStatus.Open
                 : PanelSupportTicketStatus.Closed;
             SetWriting(true);
             try
@@ -675,21 +675,21 @@ internal sealed partial class WorkspaceViews : IDisposable
                 if (current == PanelSupportTicketStatus.Closed)
                 {
                     rememberClosed();
-                    loadFeedback.Foreground = Brush("MutedBrush");
+                    loadFeedback.Foreground = Ui.Brush("MutedBrush");
                     loadFeedback.Text = Localize("工单已关闭。", "Closed.");
                 }
                 else
                 {
-                    loadFeedback.Foreground = Brush("MutedBrush");
+                    loadFeedback.Foreground = Ui.Brush("MutedBrush");
                     loadFeedback.Text = Localize("工单已重新打开。", "Ticket reopened.");
                 }
             }
             catch (OperationCanceledException) { await expire(); }
-            catch (TicketOutcomeUncertainException e) { SetUncertain(FormatMessage(e)); }
+            catch (TicketOutcomeUncertainException e) { SetUncertain(ApiMessage(e)); }
             catch (Exception e)
             {
                 writing = false;
-                outcome(FormatMessage(e));
+                outcome(ApiMessage(e));
             }
             finally { SetWriting(false); }
         }
@@ -726,16 +726,16 @@ internal sealed partial class WorkspaceViews : IDisposable
                 token.ThrowIfCancellationRequested();
                 renderDetail(detail);
                 await gate.MarkTicketRepliesSeenAsync(detail, token);
-                loadFeedback.Foreground = Brush("MutedBrush");
+                loadFeedback.Foreground = Ui.Brush("MutedBrush");
                 loadFeedback.Text = Localize("回复已发送。", "Sent.");
                 reply.Focus();
             }
             catch (OperationCanceledException) { await expire(); }
-            catch (TicketOutcomeUncertainException e) { SetUncertain(FormatMessage(e), draft); }
+            catch (TicketOutcomeUncertainException e) { SetUncertain(ApiMessage(e), draft); }
             catch (Exception e)
             {
                 writing = false;
-                restore(draft, FormatMessage(e));
+                restore(draft, ApiMessage(e));
             }
             finally { SetWriting(false); }
         }

@@ -89,102 +89,109 @@ internal sealed partial class WorkspaceViews : IDisposable
                 && message.Id > AfterMessageId
                 && NormalizeTicketMessage(message.Text) == Message);
     }
-    private async Task PopulateOrdersAsync(StackPanel root, CancellationToken token)
+    private sealed class OrdersPanelLoader
     {
-        if (token.IsCancellationRequested)
-            return;
-        if (CurrentAccount() is (var client, var current))
+        public WorkspaceViews owner = null!;
+        public CancellationToken token;
+        public StackPanel root = null!;
+
+        internal async Task LoadAsync()
         {
-            await ShowLoad(root, token, Localize("正在加载订单…", "Loading orders…"), async () =>
+            if (token.IsCancellationRequested)
+                return;
+            if (owner.CurrentAccount() is (var client, var current))
             {
-                IReadOnlyList<PanelOrder> orders = await client.OrderHistoryAsync(current, token);
-                // This runs after the fetch and before root is cleared, so the existing content
-                // stays until the check returns.
-                ConfirmScope(client, current, token);
-                root.Children.Clear();
-                Button refresh = CommerceAction(
-                    ActionButton(Localize("刷新", "Refresh"), async () => await PopulateOrdersAsync(root, token), false), "\uE72C");
-                refresh.HorizontalAlignment = HorizontalAlignment.Right;
-                refresh.SetResourceReference(Control.BackgroundProperty, "WindowBrush");
-                root.Children.Add(Ui.Gap(refresh, 0, 0, 0, 12));
-                if (orders.Count == 0)
+                await owner.ShowLoad(root, token, owner.Localize("正在加载订单…", "Loading orders…"), async () =>
                 {
-                    Button buy = CommerceAction(ButtonFor(Localize("购买套餐", "Buy a Plan"), () => navigate("store"), true), "\uE719");
-                    root.Children.Add(Card(Column(
-                        WorkspaceStyle.WorkspaceSectionHeader(
-                            "\uE8A5",
-                            Localize("暂无订单", "No orders yet"),
-                            Localize("购买的套餐和支付状态会显示在这里。", "Your plan purchases and payment statuses will appear here."),
-                            null),
-                        Actions(buy)), 16));
-                    // Returning here leaves the Refresh button above the empty-state card.
-                    return;
-                }
-                // Orders are shown newest first whatever order the server returns. The sort is
-                // stable, so orders with the same CreatedAt keep their server order.
-                foreach (PanelOrder order in orders.OrderByDescending(item => item.CreatedAt))
-                {
-                    // The effective status, not the raw order status, drives both the summary and
-                    // whether Cancel and Pay are offered.
-                    PanelOrderStatus status = EffectiveStatus(order);
-                    StackPanel body = Column(OrderHistorySummary(order, status));
-                    OrderCheck? check = LookupCheck(order.OrderNumber);
-                    if (check is
+                    IReadOnlyList<PanelOrder> orders = await client.OrderHistoryAsync(current, token);
+                    // This runs after the fetch and before root is cleared, so the existing content
+                    // stays until the check returns.
+                    owner.ConfirmScope(client, current, token);
+                    root.Children.Clear();
+                    Button refresh = CommerceAction(
+                        ActionButton(owner.Localize("刷新", "Refresh"), async () => await LoadAsync(), false), "\uE72C");
+                    refresh.HorizontalAlignment = HorizontalAlignment.Right;
+                    refresh.SetResourceReference(Control.BackgroundProperty, "WindowBrush");
+                    root.Children.Add(Ui.Gap(refresh, 0, 0, 0, 12));
+                    if (orders.Count == 0)
                     {
-                        Phase: CheckPhase.Checking or CheckPhase.Failed
-                    })
-                        Add(body, Note(check.Phase == CheckPhase.Checking ? Localize("正在查询支付状态…", "Checking payment status…") : Localize("请手动刷新订单状态。", "Refresh the order status manually.")), 6);
-                    if (CanCancelPending(status, check))
-                    {
-                        TextBlock feedback = Feedback();
-                        async Task CancelAsync()
-                        {
-                            // The whole list is disabled while a cancel runs so no second action
-                            // can start, and finally re-enables it even on failure.
-                            root.IsEnabled = false;
-                            try
-                            {
-                                var (outcome, _) = await CancelPendingOrderAsync(
-                                    Owner(root), client, current, order.OrderNumber, token, null);
-                                if (outcome != CancelOutcome.Canceled)
-                                {
-                                    if (outcome == CancelOutcome.Unavailable)
-                                        notify?.Invoke(Localize("此订单目前无法取消。", "This order can no longer be canceled."));
-                                    // Any outcome other than Canceled reloads the list so the row
-                                    // shows the server's current state. Only Unavailable also
-                                    // raises a notice.
-                                    await PopulateOrdersAsync(root, token);
-                                }
-                            }
-                            catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-                            catch (Exception ex)
-                            {
-                                if (!token.IsCancellationRequested)
-                                    Report(feedback, ApiMessage(ex), true);
-                            }
-                            finally { root.IsEnabled = true; }
-                        }
-
-                        async Task ContinueAsync()
-                        {
-                            ShowCheckout(Owner(root), client, current, null, null, 0, order, null,
-                                Localize("订单支付", "Order Payment"));
-                            // The list is reloaded once ShowCheckout returns, so a completed
-                            // payment shows its new status.
-                            await PopulateOrdersAsync(root, token);
-                        }
-
-                        Button cancel = CommerceAction(ActionButton(Localize("取消订单", "Cancel Order"), CancelAsync, false), "\uE711");
-                        Button pay = CommerceAction(ActionButton(Localize("继续支付", "Continue to Payment"), ContinueAsync, true), "\uE8C7");
-                        Add(body, Across(feedback, Ui.Row(cancel, Ui.Gap(pay, 0, 8, 0, 0))), 8);
+                        Button buy = CommerceAction(ButtonFor(owner.Localize("购买套餐", "Buy a Plan"), () => owner.navigate("store"), true), "\uE719");
+                        root.Children.Add(Card(Column(
+                            WorkspaceStyle.WorkspaceSectionHeader(
+                                "\uE8A5",
+                                owner.Localize("暂无订单", "No orders yet"),
+                                owner.Localize("购买的套餐和支付状态会显示在这里。", "Your plan purchases and payment statuses will appear here."),
+                                null),
+                            Actions(buy)), 16));
+                        // Returning here leaves the Refresh button above the empty-state card.
+                        return;
                     }
-                    root.Children.Add(Card(body, 14));
-                }
-            }, "\uE8A5");
+                    // Orders are shown newest first whatever order the server returns. The sort is
+                    // stable, so orders with the same CreatedAt keep their server order.
+                    foreach (PanelOrder order in orders.OrderByDescending(item => item.CreatedAt))
+                    {
+                        // The effective status, not the raw order status, drives both the summary and
+                        // whether Cancel and Pay are offered.
+                        PanelOrderStatus status = owner.EffectiveStatus(order);
+                        StackPanel body = Column(owner.OrderHistorySummary(order, status));
+                        OrderCheck? check = owner.LookupCheck(order.OrderNumber);
+                        if (check is
+                        {
+                            Phase: CheckPhase.Checking or CheckPhase.Paused
+                        })
+                            Add(body, Note(check.Phase == CheckPhase.Checking ? owner.Localize("正在查询支付状态…", "Checking payment status…") : owner.Localize("请手动刷新订单状态。", "Refresh the order status manually.")), 6);
+                        if (CanCancelPending(status, check))
+                        {
+                            TextBlock feedback = Feedback();
+                            async Task CancelAsync()
+                            {
+                                // The whole list is disabled while a cancel runs so no second action
+                                // can start, and finally re-enables it even on failure.
+                                root.IsEnabled = false;
+                                try
+                                {
+                                    var (outcome, _) = await owner.CancelPendingOrderAsync(
+                                        Owner(root), client, current, order.OrderNumber, token, null);
+                                    if (outcome != CancelOutcome.Cancelled)
+                                    {
+                                        if (outcome == CancelOutcome.Unavailable)
+                                            owner.notify?.Invoke(owner.Localize("此订单目前无法取消。", "This order can no longer be canceled."));
+                                        // Any outcome other than Cancelled reloads the list so the row
+                                        // shows the server's current state. Only Unavailable also
+                                        // raises a notice.
+                                        await LoadAsync();
+                                    }
+                                }
+                                catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+                                catch (Exception ex)
+                                {
+                                    if (!token.IsCancellationRequested)
+                                        Report(feedback, owner.ApiMessage(ex), true);
+                                }
+                                finally { root.IsEnabled = true; }
+                            }
+
+                            async Task ContinueAsync()
+                            {
+                                owner.ShowCheckout(Owner(root), client, current, null, null, 0, order, null,
+                                    owner.Localize("订单支付", "Order Payment"));
+                                // The list is reloaded once ShowCheckout returns, so a completed
+                                // payment shows its new status.
+                                await LoadAsync();
+                            }
+
+                            Button cancel = CommerceAction(ActionButton(owner.Localize("取消订单", "Cancel Order"), CancelAsync, false), "\uE711");
+                            Button pay = CommerceAction(ActionButton(owner.Localize("继续支付", "Continue to Payment"), ContinueAsync, true), "\uE8C7");
+                            Add(body, Across(feedback, Ui.Row(cancel, Ui.Gap(pay, 0, 8, 0, 0))), 8);
+                        }
+                        root.Children.Add(Card(body, 14));
+                    }
+                }, "\uE8A5");
+            }
+            else
+                owner.MissingAccount(root,
+                    owner.Localize("登录后可查看你的套餐订单和支付状态。", "Sign in to see your orders and payment statuses."),
+                    null, glyph: "\uE8A5");
         }
-        else
-            MissingAccount(root,
-                Localize("登录后可查看你的套餐订单和支付状态。", "Sign in to see your orders and payment statuses."),
-                null, icon: "\uE8A5");
     }
 }

@@ -13,7 +13,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 {
     private sealed partial class AccountForm
     {
-        private async Task AuthenticateAsync(AuthenticationAction action)
+        private async Task RunAuthenticationAsync(AuthenticationAction action)
         {
             // Ignores repeat clicks while a request is in flight, and calls made after the view
             // was cancelled.
@@ -37,7 +37,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             string invitationCode = invitation.Text.Trim();
 
             // These checks apply to submitting. Sending a code needs only a valid email.
-            if (action == AuthenticationAction.SignIn)
+            if (action == AuthenticationAction.Submit)
             {
                 if ((mode == AccountMode.Reset || (mode == AccountMode.Register && requirements?.RequiresEmailCode == true)) && verificationCode.Length == 0)
                 {
@@ -133,61 +133,68 @@ internal sealed partial class WorkspaceViews : IDisposable
         }
     }
 
-    private async Task ShowInvite(StackPanel root, CancellationToken token, string? result = null)
+    private sealed class InvitationLoad
     {
-        if (token.IsCancellationRequested) return;
-        (PanelClient Client, AccountSession Session)? current = CurrentAccount();
-        if (current is null) { MissingAccount(root, Localize("登录后可获取邀请码并查看佣金。", "Sign in to get an invite code and see your commission.")); return; }
-        await ShowLoad(root, token, Localize("正在加载邀请信息…", "Loading invitations…"), async () =>
+        public WorkspaceViews Owner17 = null!;
+        public CancellationToken token;
+        public StackPanel root = null!;
+
+        internal async Task RenderInviteAsync(string? result)
         {
-            PanelInviteOverview overview = await current.Value.Client.InviteOverviewAsync(current.Value.Session, token);
-            // Confirms the same client and session are still current after the await, before the
-            // panel is redrawn.
-            ConfirmScope(current.Value.Client, current.Value.Session, token);
-            root.Children.Clear();
-            TextBlock feedback = Feedback();
-            Report(feedback, result);
-            PanelInviteStatistics statistics = overview.Statistics;
-            // Falls back to CNY when the overview has no commission options.
-            string currency = overview.CommissionOptions?.CurrencyCode ?? "CNY";
-            Button transfer = ActionButton(Localize("佣金划转", "Transfer Commission"), async () =>
+            if (token.IsCancellationRequested) return;
+            (PanelClient Client, AccountSession Session)? current = Owner17.CurrentAccount();
+            if (current is null) { Owner17.MissingAccount(root, Owner17.Localize("登录后可获取邀请码并查看佣金。", "Sign in to get an invite code and see your commission.")); return; }
+            await Owner17.ShowLoad(root, token, Owner17.Localize("正在加载邀请信息…", "Loading invitations…"), async () =>
             {
-                // Uses the statistics captured when the panel loaded. Only a positive available
-                // amount opens the dialog.
-                if (statistics.AvailableCommissionCents is not > 0m) return;
-                // The invite page reloads only when the dialog reports a completed action.
-                if (ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, false))
-                    await ShowInvite(root, token);
-            }, false);
-            Button withdraw = ActionButton(Localize("佣金提现", "Withdraw Commission"), async () =>
-            {
-                if (statistics.AvailableCommissionCents is not > 0m) return;
-                if (ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, true))
-                    await ShowInvite(root, token);
-            }, false);
-            transfer.IsEnabled = statistics.AvailableCommissionCents is > 0m; withdraw.IsEnabled = transfer.IsEnabled;
-            Button generate = ActionButton(Localize("生成邀请码", "Generate Code"), async () =>
-            {
-                // The whole page stays disabled until generation finishes. On success the page is
-                // rebuilt, and on failure it is re-enabled with the error shown.
-                root.IsEnabled = false; Report(feedback, Localize("正在生成…", "Generating…"));
-                try
+                PanelInviteOverview overview = await current.Value.Client.InviteOverviewAsync(current.Value.Session, token);
+                // Confirms the same client and session are still current after the await, before the
+                // panel is redrawn.
+                Owner17.ConfirmScope(current.Value.Client, current.Value.Session, token);
+                root.Children.Clear();
+                TextBlock feedback = Feedback();
+                Report(feedback, result);
+                PanelInviteStatistics statistics = overview.Statistics;
+                // Falls back to CNY when the overview has no commission options.
+                string currency = overview.CommissionOptions?.CurrencyCode ?? "CNY";
+                Button transfer = ActionButton(Owner17.Localize("佣金划转", "Transfer Commission"), async () =>
                 {
-                    ConfirmScope(current.Value.Client, current.Value.Session, token);
-                    await current.Value.Client.CreateInviteCodeAsync(current.Value.Session, token);
-                    ConfirmScope(current.Value.Client, current.Value.Session, token);
-                    await ShowInvite(root, token, Localize("邀请码已生成。", "Invite code generated."));
-                }
-                catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-                catch (Exception exception) { if (!token.IsCancellationRequested) Report(feedback, ApiMessage(exception), true); }
-                finally { root.IsEnabled = true; }
-            }, overview.Codes.Count == 0);
-            Button refresh = ActionButton(Localize("刷新", "Refresh"), () => ShowInvite(root, token), false);
-            root.Children.Add(BuildInviteCard(overview.Codes, refresh, generate, feedback));
-            root.Children.Add(BuildInviteStatistics(statistics, currency, transfer, withdraw));
-            StackPanel details = new();
-            root.Children.Add(Card(Column(InvitationHeading("\uE8FD", Localize("佣金明细", "Commission details")), details), 20));
-            await LoadCommissionPage(details, current.Value.Client, current.Value.Session, currency, 1, token);
-        }, null);
+                    // Uses the statistics captured when the panel loaded. Only a positive available
+                    // amount opens the dialog.
+                    if (statistics.AvailableCommissionCents is not > 0m) return;
+                    // The invite page reloads only when the dialog reports a completed action.
+                    if (Owner17.ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, false))
+                        await RenderInviteAsync(null);
+                }, false);
+                Button withdraw = ActionButton(Owner17.Localize("佣金提现", "Withdraw Commission"), async () =>
+                {
+                    if (statistics.AvailableCommissionCents is not > 0m) return;
+                    if (Owner17.ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, true))
+                        await RenderInviteAsync(null);
+                }, false);
+                transfer.IsEnabled = statistics.AvailableCommissionCents is > 0m; withdraw.IsEnabled = transfer.IsEnabled;
+                Button generate = ActionButton(Owner17.Localize("生成邀请码", "Generate Code"), async () =>
+                {
+                    // The whole page stays disabled until generation finishes. On success the page is
+                    // rebuilt, and on failure it is re-enabled with the error shown.
+                    root.IsEnabled = false; Report(feedback, Owner17.Localize("正在生成…", "Generating…"));
+                    try
+                    {
+                        Owner17.ConfirmScope(current.Value.Client, current.Value.Session, token);
+                        await current.Value.Client.CreateInviteCodeAsync(current.Value.Session, token);
+                        Owner17.ConfirmScope(current.Value.Client, current.Value.Session, token);
+                        await RenderInviteAsync(Owner17.Localize("邀请码已生成。", "Invite code generated."));
+                    }
+                    catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+                    catch (Exception exception) { if (!token.IsCancellationRequested) Report(feedback, Owner17.ApiMessage(exception), true); }
+                    finally { root.IsEnabled = true; }
+                }, overview.Codes.Count == 0);
+                Button refresh = ActionButton(Owner17.Localize("刷新", "Refresh"), () => RenderInviteAsync(null), false);
+                root.Children.Add(Owner17.BuildInviteCard(overview.Codes, refresh, generate, feedback));
+                root.Children.Add(Owner17.BuildInviteStatistics(statistics, currency, transfer, withdraw));
+                StackPanel details = new();
+                root.Children.Add(Card(Column(InvitationHeading("\uE8FD", Owner17.Localize("佣金明细", "Commission details")), details), 20));
+                await Owner17.LoadCommissionPage(details, current.Value.Client, current.Value.Session, currency, 1, token);
+            }, null);
+        }
     }
 }

@@ -10,109 +10,76 @@ namespace CalroTor.Windows.Views;
 
 sealed partial class WorkspaceViews : IDisposable
 {
-    async Task LoadPlansAsync()
+    private sealed partial class PlanLoadContext
     {
-        var current = CurrentAccount();
-        if (current == null)
+        /// <summary>
+        /// Reads the plans and the open orders of the account PlanSection2 captured. Failures go to
+        /// ShowLoad, which reports them.
+        /// </summary>
+        internal async Task LoadPlanDataAsync()
         {
-            loadedLine = null;
-            renewal = false;
-            notice = Localize("请先登录后查看可购买套餐。", "Sign in to view available plans.");
-            render();
-            return;
-        }
-
-        // The "plans-" plus line key matches the one given to ReloadStatusButton when the plans
-        // fail to load.
-        op("plans-" + current.Value.client.Line, "正在加载可用套餐…", "Loading available plans…");
-        try
-        {
-            var plansTask = current.Value.client.PlansAsync(current.Value.session, token);
-            var ordersTask = ReadOpenOrders(current.Value.client, current.Value.session, token);
+            var (client, session) = current;
+            var token = Owner29.token;
+            var plansTask = client.PlansAsync(session, token);
+            var ordersTask = ReadOpenOrders(client, session, token);
             // Both requests run concurrently, and WhenAll waits for both before either result is
             // used, so a failure in one still lets the other finish first.
             await Task.WhenAll(plansTask, ordersTask);
             // This runs after both requests and before anything is rendered, so if it throws,
             // nothing from this load is drawn.
-            ConfirmScope(current.Value.client, current.Value.session, token);
+            Owner29.Owner27.Host.ConfirmScope(client, session, token);
             var plans = await plansTask;
             var orders = await ordersTask;
-            RenderPlans(plans, orders, current.Value.client, current.Value.session);
-        }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (PanelException error) when (error.Kind is PanelErrorKind.Network or PanelErrorKind.Timeout or PanelErrorKind.Service)
-        {
-            // All cached plan and order state is cleared so plans from an earlier load are not
-            // shown beside this line's error.
-            plans = Array.Empty<PanelPlan>();
-            activeOrders = Array.Empty<PanelOrder>();
-            activeOrderError = null;
-            activeClient = null;
-            activeSession = null;
-            loadedLine = current.Value.client.Line;
-            notice = error.Message;
-            render();
+            Owner29.RenderPlans(plans, orders, client, session);
         }
     }
 
-    void RenderPlans(IReadOnlyList<PanelPlan> plans, IReadOnlyList<PanelOrder> orders, PanelClient activeClient, AccountSession activeSession)
+    private sealed class PlanGridContext
     {
-        // This snapshot is captured by the order and checkout closures below.
-        var activeOrders = orders.ToArray();
-        if (plans.Count == 0 || loadedLine != activeClient.Line)
-        {
-            notice = Localize("当前线路没有开通的套餐，请切换线路后重试。", "No plan is available for the current line. Switch the line and try again.");
-            Failure(root, Localize("暂无可用套餐", "No Plans Available"), notice, Button(Localize("重新加载套餐", "Reload Plans"), () => RequestRefresh(true)), ReloadStatusButton("plans-" + activeClient.Line, Workspace.ReloadPlans));
-            return;
-        }
+        public PlanSection2 Host = null!;
+        public PanelClient activeClient = null!;
+        public AccountSession activeSession = null!;
+        public IReadOnlyList<PanelPlan> plans = null!;
+        /// <summary>
+        /// This snapshot is captured by the order and checkout actions below.
+        /// </summary>
+        public PanelOrder[] activeOrders = null!;
+        public bool renewal;
+        public ComboBox picker = null!;
+        public UniformGrid cards = null!;
 
-        Add(root, Group(Icons.Cart, Localize("续费", "Renewal"), renewal ? Localize("选择续费周期和套餐。", "Choose a renewal period and plan.") : Localize("选择周期和套餐后继续结算。", "Choose a period and plan, then continue to checkout.")));
-
-        void RenderActiveOrders()
+        internal void RenderActiveOrders()
         {
+            WorkspaceViews host = Host.Owner27.Host;
             if (activeOrders.Length == 0) return;
-            var continueGroup = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", Localize("继续处理订单", "Resume an Order")));
+            var continueGroup = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", host.Localize("继续处理订单", "Resume an Order")));
             foreach (var order in activeOrders)
             {
-                var openOrder = CommerceAction(ActionButton(Localize("查看订单", "View Order"), async () =>
+                var openOrder = CommerceAction(ActionButton(host.Localize("查看订单", "View Order"), async () =>
                 {
-                    ShowCheckout(Owner(root), activeClient, activeSession, null, null, 0, order);
+                    host.ShowCheckout(Owner(Host.root), activeClient, activeSession, null, null, 0, order);
                     // Reflect a paid order on this screen once the checkout window returns.
-                    await LoadPlansAsync();
+                    await Host.LoadPlansAsync();
                 }, false), "\uE76C");
-                var status = EffectiveStatus(order);
+                var status = host.EffectiveStatus(order);
                 Add(continueGroup, Ui.Card(WorkspaceStyle.WorkspaceSectionHeader(
                     "\uE8A5",
-                    OrderName(order),
-                    $"{order.OrderNumber} · {StatusText(status)}",
+                    host.OrderName(order),
+                    $"{order.OrderNumber} · {host.StatusText(status)}",
                     openOrder), 10, "SurfaceAltBrush", 10), 8);
             }
-            root.Children.Add(Card(continueGroup, 16));
+            Host.root.Children.Add(Card(continueGroup, 16));
         }
 
-        RenderActiveOrders();
-
-        bool HasPricedPeriod(PanelPeriod period) => plans.Any(plan => plan.Prices.ContainsKey(period));
+        internal bool HasPricedPeriod(PanelPeriod period) => plans.Any(plan => plan.Prices.ContainsKey(period));
         // A renewal may only continue the account's current plan family.
-        bool HasPreferredStorePlan(PanelPeriod period) => plans.Any(plan => IsPreferredStorePlan(plan, period, purchase!));
-        var options = new List<(PanelPeriod, string)>();
-        // Periods are offered in this fixed order, and a period with no matching plan is left out
-        // of the picker.
-        foreach (var current in new[] { PanelPeriod.Month, PanelPeriod.Quarter, PanelPeriod.HalfYear, PanelPeriod.Year })
-        {
-            if (renewal ? HasPreferredStorePlan(current) : HasPricedPeriod(current))
-            {
-                options.Add((current, ChargePeriodWord(current)));
-            }
-        }
+        internal bool HasPreferredStorePlan(PanelPeriod period) => plans.Any(plan => IsPreferredStorePlan(plan, period, Host.Owner27.purchase));
 
-        var picker = CatalogList(options, renewal);
-        var cards = new UniformGrid { Columns = 1 };
         void UpdateColumns()
         {
             // Until the grid has been measured, the root width plus 10 stands in. If nothing is
             // laid out yet, that gives 10.
-            var compact = cards.ActualWidth > 0 ? cards.ActualWidth : root.ActualWidth + 10;
+            var compact = cards.ActualWidth > 0 ? cards.ActualWidth : Host.root.ActualWidth + 10;
             // At 720 or more there are 3 columns, from 440 to 719 there are 2, and at 10 or less
             // (not laid out) also 2; otherwise 1. The result is capped by the card count, so a
             // 500-wide grid with one card gets 1 column.
@@ -120,14 +87,15 @@ sealed partial class WorkspaceViews : IDisposable
             // Assigning only on change keeps repeated size events from re-setting the property.
             if (cards.Columns != columns) cards.Columns = columns;
         }
-        void RebuildCards()
+        internal void RebuildCards()
         {
+            WorkspaceViews host = Host.Owner27.Host;
             cards.Children.Clear();
             // With no period picked, the enum's default value is used.
-            var period = selectedPeriod.GetValueOrDefault();
+            var period = Host.selectedPeriod.GetValueOrDefault();
             var eligible = plans.Where(plan => plan.Prices.ContainsKey(period));
             var ordered = eligible
-                .Select(plan => (Plan: plan, Preferred: IsPreferredStorePlan(plan, period, purchase!)))
+                .Select(plan => (Plan: plan, Preferred: IsPreferredStorePlan(plan, period, Host.Owner27.purchase)))
                 .OrderByDescending(item => item.Preferred); // recommended first; stable order otherwise
             foreach (var (plan, preferred) in ordered)
             {
@@ -135,22 +103,22 @@ sealed partial class WorkspaceViews : IDisposable
                 // In renewal mode, only plans in the current family get the Renew action; the rest
                 // show Choose Plan.
                 var renewPlan = renewal && preferred;
-                var select = CommerceAction(ActionButton(renewPlan ? Localize("续费", "Renew") : Localize("选择套餐", "Choose Plan"), async () =>
+                var select = CommerceAction(ActionButton(renewPlan ? host.Localize("续费", "Renew") : host.Localize("选择套餐", "Choose Plan"), async () =>
                 {
-                    ShowCheckout(Owner(root), activeClient, activeSession, plan, period, price, null, OrderBlock(activeOrders), renewPlan ? Localize("确认续费", "Confirm Renewal") : null);
-                    await LoadPlansAsync();
+                    host.ShowCheckout(Owner(Host.root), activeClient, activeSession, plan, period, price, null, host.OrderBlock(activeOrders), renewPlan ? host.Localize("确认续费", "Confirm Renewal") : null);
+                    await Host.LoadPlansAsync();
                 }, true), "\uE76C");
-                AutomationProperties.SetName(select, renewPlan ? Localize($"续费 {plan.Name}", $"Renew {plan.Name}") : Localize($"选择套餐 {plan.Name}", $"Choose plan {plan.Name}"));
+                AutomationProperties.SetName(select, renewPlan ? host.Localize($"续费 {plan.Name}", $"Renew {plan.Name}") : host.Localize($"选择套餐 {plan.Name}", $"Choose plan {plan.Name}"));
                 string? badge = null;
                 if (preferred)
                 {
-                    badge = renewPlan ? Localize("当前套餐", "Current plan") : Localize("推荐", "Recommended");
+                    badge = renewPlan ? host.Localize("当前套餐", "Current plan") : host.Localize("推荐", "Recommended");
                 }
 
                 var cardContent = new Grid();
                 cardContent.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                 cardContent.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                Ui.Put(cardContent, PlanSummary(plan, price, period, 5, badge), 0, 0);
+                Ui.Put(cardContent, host.PlanSummary(plan, price, period, 5, badge), 0, 0);
                 Ui.Put(cardContent, Ui.Gap(select, 14), 0, 1);
                 var card = Ui.Card(cardContent, 16, "SurfaceBrush", 14);
                 card.Margin = new Thickness(5, 0, 5, 10);
@@ -159,75 +127,83 @@ sealed partial class WorkspaceViews : IDisposable
 
             UpdateColumns();
         }
-        void OnSizeChanged(object sender, SizeChangedEventArgs e) => UpdateColumns();
-        void OnPeriodPicked(object sender, SelectionChangedEventArgs e)
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs e) => UpdateColumns();
+        internal void OnPeriodPicked(object sender, SelectionChangedEventArgs e)
         {
             // A pick that yields no period leaves the current cards unchanged.
             if (Selected<PanelPeriod>(picker) is { } period)
             {
-                this.selectedPeriod = period;
+                Host.selectedPeriod = period;
                 RebuildCards();
             }
         }
-
-        root.SizeChanged += OnSizeChanged;
-        picker.SelectionChanged += OnPeriodPicked;
-        // The cards are built before they are added, so the first pass sizes columns from the root
-        // width.
-        RebuildCards();
-        Add(root, picker);
-        Add(root, cards);
-        Add(root, Catalog(Localize("支持支付宝和微信支付。", "Alipay and WeChat Pay are supported."), Localize("支付方式在下一步选择。", "Choose a payment method on the next step.")));
     }
 
-    void RenderAnnouncements(StackPanel root, string title, Window window)
+    private sealed class AnnouncementPanel
     {
-        // Entries are keyed by Id, and TryAdd keeps the first copy, so a notice repeated on a
-        // later page is not shown twice.
-        var notices = new Dictionary<int, PanelAnnouncement>();
-        // Null means there are no further pages; loading starts at page 1.
-        int? nextPage = 1;
-        TextBlock? feedback = null;
-        bool loading = false;
-        bool showingDetail = false;
-        var cancellation = new CancellationTokenSource();
-        var token = cancellation.Token;
-        EventHandler closing = (_, _) => cancellation.Cancel();
-        RoutedEventHandler onRefresh = async (_, _) => await LoadPageAsync();
+        public WorkspaceViews Host = null!;
+        public string title = null!;
+        public Window window = null!;
+        public StackPanel root = null!;
+        public CancellationTokenSource? cancellation;
+        public CancellationToken token;
+        /// <summary>
+        /// Entries are keyed by Id, and TryAdd keeps the first copy, so a notice repeated on a
+        /// later page is not shown twice.
+        /// </summary>
+        public Dictionary<int, PanelAnnouncement> notices = null!;
+        /// <summary>
+        /// Null means there are no further pages; loading starts at page 1.
+        /// </summary>
+        public int? nextPage;
+        public TextBlock feedback = null!;
+        public bool loading;
+        public bool showingDetail;
+
+        internal void OnCancelRequested(object? sender, EventArgs e) => cancellation?.Cancel();
+
+        /// <summary>
+        /// The first page loads once the window is shown.
+        /// </summary>
+        internal void OnLoadMoreClicked(object sender, RoutedEventArgs e)
+        {
+            ShowList();
+            _ = LoadPageAsync();
+        }
 
         void ShowList()
         {
             showingDetail = false;
             root.Children.Clear();
-            Add(root, Across(Heading(title, 24), ButtonFor(Localize("关闭", "Close"), window.Close)), 10);
+            Add(root, Across(Heading(title, 24), ButtonFor(Host.Localize("关闭", "Close"), window.Close)), 10);
             // The empty message appears only once paging has finished with nothing loaded.
             if (notices.Count == 0 && nextPage is null)
             {
-                Add(root, Message(Localize("暂无公告", "No announcements"), Localize("新公告会显示在这里。", "New announcements will appear here.")), 10);
+                Add(root, Message(Host.Localize("暂无公告", "No announcements"), Host.Localize("新公告会显示在这里。", "New announcements will appear here.")), 10);
             }
 
             foreach (var notice in notices.Values)
             {
-                var name = string.IsNullOrWhiteSpace(notice.Title) ? Localize("公告", "Announcement") : PlainText(notice.Title);
+                var name = string.IsNullOrWhiteSpace(notice.Title) ? Host.Localize("公告", "Announcement") : PlainText(notice.Title);
                 var content = PlainText(notice.Content);
                 // Content longer than 124 characters is cut to 124 and followed by an ellipsis.
                 // For example, 300 characters become 124 plus "…".
                 var snippet = content.Length > 124 ? content[..124] + "…" : content;
-                var copy = Column(Heading(name, 16), Note(DateText(notice.PublishedAt)));
+                var copy = Column(Heading(name, 16), Note(Host.DateText(notice.PublishedAt)));
                 if (snippet.Length > 0) Add(copy, Note(snippet), 6);
-                var open = ButtonFor(Localize("查看", "Read"), () => ShowDetail(name, content, notice.PublishedAt));
-                AutomationProperties.SetName(open, Localize($"查看公告 {name}", $"Read announcement {name}"));
+                var open = ButtonFor(Host.Localize("查看", "Read"), () => ShowDetail(name, content, notice.PublishedAt));
+                AutomationProperties.SetName(open, Host.Localize($"查看公告 {name}", $"Read announcement {name}"));
                 Add(root, Card(Across(copy, open), 15), 10);
             }
 
             // The same feedback element is re-added after every clear, so it must exist before the
             // first ShowList call.
-            Add(root, feedback!, 10);
+            Add(root, feedback, 10);
             if (nextPage is not null)
             {
                 // If the first page never loaded, the button retries; otherwise it fetches the
                 // next page.
-                var load = ActionButton(notices.Count == 0 ? Localize("重试", "Try Again") : Localize("加载更多", "Load More"), LoadPageAsync, false);
+                var load = ActionButton(notices.Count == 0 ? Host.Localize("重试", "Try Again") : Host.Localize("加载更多", "Load More"), LoadPageAsync, false);
                 load.IsEnabled = !loading;
                 Add(root, Actions(load), 10);
             }
@@ -237,18 +213,18 @@ sealed partial class WorkspaceViews : IDisposable
         {
             showingDetail = true;
             root.Children.Clear();
-            Add(root, Actions(ButtonFor(Localize("返回公告", "Back to Announcements"), ShowList)), 10);
-            Add(root, Card(Column(Heading(name, 24), Note(DateText(published)), Text(content)), 20), 10);
+            Add(root, Actions(ButtonFor(Host.Localize("返回公告", "Back to Announcements"), ShowList)), 10);
+            Add(root, Card(Column(Heading(name, 24), Note(Host.DateText(published)), Text(content)), 20), 10);
         }
 
         async Task LoadPageAsync()
         {
             // This guards against overlapping loads, exhausted paging and a closed window.
             if (loading || nextPage is not { } page || token.IsCancellationRequested) return;
-            var current = CurrentAccount();
+            var current = Host.CurrentAccount();
             if (current == null)
             {
-                MissingAccount(root, Localize("登录后可查看服务公告。", "Sign in to read service announcements."), window);
+                Host.MissingAccount(root, Host.Localize("登录后可查看服务公告。", "Sign in to read service announcements."), window);
                 return;
             }
 
@@ -259,17 +235,17 @@ sealed partial class WorkspaceViews : IDisposable
             {
                 root.Children.Clear();
                 Add(root, Heading(title, 24), 10);
-                Add(root, Note(Localize("正在加载公告…", "Loading announcements…")), 10);
+                Add(root, Note(Host.Localize("正在加载公告…", "Loading announcements…")), 10);
             }
             else
             {
-                Report(feedback!, Localize("正在加载…", "Loading…"), false);
+                Report(feedback, Host.Localize("正在加载…", "Loading…"), false);
             }
 
             try
             {
-                var announcements = await current.Value.client.AnnouncementsAsync(current.Value.session, page, token);
-                ConfirmScope(current.Value.client, current.Value.session, token);
+                var announcements = await current.Value.Client.AnnouncementsAsync(current.Value.Session, page, token);
+                Host.ConfirmScope(current.Value.Client, current.Value.Session, token);
                 foreach (var notice in announcements.Announcements)
                 {
                     notices.TryAdd(notice.Id, notice);
@@ -277,10 +253,10 @@ sealed partial class WorkspaceViews : IDisposable
 
                 // The int.MaxValue check keeps page + 1 from overflowing.
                 nextPage = announcements.HasMore && page < int.MaxValue ? page + 1 : null;
-                Report(feedback!, null, false);
+                Report(feedback, null, false);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-            catch (PanelException error) when (error.Kind == PanelErrorKind.Auth)
+            catch (PanelException error) when (error.Kind == PanelErrorKind.SignInRequired)
             {
                 if (!token.IsCancellationRequested)
                 {
@@ -288,13 +264,13 @@ sealed partial class WorkspaceViews : IDisposable
                     showingDetail = true;
                     // Setting showingDetail stops the finally block from redrawing the list over
                     // this failure.
-                    Failure(root, Localize("登录已过期", "Session expired"), ApiMessage(error), SignInButton(window), null);
+                    Failure(root, Host.Localize("登录已过期", "Session expired"), Host.ApiMessage(error), Host.SignInButton(window), null);
                 }
             }
             catch (Exception error)
             {
                 if (token.IsCancellationRequested) return;
-                Report(feedback!, ApiMessage(error), true);
+                Report(feedback, Host.ApiMessage(error), true);
             }
             finally
             {
@@ -304,12 +280,5 @@ sealed partial class WorkspaceViews : IDisposable
                 if (!token.IsCancellationRequested && !showingDetail) ShowList();
             }
         }
-
-        root.Unloaded += onRefresh;
-        window.Closed += closing;
-        // This is created before ShowList and LoadPageAsync, both of which dereference it.
-        feedback = Note("");
-        ShowList();
-        _ = LoadPageAsync();
     }
 }

@@ -16,7 +16,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 /// Watches one order for up to fifteen minutes. The method owns request and always disposes it.
 /// Cancelling request ends the watch without changing the phase.
 /// </summary>
-private async Task WatchAsync(PanelClient? activeClient, AccountSession activeSession, CancellationTokenSource request, string number, OrderCheck check)
+private async Task Poll(PanelClient activeClient, AccountSession activeSession, string number, OrderCheck check, CancellationTokenSource request)
     {
         // Track the panel's 15-minute deadline locally.
         var stopwatch = Stopwatch.StartNew();
@@ -35,7 +35,7 @@ private async Task WatchAsync(PanelClient? activeClient, AccountSession activeSe
                     // Checked again after the await because the scope may have changed while the
                     // status request was running.
                     ConfirmScope(activeClient, activeSession, request.Token);
-                    await RecordStatus(check, status, userRequested: true);
+                    await RecordStatus(check, status, notifyCompletion: true);
                     if (check.Phase == CheckPhase.Finished)
                     {
                         return;

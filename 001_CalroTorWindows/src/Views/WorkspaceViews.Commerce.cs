@@ -259,7 +259,7 @@ internal sealed partial class WorkspaceViews
     /// </summary>
     private static bool IsPreferredStorePlan(PanelPlan plan, PanelPeriod period, SubscriptionPurchaseAction? purchase) =>
         purchase is not null && plan.RemainingCapacity is not <= 0 &&
-        period != PanelPeriod.Reset && plan.Prices.ContainsKey(period) && purchase.Kind switch
+        period != PanelPeriod.ResetTraffic && plan.Prices.ContainsKey(period) && purchase.Kind switch
         {
             SubscriptionPurchaseKind.Renew => plan.Id == purchase.PlanId && period != PanelPeriod.OneTime,
             SubscriptionPurchaseKind.Upgrade => plan.Id != purchase.PlanId &&
@@ -274,7 +274,7 @@ internal sealed partial class WorkspaceViews
         {
             return await activeClient.PendingOrdersAsync(activeSession, token).ConfigureAwait(true);
         }
-        catch (PanelException exception) when (exception.Kind != PanelErrorKind.Authenticated && !token.IsCancellationRequested)
+        catch (PanelException exception) when (exception.Kind != PanelErrorKind.SignInRequired && !token.IsCancellationRequested)
         {
             return [];
         }
@@ -418,13 +418,13 @@ internal sealed partial class WorkspaceViews
         {
             PanelOrderStatus.Unknown => "MutedBrush",
             PanelOrderStatus.Pending => "WarningBrush",
-            PanelOrderStatus.Canceled => "MutedBrush",
+            PanelOrderStatus.Cancelled => "MutedBrush",
             _ => "AccentTextBrush"
         };
         // Only settled or progressing statuses get the accent background; all others use the
         // neutral surface.
-        string background = status is PanelOrderStatus.Processing or PanelOrderStatus.Completed
-            or PanelOrderStatus.SettledByCredit ? "AccentSoftBrush" : "SurfaceAltBrush";
+        string background = status is PanelOrderStatus.Processing or PanelOrderStatus.Paid
+            or PanelOrderStatus.Credit ? "AccentSoftBrush" : "SurfaceAltBrush";
         // The compact history badge uses the history wording and leaves out the status dot.
         string text = compact ? HistoryStatusText(status) : StatusText(status);
         var label = Ui.Text(text, 12, foreground, true);
@@ -451,9 +451,9 @@ internal sealed partial class WorkspaceViews
     {
         PanelOrderStatus.Pending => Localize("待支付", "Pending payment"),
         PanelOrderStatus.Processing => Localize("处理中", "Processing"),
-        PanelOrderStatus.Canceled => Localize("已取消", "Canceled"),
-        PanelOrderStatus.Completed => Localize("已完成", "Completed"),
-        PanelOrderStatus.SettledByCredit => Localize("已折抵", "Credit applied"),
+        PanelOrderStatus.Cancelled => Localize("已取消", "Canceled"),
+        PanelOrderStatus.Paid => Localize("已完成", "Completed"),
+        PanelOrderStatus.Credit => Localize("已折抵", "Credit applied"),
         _ => Localize("待确认", "Unconfirmed")
     };
 

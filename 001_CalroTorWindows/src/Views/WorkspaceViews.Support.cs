@@ -126,8 +126,8 @@ internal sealed partial class WorkspaceViews
             Report(validation, showEditor && tooLong ? Workspace.Localize("回复过长，请精简后发送。", "Shorten the reply before sending.") : null, true);
             Report(availability, detail is { CanReply: false } ? detail.Ticket.Status switch
             {
-                PanelSupportTicketStatus.WaitingForSupport => Workspace.Localize("客服回复后可继续回复。", "You can reply after support responds."),
-                PanelSupportTicketStatus.Completed or PanelSupportTicketStatus.Closed => null,
+                PanelSupportTicketStatus.Open => Workspace.Localize("客服回复后可继续回复。", "You can reply after support responds."),
+                PanelSupportTicketStatus.Closed => null,
                 _ => Workspace.Localize("当前无法回复此工单。", "Replies are currently unavailable."),
             } : null, false);
         }
@@ -217,7 +217,7 @@ internal sealed partial class WorkspaceViews
             {
                 ShowExpired(Workspace.SupportTicketScopeChanged());
             }
-            catch (PanelException exception) when (exception.Kind == PanelErrorKind.SessionExpired)
+            catch (PanelException exception) when (exception.Kind == PanelErrorKind.SignInRequired)
             {
                 if (!token.IsCancellationRequested) ShowExpired(Workspace.ApiMessage(exception));
             }
@@ -282,11 +282,11 @@ internal sealed partial class WorkspaceViews
             {
                 ShowExpired(Workspace.SupportTicketScopeChanged());
             }
-            catch (PanelException exception) when (exception.Kind == PanelErrorKind.SessionExpired)
+            catch (PanelException exception) when (exception.Kind == PanelErrorKind.SignInRequired)
             {
                 if (!token.IsCancellationRequested) ShowExpired(Workspace.ApiMessage(exception));
             }
-            catch (PanelException exception) when (exception.Kind == PanelErrorKind.HttpStatus)
+            catch (PanelException exception) when (exception.Kind == PanelErrorKind.Rejected)
             {
                 // A rejected request leaves pending unset, so the draft is kept and no refresh
                 // follows.

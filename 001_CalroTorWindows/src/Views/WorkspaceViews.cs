@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using CalroTor.Core.Services;
+using CalroTor.Windows.Services;
 
 namespace CalroTor.Windows.Views;
 
@@ -104,7 +105,8 @@ internal sealed partial class WorkspaceViews : IDisposable
         Add(body, Heading(Localize("当前套餐", "Current plan"), 15), 16);
         Add(body, section.planBody, 8);
         Add(body, Ui.Divider(), 16);
-        Add(body, Actions(AccountSecondary(signOut)), 12);
+        var announcements = ButtonFor(Localize("公告", "Announcements"), () => ShowAnnouncements(Owner(body)!));
+        Add(body, Actions(AccountSecondary(announcements), AccountSecondary(signOut)), 12);
         Add(body, section.message, 8);
         section.root.Children.Add(Card(body));
         // If the account is gone, the loading note stays as it is.
@@ -150,7 +152,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (section.token.IsCancellationRequested) return;
             section.planBody.Children.Clear();
             section.planBody.Children.Add(Note(ApiMessage(error)));
-            section.AddPlanAction(new SubscriptionPurchaseAction(SubscriptionPurchaseKind.None, null, null));
+            section.AddPlanAction(new SubscriptionPurchaseAction(SubscriptionPurchaseKind.Refresh, null, null));
         }
     }
 
@@ -544,13 +546,15 @@ internal sealed partial class WorkspaceViews : IDisposable
 
     /// <summary>
     /// Throws OperationCanceledException when the token is cancelled or when the account or gateway
-    /// differs from the one the operation began with.
+    /// differs from the one the operation began with. Otherwise returns the gate through which that
+    /// account's ticket requests go.
     /// </summary>
-    private void ConfirmScope(PanelClient activeClient, AccountSession activeSession, CancellationToken cancellationToken)
+    private OpacutoryGate ConfirmScope(PanelClient activeClient, AccountSession activeSession, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (CurrentAccount() is not { } current || current.Client.GatewayOrigin != activeClient.GatewayOrigin ||
             current.Session != activeSession)
             throw new OperationCanceledException();
+        return new OpacutoryGate(activeClient, activeSession, supportTicketMonitor, Localize);
     }
 }

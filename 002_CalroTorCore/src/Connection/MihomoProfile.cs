@@ -85,7 +85,7 @@ public sealed class MihomoProfile
             var server = Text(Get(entry, "server"));
             // The first entry with a given name wins and later duplicates are skipped.
             // NumberStyles.None rejects signs and whitespace, so "+443" and " 443" fail.
-            // ConvertNode runs last and throws for an empty or non-scalar key, which aborts the
+            // ConvertNode runs last and throws for an empty, non-scalar or repeated key, which aborts the
             // whole parse rather than skipping the entry.
             if (string.IsNullOrWhiteSpace(name) || Encoding.UTF8.GetByteCount(name) > 512 || name.Any(char.IsControl) || ReservedNames.Contains(name) || names.Contains(name) || (hiddenNodeIds?.Contains(name) ?? false) ||
                 type is null || !Protocols.Contains(type) || (!showShadowsocks && type == "ss") ||
@@ -235,7 +235,8 @@ public sealed class MihomoProfile
 
     private static object? ConvertNode(YamlNode? node) => node switch
     {
-        YamlMappingNode mapping => mapping.Children.ToDictionary(pair => pair.Key is YamlScalarNode { Value.Length: > 0 } key ? key.Value : throw new InvalidDataException(InvalidProfile), pair => ConvertNode(pair.Value), StringComparer.Ordinal),
+        // Keys that differ only by tag, such as x and !!str x, meet here and are refused too.
+        YamlMappingNode mapping => mapping.Children.Aggregate(new Dictionary<string, object?>(StringComparer.Ordinal), (result, pair) => result.TryAdd(pair.Key is YamlScalarNode { Value.Length: > 0 } key ? key.Value : throw new InvalidDataException(InvalidProfile), ConvertNode(pair.Value)) ? result : throw new InvalidDataException(InvalidProfile)),
         YamlSequenceNode sequence => sequence.Children.Select(ConvertNode).ToArray(),
         YamlScalarNode scalar => ConvertScalar(scalar),
         _ => throw new InvalidDataException(InvalidProfile)
