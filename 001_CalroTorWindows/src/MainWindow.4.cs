@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
             FontFamily = FontFamily, FontSize = FontSize, Icon = Icon, Language = Language, UseLayoutRounding = true
         };
         dialog.SetResourceReference(Control.BackgroundProperty, "WindowBrush");
-        // Linked to the window lifetime so shutdown cancels the check, and the Closing handler
+        // Linked to the window lifetime so shutdown cancels the check, and closing the dialog
         // cancels it too. It is disposed only after the awaited check below has finished.
         using var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         var token = request.Token;

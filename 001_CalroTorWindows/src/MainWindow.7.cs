@@ -315,7 +315,7 @@ internal sealed partial class MainWindow : Window
         public ProgressBar progress;
         public WindowsUpdateDownload? download;
         public bool holdingHandoff;
-        public (string, string)? install;
+        public (string Version, string Executable)? install;
         public string checking;
         public Action<string>? OpenDownloadStatus;
 
@@ -491,8 +491,8 @@ internal sealed partial class MainWindow : Window
                 if (!IsStillCurrent()) return;
                 string message = error.Kind switch
                 {
-                    RemoteConfigurationError.ServiceUnavailable => Owner.Localize("无法连接更新服务器，请检查网络后重试。", "Couldn't connect to the update server. Check your network and try again."),
-                    RemoteConfigurationError.Unauthenticated => Owner.Localize($"无法验证发布信息，请联系 {Owner.brand.DisplayName} 支持。", $"Couldn't verify the published update. Contact {Owner.brand.DisplayName} support."),
+                    RemoteConfigurationError.Unavailable => Owner.Localize("无法连接更新服务器，请检查网络后重试。", "Couldn't connect to the update server. Check your network and try again."),
+                    RemoteConfigurationError.InvalidDocument => Owner.Localize($"无法验证发布信息，请联系 {Owner.brand.DisplayName} 支持。", $"Couldn't verify the published update. Contact {Owner.brand.DisplayName} support."),
                     _ => error.LocalizedMessage(Owner.English)
                 };
                 ShowCheckFailure(message);
