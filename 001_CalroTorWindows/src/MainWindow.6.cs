@@ -176,6 +176,8 @@ internal sealed partial class MainWindow : Window
             Hide();
         };
         PreviewKeyDown += OnShortcut;
+        // A waiting update prompt shows only on the overview of an active window.
+        Activated += (_, _) => QueueAutomaticUpdatePrompt();
         Loaded += async (_, _) => await StartAsync();
         clock.Start();
     }
@@ -275,6 +277,7 @@ internal sealed partial class MainWindow : Window
         storePurchase = purchase;
         UpdateShell();
         RenderPage();
+        QueueAutomaticUpdatePrompt();
     }
 
     /// <summary>
