@@ -158,6 +158,10 @@ internal sealed partial class MainWindow : Window
             {
                 await LoadTrafficAsync(content, client, active, load.Token);
             }
+            // Leaving the page cancels the load; that is no failure to report.
+            catch (OperationCanceledException) when (load.IsCancellationRequested)
+            {
+            }
             finally
             {
                 // On success LoadTrafficAsync has already cleared the panel, so this matters only

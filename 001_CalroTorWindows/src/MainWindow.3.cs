@@ -472,10 +472,14 @@ internal sealed partial class MainWindow : Window
                 starting
                     ? () =>
                     {
-                        CompleteStartupStep(StartupStep.TicketReceived);
-                        // The ticket refresh is awaited before ProfileFetched, keeping startup
-                        // steps in order.
-                        ticketCompletion = supportTickets.RefreshAfterAccountActivityAsync(request.Token);
+                        // The panel client calls back off the UI thread, so the step and the
+                        // ticket refresh run on the dispatcher. The ticket refresh is awaited
+                        // before ProfileFetched, keeping startup steps in order.
+                        ticketCompletion = Dispatcher.InvokeAsync(() =>
+                        {
+                            CompleteStartupStep(StartupStep.TicketReceived);
+                            return supportTickets.RefreshAfterAccountActivityAsync(request.Token);
+                        }).Task.Unwrap();
                     }
                     : null,
                 plan =>

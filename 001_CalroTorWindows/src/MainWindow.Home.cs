@@ -237,6 +237,7 @@ internal sealed partial class MainWindow
         ["The node did not respond. Choose another node and try again."] = "节点没有响应，请选择其他节点后重试。",
         ["The proxy core could not apply the change. Reconnect to continue."] = "代理核心无法应用更改，请重新连接。",
         ["The proxy core failed."] = "代理核心出错。",
+        ["The saved proxy settings are unreadable."] = "无法读取保存的代理设置。",
     };
 
     private static readonly (Regex Pattern, string Format)[] ConnectionMessagePatterns =

@@ -26,11 +26,15 @@ internal sealed partial class MainWindow : Window
             "PrimaryButton", Localize("开始对话", "Start Chat"));
         start.MinHeight = 36;
         start.IsEnabled = available;
+        // The page's "Open Website" button; UpdateOfficialWebsiteButtons keeps it in step with the
+        // sidebar one.
+        websiteSupportButton = BuildOfficialWebsiteButton(sidebar: false);
+        websiteSupportButton.MinHeight = 36;
         return Ui.Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8BD", Localize("在线客服", "Live Chat"),
             available
                 ? Localize("与客服在线对话，通常几分钟内回复。", "Chat with support. Replies usually come within minutes.")
                 : Localize("在线客服暂时不可用，可以提交工单。", "Live chat is unavailable right now. You can submit a ticket."),
-            start), 20, "SurfaceBrush", 14);
+            Ui.Row(websiteSupportButton, Ui.Gap(start, 0, 8))), 20, "SurfaceBrush", 14);
     }
 
     /// <summary>

@@ -55,6 +55,11 @@ internal sealed partial record ReleaseVersion(Version Number, string[] Prereleas
         return Prerelease.Length.CompareTo(other.Prerelease.Length);
     }
 
+    // Record equality would compare the prerelease array by reference; the same identifiers are equal.
+    public bool Equals(ReleaseVersion? other) => CompareTo(other) == 0;
+
+    public override int GetHashCode() => HashCode.Combine(Number, string.Join('.', Prerelease));
+
     private static bool Numeric(string identifier) => identifier.All(char.IsAsciiDigit);
 
     /// <summary>

@@ -10,9 +10,8 @@ using System.Text.Json;
 namespace CalroTor.Stubs;
 
 /// <summary>An account on the panel; the commerce part adds its own fields in another part.</summary>
-public sealed partial class PanelAccount(int id, string email)
+public sealed partial class PanelAccount(string email)
 {
-    public int Id { get; } = id;
     public string Email { get; } = email;
     internal byte[] Salt { get; set; } = [];
     internal byte[] PasswordHash { get; set; } = [];
@@ -54,7 +53,7 @@ public sealed partial class StandInServer
     {
         lock (PanelLock)
         {
-            var account = new PanelAccount(Accounts.Count + 1, email);
+            var account = new PanelAccount(email);
             SetPassword(account, password);
             Accounts.Add(email, account);
             return account;
@@ -111,7 +110,6 @@ public sealed partial class StandInServer
             ["is_invite_force"] = 0,
             ["is_recaptcha"] = 0,
             ["recaptcha_site_key"] = null,
-            ["app_url"] = BaseUrl.ToString(),
             ["public_key"] = panelKey.ExportSubjectPublicKeyInfoPem(),
         });
         MapUser("POST", "/api/v1/passport/comm/sendEmailVerify", call =>
@@ -129,7 +127,7 @@ public sealed partial class StandInServer
             if (password.Length < 8) throw new PanelRefusal(422, "密码必须大于8个字符");
             if (Accounts.ContainsKey(email)) throw new PanelRefusal(400, "邮箱已在系统中存在");
             TakeEmailCode(email, call.Optional("email_code"));
-            var account = new PanelAccount(Accounts.Count + 1, email);
+            var account = new PanelAccount(email);
             SetPassword(account, password);
             OnRegistering(account, call.Optional("invite_code") is { Length: > 0 } code ? code : null);
             Accounts.Add(email, account);
@@ -175,10 +173,7 @@ public sealed partial class StandInServer
                 u = account.Uploaded,
                 d = account.Downloaded,
                 transfer_enable = account.TransferEnable,
-                email = account.Email,
-                uuid = account.Uuid,
                 plan = plan is null ? null : new { id = plan.Id, name = plan.Name, transfer_enable = plan.TransferGb, renew = plan.Renewable ? 1 : 0, show = plan.Listed ? 1 : 0 },
-                subscribe_url = $"{BaseUrl}api/v1/client/subscribe?token={account.SubscribeToken}",
             };
         });
         // XBoard lists only the nodes the account's plan reaches, so none without an active plan.
@@ -187,9 +182,6 @@ public sealed partial class StandInServer
             id = node.Id,
             name = node.Name,
             type = node.Type,
-            host = BaseUrl.Host,
-            port = BaseUrl.Port,
-            rate = "1",
             tags = node.Tags,
             is_online = 1,
         }).ToArray());
@@ -202,7 +194,6 @@ public sealed partial class StandInServer
                 d = record.Downloaded,
                 record_at = record.RecordedAt.ToUnixTimeSeconds(),
                 server_rate = record.Rate.ToString(CultureInfo.InvariantCulture),
-                user_id = call.User.Id,
             }).ToArray();
         });
         MapUser("POST", "/api/v1/user/getQuickLoginUrl", call =>
@@ -249,7 +240,7 @@ public sealed partial class StandInServer
     {
         var authorization = "Bearer " + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         sessions[authorization] = (account, DateTimeOffset.UtcNow.AddDays(30));
-        return new { token = account.SubscribeToken, is_admin = false, auth_data = authorization };
+        return new { auth_data = authorization };
     }
 
     private PanelAccount? SignedIn(string? authorization)

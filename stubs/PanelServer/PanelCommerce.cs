@@ -96,7 +96,7 @@ public sealed partial class StandInServer
             var view = new Dictionary<string, object?>
             {
                 ["id"] = plan.Id, ["name"] = plan.Name, ["content"] = plan.Content, ["transfer_enable"] = plan.TransferGb,
-                ["show"] = true, ["sell"] = true, ["renew"] = plan.Renewable,
+                ["renew"] = plan.Renewable,
                 ["capacity_limit"] = Remaining(plan) switch { null => null, > 0 and var left => left, _ => "Sold out" },
             };
             foreach (var field in PeriodMonths.Keys)
@@ -141,7 +141,7 @@ public sealed partial class StandInServer
         });
         MapUser("GET", "/api/v1/user/order/getPaymentMethod", _ => paymentMethods.Select(method => new
         {
-            id = method.Id, name = method.Name, payment = method.Payment, icon = (string?)null,
+            id = method.Id, name = method.Name,
             handling_fee_fixed = method.FixedFee, handling_fee_percent = method.PercentFee.ToString(CultureInfo.InvariantCulture),
         }).ToArray());
         // XBoard answers checkout with its type beside the data, so the whole answer is written here.
@@ -149,11 +149,10 @@ public sealed partial class StandInServer
         {
             var order = FindOrder(call);
             if (order.Status != 0) throw new PanelRefusal(400, "Order does not exist or has been paid");
+            // Nothing is due once the balance covered it; the order still waits for the test's
+            // MarkOrderPaid, as every order does.
             if (order.TotalAmount <= 0)
-            {
-                Pay(order);
                 return JsonSerializer.SerializeToUtf8Bytes(new { type = -1, data = true });
-            }
             var method = paymentMethods.FirstOrDefault(candidate => candidate.Id.ToString(CultureInfo.InvariantCulture) == call.Optional("method"));
             if (method.Name is null) throw new PanelRefusal(400, "Payment method is not available");
             order.PaymentId = method.Id;
@@ -211,7 +210,7 @@ public sealed partial class StandInServer
         });
         MapUser("GET", "/api/v1/user/comm/config", _ => new
         {
-            withdraw_methods = WithdrawalMethods, withdraw_close = 0, currency = "CNY", currency_symbol = "¥", is_telegram = 0,
+            withdraw_methods = WithdrawalMethods, withdraw_close = 0, currency = "CNY",
         });
         MapUser("POST", "/api/v1/user/transfer", call =>
         {

@@ -83,7 +83,7 @@ public sealed partial class StandInServer
             var plain = new byte[sealedRequest.Length - 28];
             using (var aes = new AesGcm(key, 16))
                 aes.Decrypt(nonce, sealedRequest.AsSpan(12, plain.Length), sealedRequest.AsSpan(^16), plain, RequestLabel);
-            request = JsonDocument.Parse(plain).RootElement;
+            request = JsonSerializer.Deserialize<JsonElement>(plain);
             // A request outside five minutes, or one seen before, is a replay.
             var age = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - request.GetProperty("time").GetInt64();
             lock (PanelLock)

@@ -109,7 +109,7 @@ public sealed partial class StandInServer
     {
         id = ticket.Id, level = ticket.Level, reply_status = ticket.ReplyStatus, status = ticket.Status, subject = ticket.Subject,
         message = withMessages
-            ? ticket.Messages.Select(message => new { id = message.Id, ticket_id = ticket.Id, is_me = message.FromUser, message = message.Text, created_at = message.CreatedAt.ToUnixTimeSeconds() }).ToArray()
+            ? ticket.Messages.Select(message => new { id = message.Id, is_me = message.FromUser, message = message.Text, created_at = message.CreatedAt.ToUnixTimeSeconds() }).ToArray()
             : null,
         created_at = ticket.CreatedAt.ToUnixTimeSeconds(), updated_at = ticket.UpdatedAt.ToUnixTimeSeconds(),
     };

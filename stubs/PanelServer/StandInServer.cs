@@ -57,5 +57,6 @@ public sealed partial class StandInServer : IAsyncDisposable
         await App.StopAsync();
         await App.DisposeAsync();
         Certificate.Dispose();
+        panelKey.Dispose();
     }
 }

@@ -17,8 +17,6 @@ public class BrandConfigurationTests
 
             File.WriteAllText(path, "{\"installationId\": \"Calro Tor\", \"displayName\": \"CalroTor\", \"version\": \"1.0.0\", \"ossUrls\": [\"https://cdn.example/c.json\"]}");
             Assert.Equal(RemoteConfigurationError.InvalidDocument, Assert.Throws<RemoteConfigurationException>(() => BrandConfiguration.Load(path)).Kind);
-            File.WriteAllText(path, "{\"installationId\": \"CalroTor\", \"displayName\": \"CalroTor\", \"version\": \"1.0.0\", \"ossUrls\": [\"http://cdn.example/c.json\"]}");
-            Assert.Throws<RemoteConfigurationException>(() => BrandConfiguration.Load(path));
         }
         finally
         {

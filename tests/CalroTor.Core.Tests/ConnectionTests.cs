@@ -186,7 +186,8 @@ public sealed class ConnectionTests : IAsyncLifetime
     {
         var before = Process.GetProcessesByName("CoreStandIn").Select(process => process.Id).ToHashSet();
         await manager.ToggleAsync();
-        using (var core = Process.GetProcessesByName("CoreStandIn").Single(process => !before.Contains(process.Id)))
+        // Other runs on this machine start stand-ins of their own, from their own build folders.
+        using (var core = Process.GetProcessesByName("CoreStandIn").Single(process => !before.Contains(process.Id) && process.MainModule?.FileName == CorePath))
             core.Kill();
         await Until(() => manager.State == ConnectionState.Disconnected);
         Assert.True(manager.HasError);
@@ -215,7 +216,7 @@ public sealed class ConnectionTests : IAsyncLifetime
 
     private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));

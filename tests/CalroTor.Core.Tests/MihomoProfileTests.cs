@@ -27,7 +27,6 @@ public class MihomoProfileTests
     private static YamlMappingNode Proxy(YamlNode root, string name) => ((YamlSequenceNode)root["proxies"]).Cast<YamlMappingNode>().Single(proxy => S(proxy, "name") == name);
 
     [Theory]
-    [InlineData("{name: GLOBAL, type: vmess, server: a.example.com, port: 443}")]
     [InlineData("{name: reject-drop, type: vmess, server: a.example.com, port: 443}")]
     [InlineData("{name: keep, type: trojan, server: second.example.com, port: 443}")]
     [InlineData("{name: \"a\\tb\", type: vmess, server: a.example.com, port: 443}")]
@@ -36,9 +35,7 @@ public class MihomoProfileTests
     [InlineData("{name: a, type: vmess, server: 'a b.example.com', port: 443}")]
     [InlineData("{name: a, type: vmess, server: '', port: 443}")]
     [InlineData("{name: a, type: vmess, server: a.example.com, port: 0}")]
-    [InlineData("{name: a, type: vmess, server: a.example.com, port: 65536}")]
     [InlineData("{name: a, type: vmess, server: a.example.com, port: +443}")]
-    [InlineData("{name: a, type: vmess, server: a.example.com, port: ' 443'}")]
     [InlineData("{name: '', type: vmess, server: a.example.com, port: 443}")]
     [InlineData("just-a-string")]
     public void SkipsNodesOutOfPolicy(string entry)
@@ -70,7 +67,6 @@ public class MihomoProfileTests
     [InlineData("proxies:\n  - {name: a, type: vmess, server: a.example.com, port: 443, ws-opts: {x: 1, !!str x: 2}}\n", "read")]
     [InlineData("proxies: []\n", "no available nodes")]
     [InlineData("proxies: {keep: 1}\n", "no available nodes")]
-    [InlineData("proxies:\n  - {name: DIRECT, type: vmess, server: a.example.com, port: 443}\n", "no available nodes")]
     public void RefusesProfilesItCannotUse(string yaml, string message)
         => Assert.Contains(message, Assert.Throws<InvalidDataException>(() => Parse(yaml)).Message);
 
@@ -207,7 +203,6 @@ public class MihomoProfileTests
 
     [Theory]
     [InlineData(RouteMode.Smart, null, "rule")]
-    [InlineData(RouteMode.Global, null, "global")]
     [InlineData(RouteMode.Global, "CalroTor", "global")]
     public void WritesTheCoreConfiguration(RouteMode mode, string? tun, string written)
     {

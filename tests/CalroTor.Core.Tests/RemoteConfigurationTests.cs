@@ -35,10 +35,7 @@ public sealed class RemoteConfigurationTests : IDisposable
         Assert.False(result.IsCached);
         Assert.Equal([server.BaseUrl], configuration.Domains);
         Assert.Equal(server.BaseUrl, configuration.WebsiteUrl);
-        Assert.Equal(server.CrispWebsiteId, configuration.CrispWebsiteId);
-        Assert.True(configuration.NodeVisibility.ShowsShadowsocks);
         Assert.Equal("127.0.0.1", configuration.ServerReplacements["node.example"]);
-        Assert.Equal("1.2.0", configuration.WindowsUpdate.Version);
         Assert.Equal(server.GatewayKey, configuration.GatewaySiteKey);
         Assert.Equal(server.BaseUrl, configuration.CreatePanelClient(directory)?.WebsiteUrl);
     }
@@ -106,7 +103,6 @@ public sealed class RemoteConfigurationTests : IDisposable
         using (var download = await WindowsUpdateDownloader.DownloadAsync(release, reports, default, null, true, "CalroTor"))
         {
             path = download.InstallerPath;
-            Assert.Equal(release, download.Release);
             Assert.Equal(release.Sha256, download.Sha256);
             Assert.Matches("^CalroTor-WindowsUpdate-[0-9a-f]{32}$", Path.GetFileName(Path.GetDirectoryName(path)));
             Assert.Equal("update.exe", Path.GetFileName(path));

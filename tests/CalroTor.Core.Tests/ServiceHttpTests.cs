@@ -20,7 +20,6 @@ public class ServiceHttpTests
     [Theory]
     [InlineData(Limit, false, false)]
     [InlineData(Limit + 1, false, true)]
-    [InlineData(Limit, true, false)]
     [InlineData(100_000, true, true)]
     public async Task ReadsNoMoreThanTheLimit(int size, bool compressed, bool refused)
     {

@@ -623,13 +623,13 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (detail!.Ticket.Status == PanelSupportTicketStatus.Closed)
             {
                 acknowledged = true;
-                resolve.Content = Localize("Reopen Ticket", "Reopen Ticket");
+                resolve.Content = Localize("重新打开工单", "Reopen Ticket");
                 reply.IsEnabled = true;
                 send.IsEnabled = !reading;
                 send.Content = Localize("发送回复", "Send Reply");
                 validation.Foreground = Ui.Brush("MutedBrush");
                 validation.Text = Localize(
-                    "This ticket is closed. Reopen it or send a reply.",
+                    "此工单已关闭，可重新打开或发送回复。",
                     "This ticket is closed. Reopen it or send a reply.");
             }
         }

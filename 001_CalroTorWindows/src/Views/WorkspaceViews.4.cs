@@ -152,15 +152,12 @@ internal sealed partial class WorkspaceViews : IDisposable
                                 {
                                     var (outcome, _) = await owner.CancelPendingOrderAsync(
                                         Owner(root), client, current, order.OrderNumber, token, null);
-                                    if (outcome != CancelOutcome.Cancelled)
-                                    {
-                                        if (outcome == CancelOutcome.Unavailable)
-                                            owner.notify?.Invoke(owner.Localize("此订单目前无法取消。", "This order can no longer be canceled."));
-                                        // Any outcome other than Cancelled reloads the list so the row
-                                        // shows the server's current state. Only Unavailable also
-                                        // raises a notice.
-                                        await LoadAsync();
-                                    }
+                                    if (outcome == CancelOutcome.Unavailable)
+                                        owner.notify?.Invoke(owner.Localize("此订单目前无法取消。", "This order can no longer be canceled."));
+                                    // Every outcome reloads the list so the row shows the server's
+                                    // current state, a cancelled order included. Only Unavailable
+                                    // also raises a notice.
+                                    await LoadAsync();
                                 }
                                 catch (OperationCanceledException) when (token.IsCancellationRequested) { }
                                 catch (Exception ex)

@@ -189,7 +189,7 @@ internal sealed class MihomoEngine : IAsyncDisposable
         object? body = null, CoreFailure failure = CoreFailure.ControllerFailed, bool probe = false,
         HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
     {
-        using var request = new HttpRequestMessage(method, path) 
+        using var request = new HttpRequestMessage(method, path)
         {
             // A sized body rather than a chunked one, which every controller reads.
             Content = body is null ? null : new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")

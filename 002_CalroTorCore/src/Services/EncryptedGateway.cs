@@ -34,7 +34,6 @@ internal sealed class EncryptedGateway
     private readonly byte[] key;
     private readonly IReadOnlyList<ProductInfoHeaderValue>? userAgent;
     private readonly HttpClient http = ServiceHttp.CreateClient(TimeSpan.FromSeconds(10));
-    private Uri? answered;
     private AsymmetricKeyParameter? panelKey;
 
     public EncryptedGateway(Uri[] panelBases, string gatewayKey, IReadOnlyList<ProductInfoHeaderValue>? userAgent = null)
@@ -45,8 +44,11 @@ internal sealed class EncryptedGateway
         this.userAgent = userAgent;
     }
 
-    /// <summary>The origin of the base that answered last, else of the first.</summary>
-    public Uri Origin => new((answered ?? bases[0]).GetLeftPart(UriPartial.Authority));
+    /// <summary>
+    /// The origin of the first base. Every base fronts the same panel, so this names it whichever
+    /// base answers, and a session saved under it survives a failover.
+    /// </summary>
+    public Uri Origin => new(bases[0].GetLeftPart(UriPartial.Authority));
 
     /// <summary>The gateway and the panel derive the same AES key from the site key.</summary>
     private static byte[] DeriveKey(string gatewayKey)
@@ -82,7 +84,8 @@ internal sealed class EncryptedGateway
             var pem = document.RootElement.GetProperty("data").GetProperty("public_key").GetString() ?? "";
             signingKey = new PemReader(new StringReader(pem)).ReadObject() as AsymmetricKeyParameter;
         }
-        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or IOException)
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException or IOException
+            or ArgumentException or SecurityUtilityException)
         {
             throw new PanelException(PanelErrorKind.UntrustedResponse, null, null, answer.Status, exception);
         }
@@ -167,7 +170,6 @@ internal sealed class EncryptedGateway
                 failure = exception;
                 continue;
             }
-            answered = gatewayBase;
             return Open(body, nonce);
         }
         throw new PanelException(PanelErrorKind.Unavailable, null, null, failedStatus, failure);

@@ -17,7 +17,7 @@ public sealed partial class PanelClient
         WebsiteUrl = websiteUrl;
     }
 
-    /// <summary>The origin of the gateway that answered last, else of the first one listed.</summary>
+    /// <summary>The origin of the first gateway listed, the same whichever one answers.</summary>
     public Uri GatewayOrigin => gateway.Origin;
     public Uri WebsiteUrl { get; }
 
@@ -140,26 +140,29 @@ public sealed partial class PanelClient
     /// Sends one user-API call through the gateway and returns XBoard's <c>data</c>. GET calls
     /// carry the form as their query, POST calls as their body.
     /// </summary>
-    internal async Task<JsonElement> SendAsync(HttpMethod method, string path, AccountSession? session,
+    internal Task<JsonElement> SendAsync(HttpMethod method, string path, AccountSession? session,
         IReadOnlyDictionary<string, string>? form, CancellationToken cancellationToken)
-    {
-        var root = Parse(await SendRawAsync(method, path, session, form, cancellationToken).ConfigureAwait(false), 200);
-        if (root.ValueKind != JsonValueKind.Object)
-            throw PanelException.InvalidResponse();
-        // XBoard marks a refusal that still answers 200 with status "fail".
-        if (Text(root, "status") == "fail")
-            throw Refusal(root);
-        return root.TryGetProperty("data", out var data) ? data : throw PanelException.InvalidResponse();
-    }
+        => SendAsync(method, path, session, form, data => data, cancellationToken);
 
     /// <summary>As SendAsync, reading <c>data</c> with <paramref name="read"/>; data of another shape is an InvalidResponse.</summary>
-    internal async Task<T> SendAsync<T>(HttpMethod method, string path, AccountSession? session,
+    internal Task<T> SendAsync<T>(HttpMethod method, string path, AccountSession? session,
+        IReadOnlyDictionary<string, string>? form, Func<JsonElement, T> read, CancellationToken cancellationToken)
+        => SendWholeAsync(method, path, session, form, root => read(root.GetProperty("data")), cancellationToken);
+
+    /// <summary>
+    /// As SendAsync, but reads XBoard's whole answer, for the calls that put their total or type
+    /// beside the data.
+    /// </summary>
+    private async Task<T> SendWholeAsync<T>(HttpMethod method, string path, AccountSession? session,
         IReadOnlyDictionary<string, string>? form, Func<JsonElement, T> read, CancellationToken cancellationToken)
     {
-        var data = await SendAsync(method, path, session, form, cancellationToken).ConfigureAwait(false);
+        var root = Parse(await SendRawAsync(method, path, session, form, cancellationToken).ConfigureAwait(false), 200);
+        // XBoard marks a refusal that still answers 200 with status "fail".
+        if (root.ValueKind == JsonValueKind.Object && Text(root, "status") == "fail")
+            throw Refusal(root);
         try
         {
-            return read(data);
+            return read(root);
         }
         catch (Exception exception) when (exception is InvalidOperationException or KeyNotFoundException or FormatException or OverflowException or ArgumentException)
         {

@@ -85,7 +85,7 @@ public sealed partial class PanelClient
     {
         var form = Form(("trade_no", orderNumber));
         if (method is not null) form["method"] = Invariant(method.Id);
-        return SendWholeAsync(HttpMethod.Post, "order/checkout", session, form, root =>
+        return SendWholeAsync(HttpMethod.Post, User + "order/checkout", session, form, root =>
         {
             var data = root.GetProperty("data");
             return (Number(root, "type"), data.ValueKind) switch
@@ -124,7 +124,7 @@ public sealed partial class PanelClient
 
     /// <summary>One page (from 1) of the commission the account earned.</summary>
     public Task<PanelCommissionPage> CommissionDetailsAsync(int page, AccountSession session, CancellationToken cancellationToken)
-        => SendWholeAsync(HttpMethod.Get, "invite/details", session, Form(("current", Invariant(page)), ("page_size", Invariant(CommissionPageSize))),
+        => SendWholeAsync(HttpMethod.Get, User + "invite/details", session, Form(("current", Invariant(page)), ("page_size", Invariant(CommissionPageSize))),
             root => new PanelCommissionPage(
                 List(root.GetProperty("data"), record => new PanelCommissionRecord(
                     Int(record, "id"),
@@ -152,7 +152,7 @@ public sealed partial class PanelClient
 
     /// <summary>One page (from 1) of the notices.</summary>
     public Task<PanelAnnouncementPage> AnnouncementsAsync(AccountSession session, int page, CancellationToken cancellationToken)
-        => SendWholeAsync(HttpMethod.Get, "notice/fetch", session, Form(("current", Invariant(page))), root => new PanelAnnouncementPage(
+        => SendWholeAsync(HttpMethod.Get, User + "notice/fetch", session, Form(("current", Invariant(page))), root => new PanelAnnouncementPage(
                 List(root.GetProperty("data"), notice => new PanelAnnouncement(
                     Int(notice, "id"),
                     Text(notice, "title") ?? "",
@@ -181,26 +181,6 @@ public sealed partial class PanelClient
 
     public Task CloseSupportTicketAsync(int id, AccountSession session, CancellationToken cancellationToken)
         => SendAsync(HttpMethod.Post, User + "ticket/close", session, Form(("id", Invariant(id))), cancellationToken);
-
-    /// <summary>
-    /// As SendAsync, but reads XBoard's whole answer, for the calls that put their total or type
-    /// beside the data.
-    /// </summary>
-    private async Task<T> SendWholeAsync<T>(HttpMethod method, string path, AccountSession session,
-        IReadOnlyDictionary<string, string>? form, Func<JsonElement, T> read, CancellationToken cancellationToken)
-    {
-        var root = Parse(await SendRawAsync(method, User + path, session, form, cancellationToken).ConfigureAwait(false), 200);
-        if (root.ValueKind == JsonValueKind.Object && Text(root, "status") == "fail")
-            throw Refusal(root);
-        try
-        {
-            return read(root);
-        }
-        catch (Exception exception) when (exception is InvalidOperationException or KeyNotFoundException or FormatException or OverflowException or ArgumentException)
-        {
-            throw new PanelException(PanelErrorKind.InvalidResponse, null, null, null, exception);
-        }
-    }
 
     /// <summary>XBoard's order status: 0 unpaid, 1 being opened, 2 cancelled, 3 completed, 4 settled by credit.</summary>
     private static PanelOrderStatus Status(int status) => status switch

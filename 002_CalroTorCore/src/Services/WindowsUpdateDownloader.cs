@@ -37,7 +37,7 @@ public sealed class WindowsUpdateDownload : IDisposable
     private readonly string directory;
     private FileStream? lease;
 
-    internal WindowsUpdateDownload(string directory, FileStream lease, string installerFileName, string sha256, WindowsRelease release)
+    internal WindowsUpdateDownload(string directory, FileStream lease, string installerFileName, string sha256)
     {
         this.directory = directory;
         this.lease = lease;
@@ -45,14 +45,11 @@ public sealed class WindowsUpdateDownload : IDisposable
         InstallerPath = lease.Name;
         InstallerFileName = installerFileName;
         Sha256 = sha256;
-        Release = release;
     }
 
     public string InstallerPath { get; }
     public string InstallerFileName { get; }
     public string Sha256 { get; }
-    /// <summary>The release this installer was downloaded for.</summary>
-    public WindowsRelease Release { get; }
 
     /// <summary>
     /// This closes the handle but keeps the stage directory, so the installer survives; a later
@@ -157,7 +154,7 @@ public static class WindowsUpdateDownloader
                 throw new WindowsUpdateDownloadException(WindowsUpdateDownloadError.Hash);
             lease.Position = 0;
             var name = Uri.UnescapeDataString(Path.GetFileName(release.DownloadUrl.AbsolutePath));
-            return download = new WindowsUpdateDownload(directory, lease, name, sha256, release);
+            return download = new WindowsUpdateDownload(directory, lease, name, sha256);
         }
         catch (Exception exception)
             when (exception is HttpRequestException or HttpIOException || exception.InnerException is SocketException)
