@@ -117,6 +117,8 @@ public sealed partial class StandInServer
             var email = call.Required("email");
             if (!email.Contains('@')) throw new PanelRefusal(422, "邮箱格式不正确");
             emailCodes[email] = (RandomNumberGenerator.GetInt32(1_000_000).ToString("D6", CultureInfo.InvariantCulture), DateTimeOffset.UtcNow.AddMinutes(5));
+            // The console is the mailbox of a run by hand.
+            Console.WriteLine($"Mail to {email}: code {emailCodes[email].Code}");
             return true;
         });
         MapUser("POST", "/api/v1/passport/auth/register", call =>
