@@ -52,7 +52,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// With no initial release, the dialog checks and downloads when it loads. With one, it
+    /// With no initial release, the dialog checks when it loads. With one, it
     /// presents that release as an automatic prompt, and it returns at once unless the route is
     /// still current for this scope.
     /// </summary>

@@ -85,8 +85,8 @@ internal sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The fastest nodes of QuickNodes as one-click choices. Only flag and name are shown, which
-    /// is what QuickNodesKey compares before a re-render.
+    /// The fastest nodes of QuickNodes as one-click choices, each shown by flag and name.
+    /// QuickNodesKey holds their ids and flags, so the home page is rebuilt when either changes.
     /// </summary>
     private FrameworkElement BuildQuickNodes()
     {

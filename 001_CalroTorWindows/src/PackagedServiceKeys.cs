@@ -23,8 +23,8 @@ internal static partial class PackagedServiceKeys
     public static string? ReadGatewayKey() => Read("gateway_site_key");
 
     /// <summary>
-    /// This source tree embeds neither the key envelope nor its material and carries no decoder
-    /// for them, so every entry reads as absent and the callers fall back to their other keys.
+    /// This build embeds neither the key envelope nor its material, so every entry reads as
+    /// absent and the callers fall back to their other keys.
     /// </summary>
     private static string? Read(string entryName) => null;
 }

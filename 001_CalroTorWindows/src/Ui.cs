@@ -71,7 +71,7 @@ internal static class Ui
     /// <summary>
     /// A button in the primary style; isDefault lets Enter press it.
     /// </summary>
-    public static Button Primary(string label, Action action, bool isDefault = true) => Button(label, action, "PrimaryButton").With(button => button.IsDefault = isDefault);
+    public static Button Primary(string label, Action action, bool isDefault) => Button(label, action, "PrimaryButton").With(button => button.IsDefault = isDefault);
     /// <summary>
     /// Configures an element inside an expression and returns it.
     /// </summary>

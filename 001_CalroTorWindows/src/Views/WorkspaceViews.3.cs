@@ -650,7 +650,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         async Task resolveAsync()
         {
             if (detail == null) return;
-            // Toggles: a closed ticket is reopened as AwaitingSupport, and any other status is
+            // Toggles: a closed ticket is reopened as Open, and any other status is
             // closed.
             var current = detail.Ticket.Status == PanelSupportTicketStatus.Closed
                 ? PanelSupportTicketStatus.Open
