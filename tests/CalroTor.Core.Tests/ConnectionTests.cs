@@ -15,7 +15,7 @@ namespace CalroTor.Core.Tests;
 /// </summary>
 public sealed class ConnectionTests : IAsyncLifetime
 {
-    private static readonly string CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "CoreStandIn.exe" : "CoreStandIn");
+    internal static readonly string CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "CoreStandIn.exe" : "CoreStandIn");
     private readonly string state = Directory.CreateTempSubdirectory("calrotor-").FullName;
     private readonly TcpListener nodeA = Echo(), nodeB = Echo();
     private readonly RecordingProxy proxy = new();
@@ -239,7 +239,7 @@ public sealed class ConnectionTests : IAsyncLifetime
         return listener;
     }
 
-    private sealed class RecordingProxy : ISystemProxy
+    internal sealed class RecordingProxy : ISystemProxy
     {
         private int? port;
         public List<string> Calls { get; } = [];

@@ -1,0 +1,44 @@
+using CalroTor.Core.Connection;
+using CalroTor.Core.Services;
+using CalroTor.Stubs;
+
+namespace CalroTor.Core.Tests;
+
+/// <summary>
+/// The parts joined as the program joins them at start: the service configuration, the panel
+/// client built from it, the signed-in account's profile, and a connection through the core.
+/// </summary>
+[Collection(StandInCollection.Name)]
+public sealed class StartToConnectionTests(StandIn standIn) : IDisposable
+{
+    private readonly string directory = Directory.CreateTempSubdirectory("calrotor-start-").FullName;
+
+    public void Dispose() => Directory.Delete(directory, true);
+
+    [Fact]
+    public async Task ASignedInAccountWithAPlanConnectsThroughItsProfile()
+    {
+        var server = standIn.Server;
+        server.ProvisionConfigurationKey(directory);
+        var email = $"{Guid.NewGuid():N}@example.com";
+        server.AddAccount(email, "password1");
+        server.ActivatePlan(email, 1, DateTimeOffset.UtcNow.AddDays(30));
+
+        var configuration = (await new RemoteConfigurationClient(directory).LoadForStartupAsync([server.ConfigurationUrl], TimeSpan.FromMinutes(5), default)).Configuration;
+        var panel = configuration.CreatePanelClient(directory)!;
+        var session = await panel.LoginAsync(email, "password1", default);
+        var ticketed = false;
+        var bytes = await panel.ProxyProfileAsync(session, () => ticketed = true, plan => plan?.PlanId is not null, default);
+        var profile = MihomoProfile.Parse(bytes!, configuration.NodeVisibility.ShowsShadowsocks, configuration.NodeVisibility.HiddenNodeIds, null, true);
+
+        var proxy = new ConnectionTests.RecordingProxy();
+        await using var manager = new ConnectionManager(proxy, directory, ConnectionTests.CorePath);
+        await manager.SetProfileAsync(profile);
+        await manager.ToggleAsync();
+        Assert.True(ticketed);
+        Assert.Equal(ConnectionState.Connected, manager.State);
+        Assert.Equal($"enable {manager.ActivePort}", proxy.Calls[^1]);
+        await manager.DisconnectAsync();
+        Assert.Equal(ConnectionState.Disconnected, manager.State);
+    }
+}
