@@ -10,7 +10,7 @@ internal static class ConfigurationFiles
     /// <summary>
     /// Malformed UTF-8 throws instead of decoding to replacement characters.
     /// </summary>
-    private static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
+    internal static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
     public static string ReadText(string path, int limit)
         => StrictUtf8.GetString(ReadLimited(path, limit)).TrimStart('\uFEFF');

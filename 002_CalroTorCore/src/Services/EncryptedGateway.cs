@@ -32,7 +32,6 @@ internal sealed class EncryptedGateway
 
     private readonly Uri[] bases;
     private readonly byte[] key;
-    private readonly IReadOnlyList<ProductInfoHeaderValue>? userAgent;
     private readonly HttpClient http = ServiceHttp.CreateClient(TimeSpan.FromSeconds(10));
     private AsymmetricKeyParameter? panelKey;
 
@@ -41,7 +40,9 @@ internal sealed class EncryptedGateway
         if (panelBases.Length == 0) throw new ArgumentException("No gateway base.", nameof(panelBases));
         bases = panelBases;
         key = DeriveKey(gatewayKey);
-        this.userAgent = userAgent;
+        // Every request carries the same user agent, so the client sends it by default.
+        if (userAgent is not null)
+            foreach (var product in userAgent) http.DefaultRequestHeaders.UserAgent.Add(product);
     }
 
     /// <summary>
@@ -147,8 +148,6 @@ internal sealed class EncryptedGateway
                 };
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
-                if (userAgent is not null)
-                    foreach (var product in userAgent) request.Headers.UserAgent.Add(product);
                 using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, attempt.Token).ConfigureAwait(false);
                 if ((int)response.StatusCode >= 500)
                 {

@@ -19,8 +19,6 @@ internal static class LocalKeyStorage
     private const string LegacyGatewayKeyFile = "gateway-key.txt";
     private const int SizeLimit = 8 * 1024;
 
-    private static readonly UTF8Encoding StrictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
-
     public static bool HasLegacyGatewayKey(string dataDirectory)
         => File.Exists(Path.Combine(dataDirectory, LegacyGatewayKeyFile));
 
@@ -33,14 +31,14 @@ internal static class LocalKeyStorage
         var path = Path.Combine(dataDirectory, GatewayKeyFile);
         var legacy = Path.Combine(dataDirectory, LegacyGatewayKeyFile);
         if (!File.Exists(legacy))
-            return ReadProtected(path) is { } stored ? validate(StrictUtf8.GetString(stored)) : null;
+            return ReadProtected(path) is { } stored ? validate(ConfigurationFiles.StrictUtf8.GetString(stored)) : null;
 
         var key = validate(ConfigurationFiles.ReadText(legacy, SizeLimit));
         // On Windows a valid legacy key is moved under DPAPI, so that it no longer stays on disk in
         // plain text.
         if (key is not null && OperatingSystem.IsWindows())
         {
-            File.WriteAllBytes(path, ProtectedData.Protect(StrictUtf8.GetBytes(key), null, DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(path, ProtectedData.Protect(ConfigurationFiles.StrictUtf8.GetBytes(key), null, DataProtectionScope.CurrentUser));
             File.Delete(legacy);
         }
         return key;

@@ -91,28 +91,24 @@ public sealed partial class PanelClient
     }
 
     public Task<IReadOnlyList<PanelNode>> NodesAsync(AccountSession session, CancellationToken cancellationToken)
-        => SendAsync<IReadOnlyList<PanelNode>>(HttpMethod.Get, "/api/v1/user/server/fetch", session, null, data => data.EnumerateArray()
-            .Select(node => new PanelNode(
-                node.TryGetProperty("id", out var id) ? id.ToString() : null,
-                Text(node, "name"),
-                Text(node, "type"),
-                node.TryGetProperty("tags", out var tags) && tags.ValueKind == JsonValueKind.Array
-                    ? tags.EnumerateArray().Select(tag => tag.ToString()).ToArray()
-                    : [],
-                Flag(node, "is_online")))
-            .ToArray(), cancellationToken);
+        => SendAsync(HttpMethod.Get, "/api/v1/user/server/fetch", session, null, data => List(data, node => new PanelNode(
+            node.TryGetProperty("id", out var id) ? id.ToString() : null,
+            Text(node, "name"),
+            Text(node, "type"),
+            node.TryGetProperty("tags", out var tags) && tags.ValueKind == JsonValueKind.Array
+                ? List(tags, tag => tag.ToString())
+                : [],
+            Flag(node, "is_online"))), cancellationToken);
 
     public async Task<PanelTrafficQuota> TrafficQuotaAsync(AccountSession session, CancellationToken cancellationToken)
         => (await SubscriptionAsync(session, cancellationToken).ConfigureAwait(false)).Quota ?? throw PanelException.InvalidResponse();
 
     public Task<IReadOnlyList<PanelTrafficRecord>> TrafficRecordsAsync(AccountSession session, CancellationToken cancellationToken)
-        => SendAsync<IReadOnlyList<PanelTrafficRecord>>(HttpMethod.Get, "/api/v1/user/stat/getTrafficLog", session, null, data => data.EnumerateArray()
-            .Select(record => new PanelTrafficRecord(
-                DateTimeOffset.FromUnixTimeSeconds(Number(record, "record_at") ?? throw PanelException.InvalidResponse()),
-                Number(record, "u") ?? 0,
-                Number(record, "d") ?? 0,
-                Decimal(record, "server_rate")))
-            .ToArray(), cancellationToken);
+        => SendAsync(HttpMethod.Get, "/api/v1/user/stat/getTrafficLog", session, null, data => List(data, record => new PanelTrafficRecord(
+            Time(record, "record_at") ?? throw PanelException.InvalidResponse(),
+            Number(record, "u") ?? 0,
+            Number(record, "d") ?? 0,
+            Decimal(record, "server_rate"))), cancellationToken);
 
     private Task<(PanelSubscription Subscription, string? Token)> ReadSubscriptionAsync(AccountSession session, CancellationToken cancellationToken)
         => SendAsync(HttpMethod.Get, "/api/v1/user/getSubscribe", session, null, data =>
@@ -122,7 +118,7 @@ public sealed partial class PanelClient
             var subscription = new PanelSubscription(
                 (int?)Number(data, "plan_id"),
                 plan is { } named ? Text(named, "name") : null,
-                Number(data, "expired_at") is { } expiry ? DateTimeOffset.FromUnixTimeSeconds(expiry) : null,
+                Time(data, "expired_at"),
                 limit)
             {
                 Quota = new PanelTrafficQuota(Number(data, "u") ?? 0, Number(data, "d") ?? 0, limit ?? 0),

@@ -189,6 +189,8 @@ public sealed class RemoteConfigurationClient(string? dataDirectory = null)
     private const int DocumentLimit = 256 * 1024;
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
+    // One client for every load, so that loads share its connection pool.
+    private static readonly HttpClient Http = ServiceHttp.CreateClient(ConnectTimeout);
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
@@ -242,7 +244,6 @@ public sealed class RemoteConfigurationClient(string? dataDirectory = null)
         if (cached is not null && DateTimeOffset.UtcNow - cached.FetchedAt < recentAge)
             return cached;
 
-        using var http = ServiceHttp.CreateClient(ConnectTimeout);
         foreach (var url in ossUrls)
         {
             if (ConfigurationUrls.Https(url.OriginalString) is not { } address)
@@ -255,7 +256,7 @@ public sealed class RemoteConfigurationClient(string? dataDirectory = null)
                 timeout.CancelAfter(RequestTimeout);
                 using var request = new HttpRequestMessage(HttpMethod.Get, address);
                 ServiceHttp.SetJsonHeaders(request);
-                using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
+                using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
                     .ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                     continue;
