@@ -48,7 +48,7 @@ public sealed partial class StandInServer
     public Dictionary<string, PanelAccount> Accounts { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<int, StandInPlan> Plans { get; } = new() { [1] = new(1, "Basic", 100), [2] = new(2, "Premium", 500) };
 
-    /// <summary>Test call: opens an account as a registration would.</summary>
+    /// <summary>Opens an account; registration does, and a test calls it to skip the e-mail code.</summary>
     public PanelAccount AddAccount(string email, string password)
     {
         lock (PanelLock)
@@ -98,7 +98,7 @@ public sealed partial class StandInServer
         }
     }
 
-    /// <summary>Lets the commerce part check and record an invite code before the account exists.</summary>
+    /// <summary>Lets the commerce part record the invite code a registration carries.</summary>
     partial void OnRegistering(PanelAccount account, string? inviteCode);
 
     private void MapAccounts()
@@ -129,10 +129,8 @@ public sealed partial class StandInServer
             if (password.Length < 8) throw new PanelRefusal(422, "密码必须大于8个字符");
             if (Accounts.ContainsKey(email)) throw new PanelRefusal(400, "邮箱已在系统中存在");
             TakeEmailCode(email, call.Optional("email_code"));
-            var account = new PanelAccount(email);
-            SetPassword(account, password);
+            var account = AddAccount(email, password);
             OnRegistering(account, call.Optional("invite_code") is { Length: > 0 } code ? code : null);
-            Accounts.Add(email, account);
             return OpenSession(account);
         });
         MapUser("POST", "/api/v1/passport/auth/login", call =>
@@ -253,10 +251,12 @@ public sealed partial class StandInServer
     private static void SetPassword(PanelAccount account, string password)
     {
         account.Salt = RandomNumberGenerator.GetBytes(16);
-        account.PasswordHash = Rfc2898DeriveBytes.Pbkdf2(password, account.Salt, 10_000, HashAlgorithmName.SHA256, 32);
+        account.PasswordHash = HashPassword(password, account.Salt);
     }
 
     private static bool PasswordMatches(PanelAccount account, string password)
-        => CryptographicOperations.FixedTimeEquals(account.PasswordHash,
-            Rfc2898DeriveBytes.Pbkdf2(password, account.Salt, 10_000, HashAlgorithmName.SHA256, 32));
+        => CryptographicOperations.FixedTimeEquals(account.PasswordHash, HashPassword(password, account.Salt));
+
+    private static byte[] HashPassword(string password, byte[] salt)
+        => Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
 }

@@ -192,22 +192,14 @@ public sealed partial class StandInServer
             inviteCodes.Add((call.User, RandomNumberGenerator.GetString("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 8), DateTimeOffset.UtcNow));
             return true;
         });
-        // XBoard gives the total beside the page, so the whole answer is written here.
-        MapUser("GET", "/api/v1/user/invite/details", call =>
-        {
-            var size = Math.Max(10, int.TryParse(call.Optional("page_size"), out var asked) ? asked : 0);
-            var earned = commissions.Select((commission, index) => (Id: index + 1, Commission: commission))
-                .Where(record => record.Commission.Inviter == call.User).Reverse().ToList();
-            return JsonSerializer.SerializeToUtf8Bytes(new
-            {
-                data = earned.Select(record => new
+        MapUser("GET", "/api/v1/user/invite/details", call => Page(call,
+            Math.Max(10, int.TryParse(call.Optional("page_size"), out var asked) ? asked : 0),
+            commissions.Select((commission, index) => (Id: index + 1, Commission: commission))
+                .Where(record => record.Commission.Inviter == call.User).Reverse().Select(record => new
                 {
                     id = record.Id, trade_no = record.Commission.TradeNo, order_amount = record.Commission.OrderAmount,
                     get_amount = record.Commission.Amount, created_at = record.Commission.CreatedAt.ToUnixTimeSeconds(),
-                }).Skip((Math.Max(1, int.TryParse(call.Optional("current"), out var page) ? page : 1) - 1) * size).Take(size).ToArray(),
-                total = earned.Count,
-            });
-        });
+                }).ToList()));
         MapUser("GET", "/api/v1/user/comm/config", _ => new
         {
             withdraw_methods = WithdrawalMethods, withdraw_close = 0, currency = "CNY",

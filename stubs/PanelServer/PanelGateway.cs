@@ -120,6 +120,16 @@ public sealed partial class StandInServer
         await context.Response.Body.WriteAsync(output);
     }
 
+    /// <summary>
+    /// One page of a list, at the call's "current" page (from 1). XBoard gives the total beside the
+    /// page, so the whole answer is written here.
+    /// </summary>
+    private static byte[] Page<T>(PanelCall call, int size, List<T> items)
+    {
+        var page = Math.Max(1, int.TryParse(call.Optional("current"), out var asked) ? asked : 1);
+        return JsonSerializer.SerializeToUtf8Bytes(new { data = items.Skip((page - 1) * size).Take(size).ToArray(), total = items.Count });
+    }
+
     /// <summary>Runs one panel route and renders XBoard's answer.</summary>
     private (int Status, byte[] Body) Dispatch(JsonElement request)
     {

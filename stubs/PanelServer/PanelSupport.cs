@@ -1,8 +1,6 @@
 // Stand-in for the XBoard panel's notices and support tickets (its user notice and ticket APIs):
 // notices served five to a page, and tickets with messages from both sides. A test's own
 // ReplyAsSupport call plays the panel's staff answering a ticket.
-using System.Text.Json;
-
 namespace CalroTor.Stubs;
 
 public sealed partial class StandInServer
@@ -23,9 +21,9 @@ public sealed partial class StandInServer
         public string Subject { get; } = subject;
         public int Level { get; } = level;
         public int Status { get; set; }
-        public int ReplyStatus { get; set; } = 1;
+        public int ReplyStatus => Messages[^1].FromUser ? 1 : 0;
         public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
-        public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
+        public DateTimeOffset UpdatedAt => Messages[^1].CreatedAt;
         public List<(int Id, bool FromUser, string Text, DateTimeOffset CreatedAt)> Messages { get; } = [];
     }
 
@@ -37,27 +35,17 @@ public sealed partial class StandInServer
             var ticket = tickets.Single(candidate => candidate.Id == ticketId);
             AddMessage(ticket, false, message);
             ticket.Status = 0;
-            ticket.ReplyStatus = 0;
         }
     }
 
     private void MapSupport()
     {
-        // XBoard gives the total beside the page, so the whole answer is written here.
-        MapUser("GET", "/api/v1/user/notice/fetch", call =>
-        {
-            var shown = notices.Where(notice => notice.Show).OrderByDescending(notice => notice.Id).ToList();
-            var page = Math.Max(1, int.TryParse(call.Optional("current"), out var asked) ? asked : 1);
-            return JsonSerializer.SerializeToUtf8Bytes(new
+        MapUser("GET", "/api/v1/user/notice/fetch", call => Page(call, NoticePageSize, notices
+            .Where(notice => notice.Show).OrderByDescending(notice => notice.Id).Select(notice => new
             {
-                data = shown.Skip((page - 1) * NoticePageSize).Take(NoticePageSize).Select(notice => new
-                {
-                    id = notice.Id, title = notice.Title, content = notice.Content, show = true,
-                    created_at = notice.CreatedAt.ToUnixTimeSeconds(),
-                }).ToArray(),
-                total = shown.Count,
-            });
-        });
+                id = notice.Id, title = notice.Title, content = notice.Content, show = true,
+                created_at = notice.CreatedAt.ToUnixTimeSeconds(),
+            }).ToList()));
         MapUser("GET", "/api/v1/user/ticket/fetch", call =>
         {
             if (call.Optional("id") is not { } id)
@@ -78,7 +66,6 @@ public sealed partial class StandInServer
             if (ticket.Status != 0) throw new PanelRefusal(400, "The ticket is closed and cannot be replied");
             if (ticket.Messages[^1].FromUser) throw new PanelRefusal(400, "Please wait for the technical enginneer to reply");
             AddMessage(ticket, true, message);
-            ticket.ReplyStatus = 1;
             return true;
         });
         MapUser("POST", "/api/v1/user/ticket/close", call =>
@@ -96,10 +83,7 @@ public sealed partial class StandInServer
     }
 
     private void AddMessage(StandInTicket ticket, bool fromUser, string text)
-    {
-        ticket.Messages.Add((++messageCount, fromUser, text, DateTimeOffset.UtcNow));
-        ticket.UpdatedAt = DateTimeOffset.UtcNow;
-    }
+        => ticket.Messages.Add((++messageCount, fromUser, text, DateTimeOffset.UtcNow));
 
     private StandInTicket FindTicket(PanelCall call, string id)
         => tickets.FirstOrDefault(ticket => ticket.Account == call.User && ticket.Id.ToString() == id)

@@ -16,12 +16,13 @@ public sealed class PanelAccountTests(StandIn standIn)
         new Dictionary<string, string>(), new WindowsRelease("1.0.0", new Uri("https://www.example.com/setup.exe"), null, false, null, ""),
         Server.GatewayKey).CreatePanelClient(Path.GetTempPath())!;
 
-    internal async Task<(PanelClient Client, AccountSession Session, string Email)> SignedInAsync(int? planId = null)
+    /// <summary>A new account signed in, through the client given or one of the stand-in's own.</summary>
+    internal async Task<(PanelClient Client, AccountSession Session, string Email)> SignedInAsync(int? planId = null, PanelClient? client = null)
     {
         var email = $"{Guid.NewGuid():N}@example.com";
         Server.AddAccount(email, "password1");
         if (planId is int plan) Server.ActivatePlan(email, plan, DateTimeOffset.UtcNow.AddDays(30));
-        var client = Client();
+        client ??= Client();
         return (client, await client.LoginAsync(email, "password1", default), email);
     }
 

@@ -1,6 +1,5 @@
 using CalroTor.Core.Connection;
 using CalroTor.Core.Services;
-using CalroTor.Stubs;
 
 namespace CalroTor.Core.Tests;
 
@@ -18,15 +17,9 @@ public sealed class StartToConnectionTests(StandIn standIn) : IDisposable
     [Fact]
     public async Task ASignedInAccountWithAPlanConnectsThroughItsProfile()
     {
-        var server = standIn.Server;
-        server.ProvisionConfigurationKey(directory);
-        var email = $"{Guid.NewGuid():N}@example.com";
-        server.AddAccount(email, "password1");
-        server.ActivatePlan(email, 1, DateTimeOffset.UtcNow.AddDays(30));
-
-        var configuration = (await new RemoteConfigurationClient(directory).LoadForStartupAsync([server.ConfigurationUrl], TimeSpan.FromMinutes(5), default)).Configuration;
-        var panel = configuration.CreatePanelClient(directory)!;
-        var session = await panel.LoginAsync(email, "password1", default);
+        standIn.Server.ProvisionConfigurationKey(directory);
+        var configuration = (await new RemoteConfigurationClient(directory).LoadForStartupAsync([standIn.Server.ConfigurationUrl], TimeSpan.FromMinutes(5), default)).Configuration;
+        var (panel, session, _) = await new PanelAccountTests(standIn).SignedInAsync(planId: 1, configuration.CreatePanelClient(directory)!);
         var ticketed = false;
         var bytes = await panel.ProxyProfileAsync(session, () => ticketed = true, plan => plan?.PlanId is not null, default);
         var profile = MihomoProfile.Parse(bytes!, configuration.NodeVisibility.ShowsShadowsocks, configuration.NodeVisibility.HiddenNodeIds, null, true);
