@@ -105,7 +105,7 @@ internal sealed class DesktopStorage
 
     // Writes to a temporary file and then moves it over the destination, so an
     // interrupted write leaves the previous file intact.
-    private static void WriteAtomically(string path, byte[] bytes)
+    internal static void WriteAtomically(string path, byte[] bytes)
     {
         var temporary = path + ".tmp";
         // Overwriting replaces an existing file; the finally removes a leftover temporary file

@@ -368,18 +368,7 @@ internal sealed partial class MainWindow : Window
           ?? Localize("服务配置暂不可用，请重新加载。", "The service configuration is unavailable. Reload it to try again.");
 
     /// <summary>
-    /// Binary units, e.g. 1536 gives "1.5 KB".
+    /// The same binary units as the account pages, e.g. 1536 gives "1.5 KiB".
     /// </summary>
-    private string FormatBytes(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = bytes;
-        var unit = 0;
-        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-        return value.ToString(unit == 0 ? "0" : "0.##", CurrentCulture) + " " + units[unit];
-    }
+    private static string FormatBytes(long bytes) => WorkspaceViews.Bytes(bytes);
 }

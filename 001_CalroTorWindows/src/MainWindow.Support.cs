@@ -22,9 +22,7 @@ internal sealed partial class MainWindow : Window
     private FrameworkElement BuildChatCard()
     {
         var available = configuration?.CrispUrl is not null;
-        var start = Ui.Button(WorkspaceStyle.WorkspaceActionLabel("\uE8BD", Localize("开始对话", "Start Chat")), ShowSupportChat,
-            "PrimaryButton", Localize("开始对话", "Start Chat"));
-        start.MinHeight = 36;
+        var start = TrafficAction("\uE8BD", Localize("开始对话", "Start Chat"), ShowSupportChat, primary: true);
         start.IsEnabled = available;
         // The page's "Open Website" button; UpdateOfficialWebsiteButtons keeps it in step with the
         // sidebar one.

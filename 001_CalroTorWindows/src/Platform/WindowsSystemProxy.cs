@@ -33,8 +33,7 @@ internal sealed class WindowsSystemProxy(string dataDirectory) : ISystemProxy
             key.GetValue("ProxyOverride") as string, key.GetValue("AutoConfigURL") as string);
         Directory.CreateDirectory(dataDirectory);
         // Written beside the destination and moved over it, so a crash never leaves half a file.
-        File.WriteAllBytes(savedPath + ".tmp", JsonSerializer.SerializeToUtf8Bytes(saved));
-        File.Move(savedPath + ".tmp", savedPath, true);
+        DesktopStorage.WriteAtomically(savedPath, JsonSerializer.SerializeToUtf8Bytes(saved));
     }
 
     public void Enable(int port)

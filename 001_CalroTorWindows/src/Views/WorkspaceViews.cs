@@ -176,7 +176,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// Binary steps of 1024, for example 1536 gives "1.5 KiB" and 5368709120 gives "5 GiB". The
     /// unit never goes past EiB, and negative values stay in B.
     /// </summary>
-    private static string Bytes(long bytes)
+    internal static string Bytes(long bytes)
     {
         string[] units = ["B", "KiB", "MiB", "GiB", "TiB", "PiB", "EiB"];
         decimal value = bytes;
