@@ -75,10 +75,16 @@ internal sealed class OpacutoryGate(PanelClient client, AccountSession session, 
         {
             return await request();
         }
-        catch (PanelException exception) when (exception.Kind is PanelErrorKind.Unavailable or PanelErrorKind.InvalidResponse
-            or PanelErrorKind.UntrustedResponse or PanelErrorKind.ResponseTooLarge)
+        catch (PanelException exception) when (OutcomeUncertain(exception))
         {
             throw new TicketOutcomeUncertainException(exception);
         }
     }
+
+    /// <summary>
+    /// True when a write got no answer, or one that could not be read, so the panel may still
+    /// have applied it.
+    /// </summary>
+    internal static bool OutcomeUncertain(PanelException exception) => exception.Kind is PanelErrorKind.Unavailable
+        or PanelErrorKind.InvalidResponse or PanelErrorKind.UntrustedResponse or PanelErrorKind.ResponseTooLarge;
 }

@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using CalroTor.Core;
 using System.Runtime.InteropServices;
 using CalroTor.Core.Services;
+using CalroTor.Windows.Services;
 
 namespace CalroTor.Windows.Views
 {
@@ -202,7 +203,7 @@ namespace CalroTor.Windows.Views
         {
             uncertainCreation = true;
             try { orderNumber = await activeClient.SaveOrderAsync(plan.Id, period!.Value, activeSession, token); }
-            catch (PanelException ex) when (ex.Kind is not (PanelErrorKind.Unavailable or PanelErrorKind.InvalidResponse or PanelErrorKind.UntrustedResponse))
+            catch (PanelException ex) when (!OpacutoryGate.OutcomeUncertain(ex))
             { uncertainCreation = false; throw; }
             Owner6.ConfirmScope(activeClient, activeSession, token);
         }
