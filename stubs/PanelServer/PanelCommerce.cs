@@ -34,8 +34,6 @@ public sealed partial class StandInServer
     private const int InviteCodeLimit = 5;
     private const int WithdrawalMinimumCents = 1000;
     private static readonly string[] WithdrawalMethods = ["支付宝", "USDT"];
-    // How long after checkout the panel still checks an unpaid order.
-    private static readonly TimeSpan PaymentWindow = TimeSpan.FromMinutes(15);
 
     /// <summary>The months each period buys; the one-time plan never expires, a reset buys no time.</summary>
     private static readonly Dictionary<string, int?> PeriodMonths = new()
@@ -63,19 +61,12 @@ public sealed partial class StandInServer
         public int? PaymentId { get; set; }
         public int Status { get; set; }
         public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
-        public DateTimeOffset? CheckedOutAt { get; set; }
     }
 
     /// <summary>Test call: the payment provider reports the order paid.</summary>
     public void MarkOrderPaid(string tradeNo)
     {
         lock (PanelLock) Pay(orders.Single(order => order.TradeNo == tradeNo && order.Status == 0));
-    }
-
-    /// <summary>Test call: the order's payment window closes now, as it does fifteen minutes after checkout.</summary>
-    public void ClosePaymentWindow(string tradeNo)
-    {
-        lock (PanelLock) orders.Single(order => order.TradeNo == tradeNo).CheckedOutAt = DateTimeOffset.UtcNow - PaymentWindow;
     }
 
     partial void MapCommerce()
@@ -123,13 +114,7 @@ public sealed partial class StandInServer
             return order.TradeNo;
         });
         MapUser("GET", "/api/v1/user/order/detail", call => OrderView(FindOrder(call)));
-        MapUser("GET", "/api/v1/user/order/check", call =>
-        {
-            var order = FindOrder(call);
-            if (order.Status == 0 && order.CheckedOutAt + PaymentWindow <= DateTimeOffset.UtcNow)
-                throw new PanelRefusal(400, "订单支付已超时");
-            return order.Status;
-        });
+        MapUser("GET", "/api/v1/user/order/check", call => FindOrder(call).Status);
         MapUser("POST", "/api/v1/user/order/cancel", call =>
         {
             var order = FindOrder(call);
@@ -159,7 +144,6 @@ public sealed partial class StandInServer
             order.HandlingAmount = method.FixedFee > 0 || method.PercentFee > 0
                 ? (int)Math.Round(order.TotalAmount * method.PercentFee / 100 + method.FixedFee, MidpointRounding.AwayFromZero)
                 : null;
-            order.CheckedOutAt = DateTimeOffset.UtcNow;
             return JsonSerializer.SerializeToUtf8Bytes(new { type = method.Payment == "AlipayF2F" ? 0 : 1, data = $"{BaseUrl}pay/{order.TradeNo}" });
         });
         // The provider's page shows what is due; only the test's MarkOrderPaid pays.

@@ -45,7 +45,7 @@ public sealed class PanelCommerceTests(StandIn standIn)
     }
 
     [Fact]
-    public async Task PendingOrderCancelledCheckExpiredAndHistoryListed()
+    public async Task PendingOrderCancelledAndHistoryListed()
     {
         var (client, session, _) = await accounts.SignedInAsync();
         var first = await client.SaveOrderAsync(2, PanelPeriod.Year, session, default);
@@ -55,9 +55,6 @@ public sealed class PanelCommerceTests(StandIn standIn)
 
         var second = await client.SaveOrderAsync(1, PanelPeriod.Quarter, session, default);
         await client.CheckoutAsync(second, (await client.PaymentMethodsAsync(session, default))[1], session, default);
-        // Once the payment window closes the panel no longer checks the unpaid order.
-        Server.ClosePaymentWindow(second);
-        Assert.Equal(PanelErrorKind.CheckExpired, await PanelAccountTests.KindAsync(() => client.OrderStatusAsync(second, session, default)));
         Server.MarkOrderPaid(second);
 
         var history = await client.OrderHistoryAsync(session, default);

@@ -41,7 +41,7 @@ private async Task Poll(PanelClient activeClient, AccountSession activeSession, 
                         return;
                     }
                 }
-                catch (PanelException ex) when (ex.Kind == PanelErrorKind.CheckExpired)
+                catch (PanelException ex) when (ex.Kind == PanelErrorKind.SignInRequired)
                 {
                     Expire(check);
                     return;
@@ -67,8 +67,8 @@ private async Task Poll(PanelClient activeClient, AccountSession activeSession, 
                 wait = TimeSpan.FromSeconds(Math.Min(wait.TotalSeconds + 2, 10));
             }
 
-            // Running out of local time pauses the check. Only the panel's CheckExpired error
-            // marks it Expired.
+            // Running out of local time pauses the check. Only an expired session (the panel's
+            // SignInRequired error) marks it Expired.
             check.Phase = CheckPhase.Paused;
             if (check.Payment?.Kind != PanelCheckoutKind.Wallet)
             {

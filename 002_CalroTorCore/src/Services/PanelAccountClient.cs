@@ -18,8 +18,7 @@ public enum PanelErrorKind
     UnsupportedCheckout,
     Unavailable,
     UntrustedResponse,
-    ResponseTooLarge,
-    CheckExpired
+    ResponseTooLarge
 }
 
 public sealed record PanelPublicConfiguration(
@@ -189,7 +188,6 @@ public sealed partial class PanelException : Exception
         PanelErrorKind.Unavailable => english ? "Can't connect to the network right now. Try again later." : "暂时无法连接网络，请稍后重试。",
         PanelErrorKind.UntrustedResponse => english ? "Couldn't verify the service response. Try again later." : "无法验证服务响应，请稍后重试。",
         PanelErrorKind.ResponseTooLarge => english ? "The service response exceeds the size limit." : "服务响应超过允许大小。",
-        PanelErrorKind.CheckExpired => english ? "The payment time for this order has run out." : "此订单的支付时间已过。",
         _ => english ? "The service couldn't complete the request. Try again later." : "服务暂时无法完成请求，请稍后重试。"
     };
 }

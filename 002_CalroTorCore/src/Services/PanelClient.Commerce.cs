@@ -46,25 +46,9 @@ public sealed partial class PanelClient
     public Task<PanelOrder> OrderDetailsAsync(string orderNumber, AccountSession session, CancellationToken cancellationToken)
         => SendAsync(HttpMethod.Get, User + "order/detail", session, Form(("trade_no", orderNumber)), Order, cancellationToken);
 
-    /// <summary>
-    /// The panel stops answering for an order once its payment window has closed. A refused check
-    /// of an order that is still unpaid is therefore CheckExpired.
-    /// </summary>
-    public async Task<PanelOrderStatus> OrderStatusAsync(string orderNumber, AccountSession session, CancellationToken cancellationToken)
-    {
-        try
-        {
-            return await SendAsync(HttpMethod.Get, User + "order/check", session, Form(("trade_no", orderNumber)),
-                data => Status(data.GetInt32()), cancellationToken).ConfigureAwait(false);
-        }
-        catch (PanelException refused) when (refused.Kind == PanelErrorKind.Rejected)
-        {
-            var order = await OrderDetailsAsync(orderNumber, session, cancellationToken).ConfigureAwait(false);
-            if (order.Status == PanelOrderStatus.Pending)
-                throw new PanelException(PanelErrorKind.CheckExpired, null, null, null, refused);
-            return order.Status;
-        }
-    }
+    public Task<PanelOrderStatus> OrderStatusAsync(string orderNumber, AccountSession session, CancellationToken cancellationToken)
+        => SendAsync(HttpMethod.Get, User + "order/check", session, Form(("trade_no", orderNumber)),
+            data => Status(data.GetInt32()), cancellationToken);
 
     public Task CancelOrderAsync(string orderNumber, AccountSession session, CancellationToken cancellationToken)
         => SendAsync(HttpMethod.Post, User + "order/cancel", session, Form(("trade_no", orderNumber)), cancellationToken);
