@@ -198,7 +198,7 @@ public sealed partial class PanelClient
             : Number(ticket, "reply_status") == 0 ? PanelSupportTicketStatus.Answered
             : PanelSupportTicketStatus.Open;
         return new PanelSupportTicket(Int(ticket, "id"), Text(ticket, "subject") ?? "",
-            status, Time(ticket, "created_at"), Time(ticket, "updated_at")) { IsOpen = !closed };
+            status, Time(ticket, "created_at"), Time(ticket, "updated_at"));
     }
 
     private static IReadOnlyList<T> List<T>(JsonElement array, Func<JsonElement, T> map)

@@ -11,7 +11,7 @@ public sealed record PanelSupportTicket(
     DateTimeOffset? UpdatedAt)
 {
     /// <summary>Indicates whether the ticket is still waiting for user or support action.</summary>
-    public bool IsOpen { get; init; } = Status is PanelSupportTicketStatus.Open or PanelSupportTicketStatus.Replied;
+    public bool IsOpen { get; init; } = Status is PanelSupportTicketStatus.Open or PanelSupportTicketStatus.Replied or PanelSupportTicketStatus.Answered;
 
     /// <summary>Indicates whether the latest reply came from support.</summary>
     public bool LastReplyIsFromSupport { get; init; } = Status == PanelSupportTicketStatus.Answered;
