@@ -592,8 +592,8 @@ internal sealed partial class MainWindow : Window
             var tags = profile.Nodes
                 .Select(node => (
                     node.Name,
-                    Match: exact[node.Name].SingleOrDefault() ??
-                           normalized[NormalizeNode(node.Name)].SingleOrDefault()))
+                    Match: Unambiguous(exact[node.Name]) ??
+                           Unambiguous(normalized[NormalizeNode(node.Name)])))
                 .Where(match => match.Match is not null)
                 .ToDictionary(
                     match => match.Name,
@@ -621,6 +621,9 @@ internal sealed partial class MainWindow : Window
         if (ReferenceEquals(signInNodeRequest, request)) signInNodeRequest = null;
         using (request) await request.CancelAsync();
     }
+
+    // Two or more entries under one name are ambiguous, so none of them matches.
+    private static PanelNode? Unambiguous(IEnumerable<PanelNode> entries) => entries.Count() == 1 ? entries.First() : null;
 
     private static string NormalizeNode(string name) => new string(name.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 

@@ -412,7 +412,7 @@ internal sealed class SupportTicketMonitor : IDisposable
 
     private static bool SameOrigin(Uri first, Uri second)
         => first.IsAbsoluteUri && second.IsAbsoluteUri
-            && string.Equals(first.AbsoluteUri, second.AbsoluteUri, StringComparison.Ordinal);
+            && Uri.Compare(first, second, UriComponents.SchemeAndServer, UriFormat.UriEscaped, StringComparison.OrdinalIgnoreCase) == 0;
 
     private void Expire(Scope active)
     {

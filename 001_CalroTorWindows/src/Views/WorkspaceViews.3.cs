@@ -376,8 +376,8 @@ internal sealed partial class WorkspaceViews : IDisposable
                 feedback.Text = Localize(
                     $"工单 #{ticket.Id} 已提交。",
                     $"Ticket #{ticket.Id} submitted.");
+                SetInProgress(false);
                 rememberClosed();
-                submitting = false;
             }
             catch (OperationCanceledException)
             {
@@ -631,6 +631,11 @@ internal sealed partial class WorkspaceViews : IDisposable
                 validation.Text = Localize(
                     "此工单已关闭，可重新打开或发送回复。",
                     "This ticket is closed. Reopen it or send a reply.");
+            }
+            else
+            {
+                resolve.Content = Localize("关闭工单", "Close Ticket");
+                validation.Text = "";
             }
         }
 
