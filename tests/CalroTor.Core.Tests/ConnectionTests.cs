@@ -11,8 +11,11 @@ namespace CalroTor.Core.Tests;
 
 /// <summary>
 /// The connection jobs through ConnectionManager, with the core stand-in (stubs/CoreStandIn, built
-/// beside the tests) as the proxy core. Nodes a and b are echo listeners; c refuses.
+/// beside the tests) as the proxy core. Nodes a and b are echo listeners; c refuses. It shares
+/// StartToConnectionTests' collection, so their cores never run side by side and
+/// EndsTheConnectionWhenTheCoreExits finds only its own.
 /// </summary>
+[Collection(StandInCollection.Name)]
 public sealed class ConnectionTests : IAsyncLifetime
 {
     internal static readonly string CorePath = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "CoreStandIn.exe" : "CoreStandIn");
@@ -146,6 +149,9 @@ public sealed class ConnectionTests : IAsyncLifetime
         var samples = new List<TrafficRates>();
         manager.Changed += (_, _) => { if (manager.Traffic is { } traffic) lock (samples) samples.Add(traffic); };
         await manager.ToggleAsync();
+        // The core counts the rates from when their stream opens, so nothing is sent before the
+        // first sample.
+        await Until(() => manager.Traffic is not null);
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, manager.ActivePort!.Value);
         var stream = client.GetStream();
