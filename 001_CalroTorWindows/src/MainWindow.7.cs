@@ -132,19 +132,19 @@ internal sealed partial class MainWindow : Window
             // A missing runtime cannot be fixed by retrying, so that case offers the browser
             // instead.
             var button = canRetry
-                ? Ui.Button(Owner.Localize("重试", "Try Again"), async () => await InitializeAsync2())
+                ? Ui.Button(Owner.Localize("重试", "Try Again"), async () => await InitializeAsync())
                 : Ui.Button(Owner.Localize("在浏览器打开", "Open in Browser"), OpenExternal);
             body.Children.Add(Owner.Message(Owner.Localize("无法加载对话", "Couldn't load chat"), detail, button, "\uE8BD"));
         }
 
         internal async void OnRetryClicked()
         {
-            await InitializeAsync2();
+            await InitializeAsync();
         }
 
         internal void OpenExternal() => Owner.OpenBrowser(url, null);
 
-        internal async Task InitializeAsync2()
+        internal async Task InitializeAsync()
         {
             body.Children.Clear();
             body.Children.Add(Owner.Message(Owner.Localize("正在打开客服对话…", "Opening support chat…"), Owner.Localize("请稍候。", "Please wait."), null, "\uE8BD"));
@@ -236,7 +236,7 @@ internal sealed partial class MainWindow : Window
 
         internal async void OnRetryButtonClick(object sender, RoutedEventArgs e)
         {
-            await InitializeAsync2();
+            await InitializeAsync();
         }
 
         internal void OnHostClosed(object? sender, EventArgs e)

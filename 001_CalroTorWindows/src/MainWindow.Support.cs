@@ -63,7 +63,7 @@ internal sealed partial class MainWindow : Window
         window.Closed += (_, _) => chatWindow = null;
         chatWindow = window;
         window.Show();
-        _ = chat.InitializeAsync2();
+        _ = chat.InitializeAsync();
     }
 
     /// <summary>

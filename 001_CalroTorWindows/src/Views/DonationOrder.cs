@@ -20,46 +20,46 @@ namespace CalroTor.Windows.Views
     {
         // The panel is rebuilt from state on every call, so both containers are emptied first.
         root.Children.Clear(); actions.Children.Clear();
-        if (order != null) Add(root, Card(Owner6.OrderSummary(order, CurrentStatus()), 16), 10);
-        else if (plan != null) Add(root, Card(Owner6.PlanSummary(plan, amount, period), 16), 10);
+        if (order != null) Add(root, Card(Host.OrderSummary(order, CurrentStatus()), 16), 10);
+        else if (plan != null) Add(root, Card(Host.PlanSummary(plan, amount, period), 16), 10);
         var buttons = new List<UIElement>();
         // An expired session takes precedence over every order state.
         if (sessionExpired || check?.Phase == CheckPhase.Expired)
         {
-            Add(root, CheckoutHint("\uE946", Owner6.Localize("登录已过期，请重新登录。", "Your session expired. Sign in again.")), 10);
-            buttons.Add(CommerceAction(Owner6.SignInButton(window!), "\uE77B"));
+            Add(root, CheckoutHint("\uE946", Host.Localize("登录已过期，请重新登录。", "Your session expired. Sign in again.")), 10);
+            buttons.Add(CommerceAction(Host.SignInButton(window!), "\uE77B"));
         }
         else if (orderNumber == null && plan != null)
         {
-            Add(root, CheckoutHint(orderBlock == null ? "\uE946" : "\uE916", orderBlock ?? Owner6.Localize("创建订单时，会优先使用账户余额抵扣。", "Your account balance is applied first when you create an order.")), 10);
+            Add(root, CheckoutHint(orderBlock == null ? "\uE946" : "\uE916", orderBlock ?? Host.Localize("创建订单时，会优先使用账户余额抵扣。", "Your account balance is applied first when you create an order.")), 10);
             if (orderBlock == null) buttons.Add(CommerceAction(ActionButton(
-                uncertainCreation ? Owner6.Localize("重新查询订单", "Check for Order") : Owner6.Localize("创建订单", "Create Order"),
+                uncertainCreation ? Host.Localize("重新查询订单", "Check for Order") : Host.Localize("创建订单", "Create Order"),
                 CreateOrder, true), uncertainCreation ? "\uE72C" : "\uE710"));
-            else buttons.Add(CommerceAction(ButtonFor(Owner6.Localize("查看订单记录", "View Order History"), CloseForHistory, true), "\uE8A5"));
+            else buttons.Add(CommerceAction(ButtonFor(Host.Localize("查看订单记录", "View Order History"), CloseForHistory, true), "\uE8A5"));
         }
-        else if (order == null || !orderVerified) buttons.Add(CommerceAction(ActionButton(Owner6.Localize("重新读取订单", "Reload Order"), ReloadOrder, true), "\uE72C"));
+        else if (order == null || !orderVerified) buttons.Add(CommerceAction(ActionButton(Host.Localize("重新读取订单", "Reload Order"), ReloadOrder, true), "\uE72C"));
         else if (CurrentStatus() == PanelOrderStatus.Pending)
         {
             if (check?.Payment is { Url: var url } payment)
             {
-                Add(root, CheckoutHint("\uE946", payment.Kind == PanelCheckoutKind.Assisted ? Owner6.Localize("支付已提交，正在确认订单。", "Payment submitted. Confirming the order.") : Owner6.Localize("请在支付页面完成付款。", "Complete your payment on the payment page.")), 10);
-                if (url != null) buttons.Add(CommerceAction(ButtonFor(Owner6.Localize("重新打开支付页面", "Reopen Payment Page"), () => OpenUrl2(url), true), "\uE8A7"));
-                buttons.Add(CommerceAction(ActionButton(Owner6.Localize("刷新状态", "Refresh Status"), ReloadOrder), "\uE72C"));
+                Add(root, CheckoutHint("\uE946", payment.Kind == PanelCheckoutKind.Assisted ? Host.Localize("支付已提交，正在确认订单。", "Payment submitted. Confirming the order.") : Host.Localize("请在支付页面完成付款。", "Complete your payment on the payment page.")), 10);
+                if (url != null) buttons.Add(CommerceAction(ButtonFor(Host.Localize("重新打开支付页面", "Reopen Payment Page"), () => OpenUrl2(url), true), "\uE8A7"));
+                buttons.Add(CommerceAction(ActionButton(Host.Localize("刷新状态", "Refresh Status"), ReloadOrder), "\uE72C"));
             }
             else if (needsPaymentReview)
             {
-                Add(root, CheckoutHint("\uE946", Owner6.Localize("请先确认上次订单请求的结果。", "Check the result of the previous order request first.")), 10);
-                buttons.Add(CommerceAction(ActionButton(Owner6.Localize("查询订单状态", "Check Order Status"), ReloadOrder, true), "\uE72C"));
-                buttons.Add(CommerceAction(ButtonFor(Owner6.Localize("前往账户网站", "Open Account Website"), OpenWebsite, false), "\uE8A7"));
+                Add(root, CheckoutHint("\uE946", Host.Localize("请先确认上次订单请求的结果。", "Check the result of the previous order request first.")), 10);
+                buttons.Add(CommerceAction(ActionButton(Host.Localize("查询订单状态", "Check Order Status"), ReloadOrder, true), "\uE72C"));
+                buttons.Add(CommerceAction(ButtonFor(Host.Localize("前往账户网站", "Open Account Website"), OpenWebsite, false), "\uE8A7"));
             }
-            else if (order.AmountDue <= 0) buttons.Add(CommerceAction(ActionButton(Owner6.Localize("完成订单", "Complete Order"), PreparePayment, true), "\uE73E"));
+            else if (order.AmountDue <= 0) buttons.Add(CommerceAction(ActionButton(Host.Localize("完成订单", "Complete Order"), PreparePayment, true), "\uE73E"));
             else if (methods.Count > 0)
             {
                 // methods is non-empty here, so methods[0] is a valid default.
                 var methodPicker = Choice(methods.Select(method => (method.Name, method)), selectedMethod ?? methods[0]);
-                AutomationProperties.SetName(methodPicker, Owner6.Localize("支付方式", "Payment method"));
+                AutomationProperties.SetName(methodPicker, Host.Localize("支付方式", "Payment method"));
                 var fee = Note("");
-                Add(root, Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8C7", Owner6.Localize("支付方式", "Payment method")), methodPicker, fee), 16), 10);
+                Add(root, Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8C7", Host.Localize("支付方式", "Payment method")), methodPicker, fee), 16), 10);
                 // Writes the picker's choice back to selectedMethod and shows fee plus amount due,
                 // e.g. 100 due with a fee of 2 shows a total of 102.
                 void update()
@@ -67,22 +67,22 @@ namespace CalroTor.Windows.Views
                     selectedMethod = SelectedRef<PanelPaymentMethod>(methodPicker);
                     if (selectedMethod == null) { fee.Text = ""; return; }
                     var methodFee = MethodFee(selectedMethod, order.AmountDue);
-                    var total = Owner6.Money(order.AmountDue + methodFee);
-                    fee.Text = Owner6.Localize($"支付手续费 {Owner6.Money(methodFee)} · 合计 {total}", $"Fee {Owner6.Money(methodFee)} · Total {total}");
+                    var total = Host.Money(order.AmountDue + methodFee);
+                    fee.Text = Host.Localize($"支付手续费 {Host.Money(methodFee)} · 合计 {total}", $"Fee {Host.Money(methodFee)} · Total {total}");
                 }
                 methodPicker.SelectionChanged += (_, _) => update();
                 // Runs once now so the fee line matches the initial selection before any change
                 // event.
                 update();
-                buttons.Add(CommerceAction(ActionButton(Owner6.Localize("继续支付", "Continue to Payment"), PreparePayment, true), "\uE8C7"));
+                buttons.Add(CommerceAction(ActionButton(Host.Localize("继续支付", "Continue to Payment"), PreparePayment, true), "\uE8C7"));
             }
-            else buttons.Add(CommerceAction(ActionButton(Owner6.Localize("加载支付方式", "Load Payment Methods"), ReloadOrder, true), "\uE72C"));
+            else buttons.Add(CommerceAction(ActionButton(Host.Localize("加载支付方式", "Load Payment Methods"), ReloadOrder, true), "\uE72C"));
             // Inserted at index 0 so Cancel comes first in the button row.
-            if (CanCancelPending(PanelOrderStatus.Pending, check)) buttons.Insert(0, CommerceAction(ActionButton(Owner6.Localize("取消订单", "Cancel Order"), CancelPendingOrder), "\uE711"));
+            if (CanCancelPending(PanelOrderStatus.Pending, check)) buttons.Insert(0, CommerceAction(ActionButton(Host.Localize("取消订单", "Cancel Order"), CancelPendingOrder), "\uE711"));
         }
-        else if (CurrentStatus() is PanelOrderStatus.Expired or PanelOrderStatus.PaymentFailed) buttons.Add(CommerceAction(ActionButton(Owner6.Localize("刷新状态", "Refresh Status"), ReloadOrder, true), "\uE72C"));
-        if (check?.Phase == CheckPhase.Checking) Add(root, CommerceDetail("\uE916", Owner6.Localize("正在查询支付状态…", "Checking payment status…"), false), 10);
-        if (check?.Phase == CheckPhase.Paused) Add(root, CommerceDetail("\uE916", Owner6.Localize("已暂停自动查询，可手动刷新。", "Automatic checking paused. You can refresh manually.")), 10);
+        else if (CurrentStatus() is PanelOrderStatus.Expired or PanelOrderStatus.PaymentFailed) buttons.Add(CommerceAction(ActionButton(Host.Localize("刷新状态", "Refresh Status"), ReloadOrder, true), "\uE72C"));
+        if (check?.Phase == CheckPhase.Checking) Add(root, CommerceDetail("\uE916", Host.Localize("正在查询支付状态…", "Checking payment status…"), false), 10);
+        if (check?.Phase == CheckPhase.Paused) Add(root, CommerceDetail("\uE916", Host.Localize("已暂停自动查询，可手动刷新。", "Automatic checking paused. You can refresh manually.")), 10);
         // The action area stays visible with no buttons while feedback is showing.
         actions.IsEnabled = !busy; actions.Visibility = buttons.Count > 0 || feedback.Visibility == Visibility.Visible ? Visibility.Visible : Visibility.Collapsed;
         // The divider is added only with buttons. Feedback is always added.
@@ -117,7 +117,7 @@ namespace CalroTor.Windows.Views
         Report(feedback, progress);
         try
         {
-            Owner6.ConfirmScope(activeClient, activeSession, token);
+            Host.ConfirmScope(activeClient, activeSession, token);
             await request();
             // Clears feedback only if it still shows this progress text, so a message the request
             // reported itself stays visible.
@@ -127,14 +127,14 @@ namespace CalroTor.Windows.Views
         catch (OperationCanceledException)
         {
             sessionExpired = true;
-            Report(feedback, Owner6.Localize("登录状态已更改，请重新登录。", "Your sign-in changed. Sign in again."), true);
+            Report(feedback, Host.Localize("登录状态已更改，请重新登录。", "Your sign-in changed. Sign in again."), true);
         }
         catch (PanelException ex) when (ex.Kind == PanelErrorKind.SignInRequired)
         {
             sessionExpired = true; if (!token.IsCancellationRequested && check != null) Expire(check);
-            if (!token.IsCancellationRequested) Report(feedback, Owner6.ApiMessage(ex), true);
+            if (!token.IsCancellationRequested) Report(feedback, Host.ApiMessage(ex), true);
         }
-        catch (Exception ex) { if (!token.IsCancellationRequested) Report(feedback, Owner6.ApiMessage(ex), true); }
+        catch (Exception ex) { if (!token.IsCancellationRequested) Report(feedback, Host.ApiMessage(ex), true); }
         finally { busy = false; root.IsEnabled = true; if (!closing && !token.IsCancellationRequested) RefreshPanel(); }
     }
 
@@ -145,21 +145,21 @@ namespace CalroTor.Windows.Views
             var loaded = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);
             // Each await is followed by a scope check, so data loaded under an older session is
             // never applied to the panel.
-            Owner6.ConfirmScope(activeClient, activeSession, token);
+            Host.ConfirmScope(activeClient, activeSession, token);
             order = loaded;
             orderVerified = true;
-            var orderCheck = Owner6.GetCheck(orderNumber, activeSession, loaded.Status);
+            var orderCheck = Host.GetCheck(orderNumber, activeSession, loaded.Status);
             SetCheck(orderCheck);
-            await Owner6.RecordStatus(orderCheck, loaded.Status, orderCheck.Payment != null || orderCheck.Phase == CheckPhase.Checking);
-            if (orderCheck.Status == PanelOrderStatus.PaymentFailed || (orderCheck.Status == PanelOrderStatus.Pending && orderCheck.Payment != null)) Owner6.StartCheck(activeClient, activeSession, orderNumber, orderCheck);
+            await Host.RecordStatus(orderCheck, loaded.Status, orderCheck.Payment != null || orderCheck.Phase == CheckPhase.Checking);
+            if (orderCheck.Status == PanelOrderStatus.PaymentFailed || (orderCheck.Status == PanelOrderStatus.Pending && orderCheck.Payment != null)) Host.StartCheck(activeClient, activeSession, orderNumber, orderCheck);
             if (orderCheck.Status == PanelOrderStatus.Pending && loaded.AmountDue > 0 && orderCheck.Payment == null)
             {
                 methods = await activeClient.PaymentMethodsAsync(activeSession, token);
-                Owner6.ConfirmScope(activeClient, activeSession, token);
+                Host.ConfirmScope(activeClient, activeSession, token);
                 // Keeps the previous choice when its Id is still offered, otherwise takes the
                 // first method. An empty list leaves it null.
                 selectedMethod = methods.FirstOrDefault(method => method.Id == selectedMethod?.Id) ?? methods.FirstOrDefault();
-                if (selectedMethod == null) Report(feedback, Owner6.Localize("暂无可用的支付方式。", "No payment methods are currently available."));
+                if (selectedMethod == null) Report(feedback, Host.Localize("暂无可用的支付方式。", "No payment methods are currently available."));
             }
         }
     }
@@ -171,7 +171,7 @@ namespace CalroTor.Windows.Views
 
     internal Task ReloadOrder()
     {
-        return RunBusyRequest(Owner6.Localize("正在读取订单…", "Loading order…"), ReloadAndClearReview);
+        return RunBusyRequest(Host.Localize("正在读取订单…", "Loading order…"), ReloadAndClearReview);
     }
 
     internal async Task ReloadAndClearReview()
@@ -183,7 +183,7 @@ namespace CalroTor.Windows.Views
 
     internal Task CreateOrder()
     {
-        return RunBusyRequest(Owner6.Localize("正在创建订单…", "Creating order…"), CreateOrderAsync);
+        return RunBusyRequest(Host.Localize("正在创建订单…", "Creating order…"), CreateOrderAsync);
     }
 
     /// <summary>
@@ -196,16 +196,16 @@ namespace CalroTor.Windows.Views
         if (uncertainCreation)
         {
             var open = await activeClient.PendingOrdersAsync(activeSession, token);
-            Owner6.ConfirmScope(activeClient, activeSession, token);
+            Host.ConfirmScope(activeClient, activeSession, token);
             orderNumber = open.MaxBy(item => item.CreatedAt)?.OrderNumber!;
         }
         if (orderNumber == null)
         {
             uncertainCreation = true;
             try { orderNumber = await activeClient.SaveOrderAsync(plan.Id, period!.Value, activeSession, token); }
-            catch (PanelException ex) when (!OpacutoryGate.OutcomeUncertain(ex))
+            catch (PanelException ex) when (!SupportTicketGate.OutcomeUncertain(ex))
             { uncertainCreation = false; throw; }
-            Owner6.ConfirmScope(activeClient, activeSession, token);
+            Host.ConfirmScope(activeClient, activeSession, token);
         }
         uncertainCreation = false;
         await LoadOrderAsync();
@@ -213,7 +213,7 @@ namespace CalroTor.Windows.Views
 
     internal Task PreparePayment()
     {
-        return RunBusyRequest(Owner6.Localize("正在准备支付…", "Preparing payment…"), PreparePaymentAsync);
+        return RunBusyRequest(Host.Localize("正在准备支付…", "Preparing payment…"), PreparePaymentAsync);
     }
 
     internal async Task PreparePaymentAsync()
@@ -231,13 +231,13 @@ namespace CalroTor.Windows.Views
         { checkout = new PanelCheckout(PanelCheckoutKind.Web, activeClient.WebsiteUrl); }
         // Checked again after the await so a result for a replaced session or client is never
         // stored.
-        Owner6.ConfirmScope(activeClient, activeSession, token);
-        var orderCheck = Owner6.GetCheck(order.OrderNumber, activeSession, order.Status);
+        Host.ConfirmScope(activeClient, activeSession, token);
+        var orderCheck = Host.GetCheck(order.OrderNumber, activeSession, order.Status);
         SetCheck(orderCheck);
         orderCheck.Payment = checkout;
         needsPaymentReview = false;
         if (checkout.Url != null) OpenUrl2(checkout.Url);
-        Owner6.StartCheck(activeClient, activeSession, order.OrderNumber, orderCheck);
+        Host.StartCheck(activeClient, activeSession, order.OrderNumber, orderCheck);
     }
 
     internal async Task CancelPendingOrder()
@@ -246,7 +246,7 @@ namespace CalroTor.Windows.Views
         var state = new CancelCheckState { Context = this };
         state.activeOrder = order;
         state.cancelled = false;
-        await RunBusyRequest(Owner6.Localize("正在核对订单状态…", "Checking order status…"), state.RunCancelAsync);
+        await RunBusyRequest(Host.Localize("正在核对订单状态…", "Checking order status…"), state.RunCancelAsync);
         // The window closes only after the busy request has finished and reported a completed
         // cancellation.
         if (state.cancelled && !closing) window!.Close();

@@ -17,50 +17,50 @@ internal sealed partial class WorkspaceViews : IDisposable {
   /// <summary>
   /// The support page: the chat card the window builds, then the ticket history.
   /// </summary>
-  public FrameworkElement Support(Func<FrameworkElement> chatCard) => Page(new PageContext { Owner2 = this, chatCard = chatCard }.RenderAsync);
+  public FrameworkElement Support(Func<FrameworkElement> chatCard) => Page(new PageContext { Host = this, chatCard = chatCard }.RenderAsync);
   private sealed class PageContext {
     public Func<FrameworkElement>? chatCard;
-    public WorkspaceViews Owner2 = null!;
+    public WorkspaceViews Host = null!;
     internal async Task RenderAsync(StackPanel root, CancellationToken token) {
       var panel = new TicketPanel { Parent = this, root = root, token = token };
       panel.root.Children.Clear();
       panel.root.Children.Add(chatCard!());
-      var heading = Owner2.Localize("工单", "Support Tickets");
+      var heading = Host.Localize("工单", "Support Tickets");
       // Without a client there is nothing to list. Try Again is offered only when
       // refreshConfiguration exists.
-      if (Owner2.clientProvider() is null) {
-        var retryTickets = Owner2.refreshConfiguration is null ? null : CommerceAction(ActionButton(Owner2.Localize("重试", "Try Again"), Owner2.refreshConfiguration, false), "\uE72C");
-        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, Owner2.Localize("工单服务暂时不可用。", "Support tickets are temporarily unavailable."), retryTickets), 20), 14);
+      if (Host.clientProvider() is null) {
+        var retryTickets = Host.refreshConfiguration is null ? null : CommerceAction(ActionButton(Host.Localize("重试", "Try Again"), Host.refreshConfiguration, false), "\uE72C");
+        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, Host.Localize("工单服务暂时不可用。", "Support tickets are temporarily unavailable."), retryTickets), 20), 14);
         return;
       }
-      if (Owner2.CurrentAccount() is not { } account) {
-        var signInTickets = CommerceAction(Owner2.SignInButton(), "\uE77B");
-        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, Owner2.Localize("登录后可提交工单并查看客服回复。", "Sign in to submit tickets and view replies."), signInTickets), 20), 14);
+      if (Host.CurrentAccount() is not { } account) {
+        var signInTickets = CommerceAction(Host.SignInButton(), "\uE77B");
+        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, Host.Localize("登录后可提交工单并查看客服回复。", "Sign in to submit tickets and view replies."), signInTickets), 20), 14);
         return;
       }
       panel.account = account;
       panel.history = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch };
       panel.feedback = Feedback();
-      panel.loading = Ui.Gap(LoadingView.CreateContent(Owner2.Localize("正在加载工单…", "Loading support tickets…")), 16, 0, 0, 12);
-      panel.empty = Ui.Card(Note(Owner2.Localize("暂无工单记录。", "No tickets yet.")), 14, "SurfaceAltBrush");
-      panel.signInAgain = CommerceAction(Owner2.SignInButton(), "\uE77B");
+      panel.loading = Ui.Gap(LoadingView.CreateContent(Host.Localize("正在加载工单…", "Loading support tickets…")), 16, 0, 0, 12);
+      panel.empty = Ui.Card(Note(Host.Localize("暂无工单记录。", "No tickets yet.")), 14, "SurfaceAltBrush");
+      panel.signInAgain = CommerceAction(Host.SignInButton(), "\uE77B");
       panel.signInAgain.HorizontalAlignment = HorizontalAlignment.Left;
       panel.rows = new StackPanel();
       panel.rowsCard = Ui.Card(panel.rows, 3, "SurfaceAltBrush");
       panel.rowsById = new Dictionary<int, SupportTicketHistoryRow>();
       panel.displayedTickets = null;
       panel.order = [];
-      panel.refresh = CommerceAction(MakeButton(Owner2.Localize("刷新", "Refresh"), false), "\uE72C");
-      panel.submit = CommerceAction(MakeButton(Owner2.Localize("新建工单", "New Ticket"), true), "\uE710");
+      panel.refresh = CommerceAction(MakeButton(Host.Localize("刷新", "Refresh"), false), "\uE72C");
+      panel.submit = CommerceAction(MakeButton(Host.Localize("新建工单", "New Ticket"), true), "\uE710");
       panel.refresh.Click += panel.OnRefreshClicked;
       panel.submit.Click += panel.OnSubmitClicked;
       var buttons = Ui.Row(panel.refresh, Ui.Gap(panel.submit, 0, 8, 0, 0));
       Add(panel.root, Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, null, buttons), panel.feedback, panel.history), 20), 14);
       // Subscribes before the first UpdateState so a change raised in between is not missed.
-      Owner2.supportTicketMonitor.Changed += panel.UpdateState;
+      Host.supportTicketMonitor.Changed += panel.UpdateState;
       try {
         panel.UpdateState();
-        if (Owner2.supportTicketMonitor.State is SupportTicketLoadState.Idle or SupportTicketLoadState.Failed)
+        if (Host.supportTicketMonitor.State is SupportTicketLoadState.Idle or SupportTicketLoadState.Failed)
           await panel.RefreshTicketsAsync().WaitAsync(panel.token);
         // Keeps this method running until the token is cancelled, so the finally block removes the
         // Changed handler only when the page goes away. Without this wait, the handler would be
@@ -68,7 +68,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
         await Task.Delay(-1, panel.token);
       }
       finally {
-        Owner2.supportTicketMonitor.Changed -= panel.UpdateState;
+        Host.supportTicketMonitor.Changed -= panel.UpdateState;
       }
     }
   }
@@ -95,38 +95,38 @@ internal sealed partial class WorkspaceViews : IDisposable {
     /// </summary>
     internal async void OnRefreshClicked(object e, RoutedEventArgs p) => await RefreshTicketsAsync(false);
     internal async void OnSubmitClicked(object e, RoutedEventArgs p) {
-      if (CurrentAccountIfUnchanged() is not { } current || !Parent.Owner2.ShowNewSupportTicket(Owner(root), current.Item1, current.Item2, token)) return;
+      if (CurrentAccountIfUnchanged() is not { } current || !Parent.Host.ShowNewSupportTicket(Owner(root), current.Item1, current.Item2, token)) return;
       await RefreshTicketsAsync(true);
     }
     /// <summary>
     /// Returns null once the page is cancelled or the signed-in session or gateway differs from the
     /// one this page was built for. Every action checks this first.
     /// </summary>
-    internal (PanelClient, AccountSession)? CurrentAccountIfUnchanged() => !token.IsCancellationRequested && Parent.Owner2.CurrentAccount() is { } current && current.Item2 == account.Session && current.Item1.GatewayOrigin == account.Client.GatewayOrigin ? current : null;
-    internal Task RefreshTicketsAsync(bool afterChange = false) => CurrentAccountIfUnchanged() is null ? Task.CompletedTask : !afterChange ? Parent.Owner2.supportTicketMonitor.RefreshAsync() : Parent.Owner2.supportTicketMonitor.RefreshAfterChangeAsync();
+    internal (PanelClient, AccountSession)? CurrentAccountIfUnchanged() => !token.IsCancellationRequested && Parent.Host.CurrentAccount() is { } current && current.Item2 == account.Session && current.Item1.GatewayOrigin == account.Client.GatewayOrigin ? current : null;
+    internal Task RefreshTicketsAsync(bool afterChange = false) => CurrentAccountIfUnchanged() is null ? Task.CompletedTask : !afterChange ? Parent.Host.supportTicketMonitor.RefreshAsync() : Parent.Host.supportTicketMonitor.RefreshAfterChangeAsync();
     internal void UpdateState() {
       if (token.IsCancellationRequested) return;
       // Changed may be raised off the UI thread, so the update is re-posted to the dispatcher.
       if (!root.Dispatcher.CheckAccess()) { root.Dispatcher.InvokeAsync(UpdateState); return; }
       // After a sign-in change, both buttons stay disabled until the page is opened again.
-      if (CurrentAccountIfUnchanged() is null) { refresh.IsEnabled = submit.IsEnabled = false; ShowContent(null, Parent.Owner2.Localize("登录状态已更改，请重新打开此页面。", "Your sign-in changed. Open this page again.")); return; }
-      var state = Parent.Owner2.supportTicketMonitor.State;
-      refresh.IsEnabled = !Parent.Owner2.supportTicketMonitor.IsRefreshing;
+      if (CurrentAccountIfUnchanged() is null) { refresh.IsEnabled = submit.IsEnabled = false; ShowContent(null, Parent.Host.Localize("登录状态已更改，请重新打开此页面。", "Your sign-in changed. Open this page again.")); return; }
+      var state = Parent.Host.supportTicketMonitor.State;
+      refresh.IsEnabled = !Parent.Host.supportTicketMonitor.IsRefreshing;
       // New tickets are allowed once the list has loaded, or after a failure when no refresh is
       // running.
       submit.IsEnabled = state == SupportTicketLoadState.Loaded || state == SupportTicketLoadState.Failed && refresh.IsEnabled;
       switch (state) {
         case SupportTicketLoadState.Loaded:
-          UpdateUnreadMarkers(Parent.Owner2.supportTicketMonitor.Tickets);
+          UpdateUnreadMarkers(Parent.Host.supportTicketMonitor.Tickets);
           // order is read after UpdateUnreadMarkers has synced the rows, so it reflects the
           // current list.
-          ShowContent(order.Length == 0 ? empty : rowsCard, Parent.Owner2.supportTicketMonitor.LastRefreshFailed ? Parent.Owner2.Localize("暂时无法刷新工单记录，正在显示上次结果。", "Couldn't refresh support tickets. Showing the last results.") : null);
+          ShowContent(order.Length == 0 ? empty : rowsCard, Parent.Host.supportTicketMonitor.LastRefreshFailed ? Parent.Host.Localize("暂时无法刷新工单记录，正在显示上次结果。", "Couldn't refresh support tickets. Showing the last results.") : null);
           break;
         case SupportTicketLoadState.Expired:
-          ShowContent(signInAgain, Parent.Owner2.Localize("登录已过期，请重新登录。", "Your session expired. Sign in again."));
+          ShowContent(signInAgain, Parent.Host.Localize("登录已过期，请重新登录。", "Your session expired. Sign in again."));
           break;
-        case SupportTicketLoadState.Failed when !Parent.Owner2.supportTicketMonitor.IsRefreshing:
-          ShowContent(null, Parent.Owner2.Localize("暂时无法加载工单记录，请刷新重试。", "Couldn't load support tickets. Choose Refresh to try again."));
+        case SupportTicketLoadState.Failed when !Parent.Host.supportTicketMonitor.IsRefreshing:
+          ShowContent(null, Parent.Host.Localize("暂时无法加载工单记录，请刷新重试。", "Couldn't load support tickets. Choose Refresh to try again."));
           break;
         default:
           ShowContent(loading, null);
@@ -142,13 +142,13 @@ internal sealed partial class WorkspaceViews : IDisposable {
       // are checked on every update.
       if (!ReferenceEquals(displayedTickets, tickets)) { SyncRows(tickets); displayedTickets = tickets; }
       foreach (var (id, row) in rowsById) {
-        var unread = Parent.Owner2.supportTicketMonitor.IsUnread(id);
+        var unread = Parent.Host.supportTicketMonitor.IsUnread(id);
         var dot = unread ? Visibility.Visible : Visibility.Collapsed;
         // The automation status changes only together with the dot, so unchanged rows are left
         // alone.
         if (row.Dot.Visibility != dot) {
           row.Dot.Visibility = dot;
-          AutomationProperties.SetItemStatus(row.Button, unread ? Parent.Owner2.Localize("有未读回复", "Unread reply") : "");
+          AutomationProperties.SetItemStatus(row.Button, unread ? Parent.Host.Localize("有未读回复", "Unread reply") : "");
         }
       }
     }
@@ -159,7 +159,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
         // The click handler captures the id, not the row. OpenTicketAsync looks the row up again,
         // so a click on a ticket that has since been removed does nothing.
         if (!rowsById.TryGetValue(id, out var row)) { row = WorkspaceViews.SupportTicketRow(() => _ = OpenTicketAsync(id)); rowsById.Add(id, row); }
-        Parent.Owner2.UpdateSupportTicketRow(row, ticket);
+        Parent.Host.UpdateSupportTicketRow(row, ticket);
       }
       // With the same ids in the same order, the existing children and keyboard focus stay as they
       // are.
@@ -183,7 +183,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
       var changed = false;
       // changed is read right after this call returns, so only a callback that has already run by
       // then triggers a refresh.
-      Parent.Owner2.ShowSupportTicket(Owner(root), current.Item1, current.Item2, ticket, token, () => changed = true);
+      Parent.Host.ShowSupportTicket(Owner(root), current.Item1, current.Item2, ticket, token, () => changed = true);
       if (changed) await RefreshTicketsAsync(true);
     }
   }

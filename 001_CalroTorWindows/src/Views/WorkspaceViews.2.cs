@@ -475,7 +475,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     }
     public FrameworkElement Invitations() => Page(async (root, token) =>
     {
-        InvitationLoad load = new() { Owner17 = this, token = token, root = root };
+        InvitationLoad load = new() { Host = this, token = token, root = root };
         await load.RenderInviteAsync(null);
     });
     /// <summary>

@@ -300,7 +300,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             SetInProgress(false);
             rememberClosed();
             history.IsEnabled = false;
-            OpacutoryGate? gate = null;
+            SupportTicketGate? gate = null;
             try { gate = ConfirmScope(activeClient, activeSession, pageToken); }
             catch (OperationCanceledException) { gate = null; }
             if (gate != null && await gate.ClearAccountAsync(
@@ -359,7 +359,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             SetInProgress(true);
             try
             {
-                OpacutoryGate gate;
+                SupportTicketGate gate;
                 try
                 {
                     gate = ConfirmScope(activeClient, activeSession, token);
@@ -582,7 +582,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             loadFeedback.Foreground = Ui.Brush("ErrorBrush");
             try
             {
-                OpacutoryGate gate;
+                SupportTicketGate gate;
                 try { gate = ConfirmScope(activeClient, activeSession, token); }
                 catch (OperationCanceledException)
                 {
@@ -663,7 +663,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             SetWriting(true);
             try
             {
-                OpacutoryGate gate;
+                SupportTicketGate gate;
                 try { gate = ConfirmScope(activeClient, activeSession, token); }
                 catch (OperationCanceledException)
                 {
@@ -715,7 +715,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             SetWriting(true);
             try
             {
-                OpacutoryGate gate;
+                SupportTicketGate gate;
                 try { gate = ConfirmScope(activeClient, activeSession, token); }
                 catch (OperationCanceledException)
                 {

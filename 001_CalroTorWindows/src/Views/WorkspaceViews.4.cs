@@ -28,7 +28,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         private Button button;
         private TextBlock rowSubject;
         private TextBlock rowSubtitle;
-        private ContentControl badge2;
+        private ContentControl rowBadge;
         private System.Windows.FrameworkElement rowDot;
         /// <summary>
         /// The last ticket rendered into the row. Null until the first update, which forces a full
@@ -41,7 +41,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             button = Button;
             rowSubject = Subject;
             rowSubtitle = Subtitle;
-            badge2 = Badge;
+            rowBadge = Badge;
             rowDot = Dot;
         }
 
@@ -51,7 +51,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         public TextBlock Subtitle { get => rowSubtitle; init => rowSubtitle = value; }
 
-        public ContentControl Badge { get => badge2; init => badge2 = value; }
+        public ContentControl Badge { get => rowBadge; init => rowBadge = value; }
 
         public System.Windows.FrameworkElement Dot { get => rowDot; init => rowDot = value; }
 

@@ -135,65 +135,65 @@ internal sealed partial class WorkspaceViews : IDisposable
 
     private sealed class InvitationLoad
     {
-        public WorkspaceViews Owner17 = null!;
+        public WorkspaceViews Host = null!;
         public CancellationToken token;
         public StackPanel root = null!;
 
         internal async Task RenderInviteAsync(string? result)
         {
             if (token.IsCancellationRequested) return;
-            (PanelClient Client, AccountSession Session)? current = Owner17.CurrentAccount();
-            if (current is null) { Owner17.MissingAccount(root, Owner17.Localize("登录后可获取邀请码并查看佣金。", "Sign in to get an invite code and see your commission.")); return; }
-            await Owner17.ShowLoad(root, token, Owner17.Localize("正在加载邀请信息…", "Loading invitations…"), async () =>
+            (PanelClient Client, AccountSession Session)? current = Host.CurrentAccount();
+            if (current is null) { Host.MissingAccount(root, Host.Localize("登录后可获取邀请码并查看佣金。", "Sign in to get an invite code and see your commission.")); return; }
+            await Host.ShowLoad(root, token, Host.Localize("正在加载邀请信息…", "Loading invitations…"), async () =>
             {
                 PanelInviteOverview overview = await current.Value.Client.InviteOverviewAsync(current.Value.Session, token);
                 // Confirms the same client and session are still current after the await, before the
                 // panel is redrawn.
-                Owner17.ConfirmScope(current.Value.Client, current.Value.Session, token);
+                Host.ConfirmScope(current.Value.Client, current.Value.Session, token);
                 root.Children.Clear();
                 TextBlock feedback = Feedback();
                 Report(feedback, result);
                 PanelInviteStatistics statistics = overview.Statistics;
                 // Falls back to CNY when the overview has no commission options.
                 string currency = overview.CommissionOptions?.CurrencyCode ?? "CNY";
-                Button transfer = ActionButton(Owner17.Localize("佣金划转", "Transfer Commission"), async () =>
+                Button transfer = ActionButton(Host.Localize("佣金划转", "Transfer Commission"), async () =>
                 {
                     // Uses the statistics captured when the panel loaded. Only a positive available
                     // amount opens the dialog.
                     if (statistics.AvailableCommissionCents is not > 0m) return;
                     // The invite page reloads only when the dialog reports a completed action.
-                    if (Owner17.ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, false))
+                    if (Host.ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, false))
                         await RenderInviteAsync(null);
                 }, false);
-                Button withdraw = ActionButton(Owner17.Localize("佣金提现", "Withdraw Commission"), async () =>
+                Button withdraw = ActionButton(Host.Localize("佣金提现", "Withdraw Commission"), async () =>
                 {
                     if (statistics.AvailableCommissionCents is not > 0m) return;
-                    if (Owner17.ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, true))
+                    if (Host.ShowCommission(Owner(root), current.Value.Client, current.Value.Session, statistics.AvailableCommissionCents.Value, true))
                         await RenderInviteAsync(null);
                 }, false);
                 transfer.IsEnabled = statistics.AvailableCommissionCents is > 0m; withdraw.IsEnabled = transfer.IsEnabled;
-                Button generate = ActionButton(Owner17.Localize("生成邀请码", "Generate Code"), async () =>
+                Button generate = ActionButton(Host.Localize("生成邀请码", "Generate Code"), async () =>
                 {
                     // The whole page stays disabled until generation finishes. On success the page is
                     // rebuilt, and on failure it is re-enabled with the error shown.
-                    root.IsEnabled = false; Report(feedback, Owner17.Localize("正在生成…", "Generating…"));
+                    root.IsEnabled = false; Report(feedback, Host.Localize("正在生成…", "Generating…"));
                     try
                     {
-                        Owner17.ConfirmScope(current.Value.Client, current.Value.Session, token);
+                        Host.ConfirmScope(current.Value.Client, current.Value.Session, token);
                         await current.Value.Client.CreateInviteCodeAsync(current.Value.Session, token);
-                        Owner17.ConfirmScope(current.Value.Client, current.Value.Session, token);
-                        await RenderInviteAsync(Owner17.Localize("邀请码已生成。", "Invite code generated."));
+                        Host.ConfirmScope(current.Value.Client, current.Value.Session, token);
+                        await RenderInviteAsync(Host.Localize("邀请码已生成。", "Invite code generated."));
                     }
                     catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-                    catch (Exception exception) { if (!token.IsCancellationRequested) Report(feedback, Owner17.ApiMessage(exception), true); }
+                    catch (Exception exception) { if (!token.IsCancellationRequested) Report(feedback, Host.ApiMessage(exception), true); }
                     finally { root.IsEnabled = true; }
                 }, overview.Codes.Count == 0);
-                Button refresh = ActionButton(Owner17.Localize("刷新", "Refresh"), () => RenderInviteAsync(null), false);
-                root.Children.Add(Owner17.BuildInviteCard(overview.Codes, refresh, generate, feedback));
-                root.Children.Add(Owner17.BuildInviteStatistics(statistics, currency, transfer, withdraw));
+                Button refresh = ActionButton(Host.Localize("刷新", "Refresh"), () => RenderInviteAsync(null), false);
+                root.Children.Add(Host.BuildInviteCard(overview.Codes, refresh, generate, feedback));
+                root.Children.Add(Host.BuildInviteStatistics(statistics, currency, transfer, withdraw));
                 StackPanel details = new();
-                root.Children.Add(Card(Column(InvitationHeading("\uE8FD", Owner17.Localize("佣金明细", "Commission details")), details), 20));
-                await Owner17.LoadCommissionPage(details, current.Value.Client, current.Value.Session, currency, 1, token);
+                root.Children.Add(Card(Column(InvitationHeading("\uE8FD", Host.Localize("佣金明细", "Commission details")), details), 20));
+                await Host.LoadCommissionPage(details, current.Value.Client, current.Value.Session, currency, 1, token);
             }, null);
         }
     }

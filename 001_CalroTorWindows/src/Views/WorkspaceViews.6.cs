@@ -13,13 +13,13 @@ sealed partial class WorkspaceViews : IDisposable
     private sealed partial class PlanLoadContext
     {
         /// <summary>
-        /// Reads the plans and the open orders of the account PlanSection2 captured. Failures go to
+        /// Reads the plans and the open orders of the account StorePlanSection captured. Failures go to
         /// ShowLoad, which reports them.
         /// </summary>
         internal async Task LoadPlanDataAsync()
         {
             var (client, session) = current;
-            var token = Owner29.token;
+            var token = Section.token;
             var plansTask = client.PlansAsync(session, token);
             var ordersTask = ReadOpenOrders(client, session, token);
             // Both requests run concurrently, and WhenAll waits for both before either result is
@@ -27,16 +27,16 @@ sealed partial class WorkspaceViews : IDisposable
             await Task.WhenAll(plansTask, ordersTask);
             // This runs after both requests and before anything is rendered, so if it throws,
             // nothing from this load is drawn.
-            Owner29.Owner27.Host.ConfirmScope(client, session, token);
+            Section.Catalog.Host.ConfirmScope(client, session, token);
             var plans = await plansTask;
             var orders = await ordersTask;
-            Owner29.RenderPlans(plans, orders, client, session);
+            Section.RenderPlans(plans, orders, client, session);
         }
     }
 
     private sealed class PlanGridContext
     {
-        public PlanSection2 Host = null!;
+        public StorePlanSection Host = null!;
         public PanelClient activeClient = null!;
         public AccountSession activeSession = null!;
         public IReadOnlyList<PanelPlan> plans = null!;
@@ -50,7 +50,7 @@ sealed partial class WorkspaceViews : IDisposable
 
         internal void RenderActiveOrders()
         {
-            WorkspaceViews host = Host.Owner27.Host;
+            WorkspaceViews host = Host.Catalog.Host;
             if (activeOrders.Length == 0) return;
             var continueGroup = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", host.Localize("继续处理订单", "Resume an Order")));
             foreach (var order in activeOrders)
@@ -73,7 +73,7 @@ sealed partial class WorkspaceViews : IDisposable
 
         internal bool HasPricedPeriod(PanelPeriod period) => plans.Any(plan => plan.Prices.ContainsKey(period));
         // A renewal may only continue the account's current plan family.
-        internal bool HasPreferredStorePlan(PanelPeriod period) => plans.Any(plan => IsPreferredStorePlan(plan, period, Host.Owner27.purchase));
+        internal bool HasPreferredStorePlan(PanelPeriod period) => plans.Any(plan => IsPreferredStorePlan(plan, period, Host.Catalog.purchase));
 
         void UpdateColumns()
         {
@@ -89,13 +89,13 @@ sealed partial class WorkspaceViews : IDisposable
         }
         internal void RebuildCards()
         {
-            WorkspaceViews host = Host.Owner27.Host;
+            WorkspaceViews host = Host.Catalog.Host;
             cards.Children.Clear();
             // With no period picked, the enum's default value is used.
             var period = Host.selectedPeriod.GetValueOrDefault();
             var eligible = plans.Where(plan => plan.Prices.ContainsKey(period));
             var ordered = eligible
-                .Select(plan => (Plan: plan, Preferred: IsPreferredStorePlan(plan, period, Host.Owner27.purchase)))
+                .Select(plan => (Plan: plan, Preferred: IsPreferredStorePlan(plan, period, Host.Catalog.purchase)))
                 .OrderByDescending(item => item.Preferred); // recommended first; stable order otherwise
             foreach (var (plan, preferred) in ordered)
             {

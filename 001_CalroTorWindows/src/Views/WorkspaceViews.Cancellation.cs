@@ -18,7 +18,7 @@ internal sealed partial class WorkspaceViews
         {
             // Resumes on the UI thread because the results update shared context and the feedback
             // text.
-            var (outcome, order) = await Context.Owner6.CancelPendingOrderAsync(
+            var (outcome, order) = await Context.Host.CancelPendingOrderAsync(
                 Context.window,
                 Context.activeClient,
                 Context.activeSession,
@@ -26,12 +26,12 @@ internal sealed partial class WorkspaceViews
                 Context.token,
                 () => Context.needsPaymentReview = true).ConfigureAwait(true);
             Context.order = order;
-            Context.SetCheck(Context.Owner6.GetCheck(activeOrder.OrderNumber, Context.activeSession, order.Status));
+            Context.SetCheck(Context.Host.GetCheck(activeOrder.OrderNumber, Context.activeSession, order.Status));
             // Only a confirmed cancellation counts; every other outcome leaves this false.
             cancelled = outcome == CancelOutcome.Cancelled;
             if (outcome == CancelOutcome.Unavailable)
             {
-                Report(Context.feedback, Context.Owner6.Localize("此订单目前无法取消。", "This order can no longer be canceled."), true);
+                Report(Context.feedback, Context.Host.Localize("此订单目前无法取消。", "This order can no longer be canceled."), true);
             }
         }
     }

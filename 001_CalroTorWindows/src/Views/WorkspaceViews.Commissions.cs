@@ -185,7 +185,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             // Each render starts a fresh section with no selected period, so the default choice is
             // applied again.
-            var section = new PlanSection2 { Owner27 = this, token = token, root = root, selectedPeriod = null };
+            var section = new StorePlanSection { Catalog = this, token = token, root = root, selectedPeriod = null };
             await section.LoadPlansAsync();
         }
 
@@ -196,17 +196,17 @@ internal sealed partial class WorkspaceViews : IDisposable
         internal (string, PanelPeriod) PeriodChoice(PanelPeriod period) => (PanelPeriods.Title(period, Host.IsEnglish()), period);
     }
 
-    private sealed class PlanSection2
+    private sealed class StorePlanSection
     {
         public CancellationToken token;
         public StackPanel root;
         public PanelPeriod? selectedPeriod;
-        public PlanCatalog Owner27;
+        public PlanCatalog Catalog;
 
         internal async Task LoadPlansAsync()
         {
-            WorkspaceViews host = Owner27.Host;
-            var context = new PlanLoadContext { Owner29 = this };
+            WorkspaceViews host = Catalog.Host;
+            var context = new PlanLoadContext { Section = this };
             // Returning early here leaves root untouched when the load was already cancelled.
             if (token.IsCancellationRequested) { return; }
             (PanelClient, AccountSession)? current = host.CurrentAccount();
@@ -221,14 +221,14 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal void RenderPlans(IReadOnlyList<PanelPlan> plans, IReadOnlyList<PanelOrder> orders, PanelClient activeClient, AccountSession activeSession)
         {
-            WorkspaceViews host = Owner27.Host;
+            WorkspaceViews host = Catalog.Host;
             var grid = new PlanGridContext { Host = this, activeClient = activeClient, activeSession = activeSession, plans = plans };
             ((Panel)root).Children.Clear();
             // Only orders whose effective status is Pending or Processing count as open.
-            grid.activeOrders = orders.Where(Owner27.IsActiveOrder).ToArray();
+            grid.activeOrders = orders.Where(Catalog.IsActiveOrder).ToArray();
             if (grid.activeOrders.Length > 0)
             {
-                Button action = CommerceAction(ButtonFor(host.Localize("查看订单记录", "Order History"), Owner27.OpenOrderHistory), "\uE8A5");
+                Button action = CommerceAction(ButtonFor(host.Localize("查看订单记录", "Order History"), Catalog.OpenOrderHistory), "\uE8A5");
                 ((Panel)root).Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE916", host.Localize("未结订单", "Open orders"), host.OrderBlock(grid.activeOrders), action), 12));
             }
             // Periods follow the enum's declaration order, and unpriced ones are dropped.
@@ -247,11 +247,11 @@ internal sealed partial class WorkspaceViews : IDisposable
             // example, with Month and Year priced and only Year preferred, a fresh load selects
             // Year.
             if (selectedPeriod is not { } selectedValue || !periods.Contains(selectedValue)) { selectedPeriod = first ?? periods[0]; }
-            grid.renewal = Owner27.purchase?.Kind == SubscriptionPurchaseKind.Renew;
+            grid.renewal = Catalog.purchase?.Kind == SubscriptionPurchaseKind.Renew;
             // A renewal whose plan has no preferred period still lists the priced periods, but
             // shows this notice.
             string? renewalUnavailable = grid.renewal && first is null ? host.Localize("当前套餐暂无可续费周期。", "Renewal is unavailable for your current plan.") : null;
-            grid.picker = Choice(periods.Select(Owner27.PeriodChoice), selectedPeriod.Value);
+            grid.picker = Choice(periods.Select(Catalog.PeriodChoice), selectedPeriod.Value);
             var priceLabel = Ui.Gap(Ui.Text(host.Localize("计费周期", "Billing period"), 12, "MutedBrush"), 0, 0, 8, 0);
             AutomationProperties.SetName(grid.picker, host.Localize("计费周期", "Billing period"));
             ((Panel)root).Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", host.Localize("可选套餐", "Available plans"), renewalUnavailable,
@@ -270,6 +270,6 @@ internal sealed partial class WorkspaceViews : IDisposable
     private sealed partial class PlanLoadContext
     {
         public (PanelClient, AccountSession) current;
-        public PlanSection2 Owner29;
+        public StorePlanSection Section;
     }
 }

@@ -325,7 +325,7 @@ internal sealed partial class WorkspaceViews
     private sealed partial class CancelContext
     {
         public bool busy;
-        public WorkspaceViews Owner6 = null!;
+        public WorkspaceViews Host = null!;
         public bool closing;
         public CancellationTokenSource cancellation = null!;
         public OrderCheck? check;
@@ -354,7 +354,7 @@ internal sealed partial class WorkspaceViews
         /// <summary>
         /// Closing is blocked while busy, unless the owner's lifetime is ending.
         /// </summary>
-        internal void OnClosing(object? sender, CancelEventArgs args) => args.Cancel = busy && !Owner6.lifetime.IsCancellationRequested;
+        internal void OnClosing(object? sender, CancelEventArgs args) => args.Cancel = busy && !Host.lifetime.IsCancellationRequested;
 
         internal void OnClosed(object? sender, EventArgs args)
         {
@@ -362,7 +362,7 @@ internal sealed partial class WorkspaceViews
             cancellation.Cancel();
             // These handlers are detached so a closed dialog no longer reacts to account or order
             // check changes.
-            Owner6.AccountScopeChanged -= OnAccountScopeChanged;
+            Host.AccountScopeChanged -= OnAccountScopeChanged;
             if (check != null) check.Changed -= OnCheckChanged;
         }
 
@@ -378,7 +378,7 @@ internal sealed partial class WorkspaceViews
         {
             // Only a change to a different session expires this dialog. The same session signing
             // in again is ignored.
-            if (Owner6.CurrentAccount()?.Item2 == activeSession) return;
+            if (Host.CurrentAccount()?.Item2 == activeSession) return;
             sessionExpired = true;
             OnCheckChanged();
         }
@@ -390,8 +390,8 @@ internal sealed partial class WorkspaceViews
             if (CurrentStatus() != PanelOrderStatus.Pending) return;
             try
             {
-                Owner6.ConfirmScope(activeClient, activeSession, token);
-                Owner6.OpenUrl(url, feedback);
+                Host.ConfirmScope(activeClient, activeSession, token);
+                Host.OpenUrl(url, feedback);
             }
             catch (OperationCanceledException)
             {

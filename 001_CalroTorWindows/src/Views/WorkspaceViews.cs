@@ -293,7 +293,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     {
         var checkout = new CancelContext
         {
-            Owner6 = this,
+            Host = this,
             activeSession = activeSession,
             activeClient = activeClient,
             plan = plan,
@@ -549,12 +549,12 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// differs from the one the operation began with. Otherwise returns the gate through which that
     /// account's ticket requests go.
     /// </summary>
-    private OpacutoryGate ConfirmScope(PanelClient activeClient, AccountSession activeSession, CancellationToken cancellationToken)
+    private SupportTicketGate ConfirmScope(PanelClient activeClient, AccountSession activeSession, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         if (CurrentAccount() is not { } current || current.Client.GatewayOrigin != activeClient.GatewayOrigin ||
             current.Session != activeSession)
             throw new OperationCanceledException();
-        return new OpacutoryGate(activeClient, activeSession, supportTicketMonitor, Localize);
+        return new SupportTicketGate(activeClient, activeSession, supportTicketMonitor, Localize);
     }
 }

@@ -7,7 +7,7 @@ namespace CalroTor.Windows.Services;
 /// answer never arrived, or could not be read, may still have been applied by the panel, so it
 /// ends in TicketOutcomeUncertainException; a refusal or an expired session stays as it is.
 /// </summary>
-internal sealed class OpacutoryGate(PanelClient client, AccountSession session, SupportTicketMonitor monitor,
+internal sealed class SupportTicketGate(PanelClient client, AccountSession session, SupportTicketMonitor monitor,
     Func<string, string, string> localize)
 {
     /// <summary>
