@@ -43,7 +43,7 @@ namespace CalroTor.Windows.Views
             if (check?.Payment is { Url: var url } payment)
             {
                 Add(root, CheckoutHint("\uE946", payment.Kind == PanelCheckoutKind.Assisted ? Host.Localize("支付已提交，正在确认订单。", "Payment submitted. Confirming the order.") : Host.Localize("请在支付页面完成付款。", "Complete your payment on the payment page.")), 10);
-                if (url != null) buttons.Add(CommerceAction(ButtonFor(Host.Localize("重新打开支付页面", "Reopen Payment Page"), () => OpenUrl2(url), true), "\uE8A7"));
+                if (url != null) buttons.Add(CommerceAction(ButtonFor(Host.Localize("重新打开支付页面", "Reopen Payment Page"), () => OpenPaymentUrl(url), true), "\uE8A7"));
                 buttons.Add(CommerceAction(ActionButton(Host.Localize("刷新状态", "Refresh Status"), ReloadOrder), "\uE72C"));
             }
             else if (needsPaymentReview)
@@ -101,7 +101,7 @@ namespace CalroTor.Windows.Views
 
     internal void OpenWebsite()
     {
-        OpenUrl2(activeClient.WebsiteUrl);
+        OpenPaymentUrl(activeClient.WebsiteUrl);
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ namespace CalroTor.Windows.Views
         SetCheck(orderCheck);
         orderCheck.Payment = checkout;
         needsPaymentReview = false;
-        if (checkout.Url != null) OpenUrl2(checkout.Url);
+        if (checkout.Url != null) OpenPaymentUrl(checkout.Url);
         Host.StartCheck(activeClient, activeSession, order.OrderNumber, orderCheck);
     }
 
@@ -260,7 +260,7 @@ namespace CalroTor.Windows.Views
     /// <summary>
     /// Event handlers must return void. Request errors are reported inside RunBusyRequest.
     /// </summary>
-    internal async void OnReloadClick(object sender, RoutedEventArgs e)
+    internal async void OnLoaded(object sender, RoutedEventArgs e)
     {
         await ReloadOrder();
     }

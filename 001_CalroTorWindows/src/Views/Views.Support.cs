@@ -93,16 +93,16 @@ internal sealed partial class WorkspaceViews : IDisposable {
     /// async void because this is an event handler. RefreshTicketsAsync returns early when the
     /// account has changed.
     /// </summary>
-    internal async void OnRefreshClicked(object e, RoutedEventArgs p) => await RefreshTicketsAsync(false);
-    internal async void OnSubmitClicked(object e, RoutedEventArgs p) {
-      if (CurrentAccountIfUnchanged() is not { } current || !Parent.Host.ShowNewSupportTicket(Owner(root), current.Item1, current.Item2, token)) return;
+    internal async void OnRefreshClicked(object sender, RoutedEventArgs e) => await RefreshTicketsAsync(false);
+    internal async void OnSubmitClicked(object sender, RoutedEventArgs e) {
+      if (CurrentAccountIfUnchanged() is not { } current || !Parent.Host.ShowNewSupportTicket(Owner(root), current.Client, current.Session, token)) return;
       await RefreshTicketsAsync(true);
     }
     /// <summary>
     /// Returns null once the page is cancelled or the signed-in session or gateway differs from the
     /// one this page was built for. Every action checks this first.
     /// </summary>
-    internal (PanelClient, AccountSession)? CurrentAccountIfUnchanged() => !token.IsCancellationRequested && Parent.Host.CurrentAccount() is { } current && current.Item2 == account.Session && current.Item1.GatewayOrigin == account.Client.GatewayOrigin ? current : null;
+    internal (PanelClient Client, AccountSession Session)? CurrentAccountIfUnchanged() => !token.IsCancellationRequested && Parent.Host.CurrentAccount() is { } current && current.Session == account.Session && current.Client.GatewayOrigin == account.Client.GatewayOrigin ? current : null;
     internal Task RefreshTicketsAsync(bool afterChange = false) => CurrentAccountIfUnchanged() is null ? Task.CompletedTask : !afterChange ? Parent.Host.supportTicketMonitor.RefreshAsync() : Parent.Host.supportTicketMonitor.RefreshAfterChangeAsync();
     internal void UpdateState() {
       if (token.IsCancellationRequested) return;
@@ -183,7 +183,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
       var changed = false;
       // changed is read right after this call returns, so only a callback that has already run by
       // then triggers a refresh.
-      Parent.Host.ShowSupportTicket(Owner(root), current.Item1, current.Item2, ticket, token, () => changed = true);
+      Parent.Host.ShowSupportTicket(Owner(root), current.Client, current.Session, ticket, token, () => changed = true);
       if (changed) await RefreshTicketsAsync(true);
     }
   }
@@ -206,24 +206,24 @@ internal sealed partial class WorkspaceViews : IDisposable {
     public Button close = null!;
     public bool refreshHistory;
     public Window window = null!;
-    internal void OnLoaded(object e, RoutedEventArgs p) => subject.Focus();
+    internal void OnLoaded(object sender, RoutedEventArgs e) => subject.Focus();
     /// <summary>
     /// Blocks closing while a submit is in flight, unless the dialog's token is already cancelled.
     /// </summary>
-    internal void OnClosing(object e, System.ComponentModel.CancelEventArgs args) => args.Cancel = submitting && !token.IsCancellationRequested;
+    internal void OnClosing(object sender, System.ComponentModel.CancelEventArgs args) => args.Cancel = submitting && !token.IsCancellationRequested;
     /// <summary>
     /// closed stops later UpdateButtons calls from touching a window that is gone.
     /// </summary>
-    internal void OnClosed(object e, EventArgs p) { closed = true; request.Cancel(); }
-    internal void OnSubjectKeyDown(object e, System.Windows.Input.KeyEventArgs args) {
+    internal void OnClosed(object sender, EventArgs e) { closed = true; request.Cancel(); }
+    internal void OnSubjectKeyDown(object sender, System.Windows.Input.KeyEventArgs args) {
       if (args.Key != System.Windows.Input.Key.Enter) return;
       // Enter moves to the message instead of reaching the dialog's buttons.
       args.Handled = true;
       message.Focus();
     }
-    internal void OnSubjectChanged(object e, TextChangedEventArgs p) => UpdateButtons();
-    internal void OnMessageChanged(object e, TextChangedEventArgs p) => UpdateButtons();
-    internal void OnSubmitButtonClicked(object e, RoutedEventArgs p) => _ = SubmitAsync();
+    internal void OnSubjectChanged(object sender, TextChangedEventArgs e) => UpdateButtons();
+    internal void OnMessageChanged(object sender, TextChangedEventArgs e) => UpdateButtons();
+    internal void OnSubmitButtonClicked(object sender, RoutedEventArgs e) => _ = SubmitAsync();
     internal void CheckScope() {
       if (closed) return;
       try { Workspace.ConfirmScope(activeClient, activeSession, token); }

@@ -165,7 +165,7 @@ sealed partial class WorkspaceViews : IDisposable
         /// <summary>
         /// The first page loads once the window is shown.
         /// </summary>
-        internal void OnLoadMoreClicked(object sender, RoutedEventArgs e)
+        internal void OnLoaded(object sender, RoutedEventArgs e)
         {
             ShowList();
             _ = LoadPageAsync();

@@ -45,9 +45,9 @@ internal sealed partial class WorkspaceViews
         public StackPanel root;
         public bool requirementsChangedWhileBusy;
 
-        internal void OnPasswordTextChanged(object e, System.Windows.Controls.TextChangedEventArgs p) => credentialFilled = false;
-        internal void OnRevealClicked(object e, System.Windows.RoutedEventArgs p) => credentialFilled = false;
-        internal void OnClearPasswordTextChanged(object e, System.Windows.Controls.TextChangedEventArgs p) => credentialFilled = false;
+        internal void OnEmailTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => credentialFilled = false;
+        internal void OnPasswordChanged(object sender, System.Windows.RoutedEventArgs e) => credentialFilled = false;
+        internal void OnClearPasswordTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => credentialFilled = false;
 
         internal void UpdateResendButton()
         {
@@ -70,13 +70,13 @@ internal sealed partial class WorkspaceViews
             }
         }
 
-        internal void OnResendClicked(object e, System.Windows.RoutedEventArgs p)
+        internal void OnUnloaded(object sender, System.Windows.RoutedEventArgs e)
         {
             timer.Stop();
             ClearPasswords();
         }
 
-        internal void OnTimerTick(object e, EventArgs p) => UpdateResendButton();
+        internal void OnTimerTick(object sender, EventArgs e) => UpdateResendButton();
 
         internal void ClearPasswords()
         {

@@ -197,8 +197,8 @@ internal sealed partial class WorkspaceViews
         state.busy = false;
         state.submissionAttempted = false;
         state.window.Closing += state.OnWindowClosing;
-        state.window.Closed += state.OnCancelClicked;
-        state.window.Loaded += state.OnActionClicked;
+        state.window.Closed += state.OnWindowClosed;
+        state.window.Loaded += state.OnWindowLoaded;
         state.window.ShowDialog();
 
         // This reports whether a submission was attempted, not whether it succeeded.
@@ -379,12 +379,12 @@ internal sealed partial class WorkspaceViews
             Ui.Gap(Ui.Text(Money(order.AmountDue, "CNY"), 18, "TextBrush", true), 0, 6, 0, 0));
         amount.HorizontalAlignment = HorizontalAlignment.Right;
 
-        var status_column = Ui.Stack(badge, Ui.Gap(amount, 7, 0, 0, 0));
+        var statusColumn = Ui.Stack(badge, Ui.Gap(amount, 7, 0, 0, 0));
 
         // The status column is top aligned so the badge lines up with the order name when the
         // details wrap.
-        var row = Across(detail, status_column);
-        status_column.VerticalAlignment = VerticalAlignment.Top;
+        var row = Across(detail, statusColumn);
+        statusColumn.VerticalAlignment = VerticalAlignment.Top;
         return row;
     }
 

@@ -38,14 +38,14 @@ internal sealed partial class WorkspaceViews : IDisposable
             args.Cancel = busy && !Host.lifetime.IsCancellationRequested;
         }
 
-        internal void OnCancelClicked(object sender, EventArgs args)
+        internal void OnWindowClosed(object sender, EventArgs args)
         {
             // This only cancels the token. Pending calls end in OperationCanceledException, which
             // is caught without a message.
             cancellation.Cancel();
         }
 
-        internal async void OnActionClicked(object sender, RoutedEventArgs args)
+        internal async void OnWindowLoaded(object sender, RoutedEventArgs args)
         {
             await RunLoadAsync();
         }

@@ -25,7 +25,7 @@ internal sealed partial class WorkspaceViews
         /// <summary>
         /// Signs out, then replaces the section with the account form.
         /// </summary>
-        internal async Task LoadPlanAsync()
+        internal async Task SignOutAsync()
         {
             try
             {

@@ -137,7 +137,7 @@ internal sealed partial class WorkspaceViews
             // Work this out before detail is replaced. A lifted comparison with a null side is
             // false, so the first load never scrolls and later loads scroll only when the newest
             // message id has grown, for example from 7 to 9.
-            bool clientLarger = latest.Messages.LastOrDefault()?.Id > detail?.Messages.LastOrDefault()?.Id;
+            bool hasNewerMessage = latest.Messages.LastOrDefault()?.Id > detail?.Messages.LastOrDefault()?.Id;
             detail = latest;
             subject.Text = latest.Ticket.Subject;
             badge.Content = Workspace.SupportTicketStatusBadge(latest.Ticket.Status);
@@ -148,7 +148,7 @@ internal sealed partial class WorkspaceViews
             }
 
             foreach (var message in latest.Messages) conversation.Children.Add(Workspace.TicketMessageCard(message));
-            if (clientLarger)
+            if (hasNewerMessage)
             {
                 // Deferred to Loaded priority so the newly added message cards are laid out before
                 // scrolling to the end.
@@ -378,12 +378,12 @@ internal sealed partial class WorkspaceViews
         {
             // Only a change to a different session expires this dialog. The same session signing
             // in again is ignored.
-            if (Host.CurrentAccount()?.Item2 == activeSession) return;
+            if (Host.CurrentAccount()?.Session == activeSession) return;
             sessionExpired = true;
             OnCheckChanged();
         }
 
-        internal void OpenUrl2(Uri url)
+        internal void OpenPaymentUrl(Uri url)
         {
             // Payment links open only while the order is pending. A scope change found here
             // expires the dialog instead.

@@ -98,7 +98,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         identity.Children.Add(Ui.Stack(Note(Localize("当前登录邮箱", "Signed-in email")),
             Ui.Gap(Text(activeSession.Email, 19, "TextBrush", true), 3, 0, 0, 0)));
         section.message = Feedback();
-        var signOut = ActionButton(Localize("退出登录", "Sign Out"), section.LoadPlanAsync);
+        var signOut = ActionButton(Localize("退出登录", "Sign Out"), section.SignOutAsync);
         section.planBody = Column(Note(Localize("正在加载套餐…", "Loading plan…")));
         var body = Column(identity);
         Add(body, Ui.Divider(), 18);
@@ -227,10 +227,10 @@ internal sealed partial class WorkspaceViews : IDisposable
         // Saved credentials are checked per gateway origin, captured once for this form.
         state.canUseSaved = SavedCredentials.Exists(state.activeOrigin);
         state.credentialFilled = false;
-        state.email.TextChanged += state.OnPasswordTextChanged;
-        state.password.PasswordChanged += state.OnRevealClicked;
+        state.email.TextChanged += state.OnEmailTextChanged;
+        state.password.PasswordChanged += state.OnPasswordChanged;
         state.clearPassword.TextChanged += state.OnClearPasswordTextChanged;
-        card.Unloaded += state.OnResendClicked;
+        card.Unloaded += state.OnUnloaded;
         state.timer.Tick += state.OnTimerTick;
         state.RebuildForm();
         try
@@ -278,7 +278,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             panel.showingDetail = false;
             panel.feedback = Feedback();
             panel.window.Closed += panel.OnCancelRequested;
-            panel.window.Loaded += panel.OnLoadMoreClicked;
+            panel.window.Loaded += panel.OnLoaded;
             panel.window.ShowDialog();
         }
         finally
@@ -343,7 +343,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (checkout.check is not null) checkout.check.Changed += checkout.OnCheckChanged;
             checkout.RefreshPanel();
             // An order that already exists reloads once the window has loaded.
-            if (initial is not null) checkout.window.Loaded += checkout.OnReloadClick;
+            if (initial is not null) checkout.window.Loaded += checkout.OnLoaded;
             checkout.window.ShowDialog();
             // ShowDialog blocks, so navigation happens only after the dialog has closed.
             if (checkout.closeForHistory) navigate("orders");
