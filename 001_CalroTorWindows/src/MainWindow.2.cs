@@ -286,7 +286,7 @@ internal sealed partial class MainWindow : Window
         WorkspaceStyle.WorkspaceSectionHeader(glyph, title, detail, action));
 
     private static Button TrafficAction(string glyph, string label, Action action, bool primary = false) => Ui.Button(
-        WorkspaceStyle.WorkspaceActionLabel(glyph, label), action, primary ? "PrimaryButton" : null, label)!.With(button => button.MinHeight = 36);
+        WorkspaceStyle.WorkspaceActionLabel(glyph, label), action, primary ? "PrimaryButton" : null, label).With(button => button.MinHeight = 36);
 
     /// <summary>Reads independent usage data without letting a partial failure hide the rest of the page.</summary>
     private static async Task<(T? Value, bool Expired)> ReadUsageAsync<T>(Func<Task<T?>> read) where T : class

@@ -43,7 +43,7 @@ internal sealed partial class MainWindow : Window
         {
             // The remote fetch and client construction run on a pool thread. Only the resulting
             // pair comes back to the UI thread.
-            var remoteResult = await Task.Run(async () =>
+            var (settings, updated) = await Task.Run(async () =>
             {
                 RemoteConfigurationResult result = initialLoad
                     ? await remote.LoadForStartupAsync(
@@ -73,7 +73,6 @@ internal sealed partial class MainWindow : Window
                     Settings: result.Configuration with { GatewaySiteKey = null },
                     Client: updatedPanel);
             }, lifetime.Token);
-            var (settings, updated) = remoteResult;
 
             // Re-checked after resuming on the UI thread; shutdown may have started during the
             // background load.
@@ -641,7 +640,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>
     /// Value reaches 5 only after every earlier step has advanced it by one.
     /// </summary>
-    private bool StartupNodesReady => startupProgress is { Value: 5 };
+    private bool StartupNodesReady => startupProgress is { Value: (int)StartupStep.NodesApplied };
 
     // Startup progress uses no timer or animation; it advances only as startup
     // steps complete.
@@ -667,7 +666,7 @@ internal sealed partial class MainWindow : Window
         startupProgress = new ProgressBar
         {
             Minimum = 0,
-            Maximum = 5,
+            Maximum = (int)StartupStep.NodesApplied,
             Height = 5,
             Width = 304,
             HorizontalAlignment = HorizontalAlignment.Center

@@ -409,10 +409,10 @@ internal sealed partial class MainWindow : Window
             else
             {
                 if (!isCached) SetSettingsStatus(notice, Owner.Localize("此版本请通过下载页安装。", "Install this version from the download page."));
-                string download = Owner.Localize("打开下载页", "Open Download"); SetActionButton(Ui.Button(WorkspaceStyle.WorkspaceActionLabel("\uE8A7", download), () =>
+                string label = Owner.Localize("打开下载页", "Open Download"); SetActionButton(Ui.Button(WorkspaceStyle.WorkspaceActionLabel("\uE8A7", label), () =>
                 {
                     if (IsStillCurrent()) Owner.OpenBrowser(release.DownloadUrl, OpenDownloadStatus ??= message => SetSettingsStatus(notice, message, true));
-                }, "PrimaryButton", download));
+                }, "PrimaryButton", label));
             }
             // Only versions shown from live data are recorded.
             if (!isCached) Owner.shownUpdateVersions.Add(published);

@@ -210,8 +210,7 @@ internal sealed partial class MainWindow : Window {
         if (message == previousConnectionNotice) return;
         previousConnectionNotice = message;
         if (!string.IsNullOrWhiteSpace(message)) {
-            var translated = TranslateConnectionMessage(message);
-            ShowFeedback(translated, error: connection.HasError);
+            ShowFeedback(TranslateConnectionMessage(message), error: connection.HasError);
         }
     }
 

@@ -98,7 +98,7 @@ internal sealed class SupportTicketMonitor : IDisposable
         // after Changed.
         var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         active.Refresh = completion.Task;
-        active.Timer?.Change(-1, -1);
+        active.Timer?.Change(Timeout.Infinite, Timeout.Infinite);
         IsRefreshing = true;
         LastRefreshFailed = false;
         if (State == SupportTicketLoadState.Idle)

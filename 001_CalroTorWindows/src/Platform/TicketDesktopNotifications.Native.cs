@@ -18,7 +18,7 @@ internal sealed partial class TicketDesktopNotifications : IDisposable
             // CLSID_UserNotification.
             instance = new UserNotificationComObject();
             var notification = (IUserNotification2)instance;
-            var flags = (uint)(QuietTime | (icon == null ? InformationIcon : CustomIcon));
+            var flags = QuietTime | (icon == null ? InformationIcon : CustomIcon);
             Marshal.ThrowExceptionForHR(notification.SetIconInfo(
                 (icon ?? SystemIcons.Application).Handle,
                 item.Title));

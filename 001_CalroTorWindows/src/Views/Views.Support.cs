@@ -30,12 +30,12 @@ internal sealed partial class WorkspaceViews : IDisposable {
       // refreshConfiguration exists.
       if (Host.clientProvider() is null) {
         var retryTickets = Host.refreshConfiguration is null ? null : CommerceAction(ActionButton(Host.Localize("重试", "Try Again"), Host.refreshConfiguration, false), "\uE72C");
-        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, Host.Localize("工单服务暂时不可用。", "Support tickets are temporarily unavailable."), retryTickets), 20), 14);
+        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader(SupportTicketGlyph, heading, Host.Localize("工单服务暂时不可用。", "Support tickets are temporarily unavailable."), retryTickets), 20), 14);
         return;
       }
       if (Host.CurrentAccount() is not { } account) {
         var signInTickets = CommerceAction(Host.SignInButton(), "\uE77B");
-        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, Host.Localize("登录后可提交工单并查看客服回复。", "Sign in to submit tickets and view replies."), signInTickets), 20), 14);
+        Add(panel.root, Card(WorkspaceStyle.WorkspaceSectionHeader(SupportTicketGlyph, heading, Host.Localize("登录后可提交工单并查看客服回复。", "Sign in to submit tickets and view replies."), signInTickets), 20), 14);
         return;
       }
       panel.account = account;
@@ -55,7 +55,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
       panel.refresh.Click += panel.OnRefreshClicked;
       panel.submit.Click += panel.OnSubmitClicked;
       var buttons = Ui.Row(panel.refresh, Ui.Gap(panel.submit, 0, 8, 0, 0));
-      Add(panel.root, Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", heading, null, buttons), panel.feedback, panel.history), 20), 14);
+      Add(panel.root, Card(Column(WorkspaceStyle.WorkspaceSectionHeader(SupportTicketGlyph, heading, null, buttons), panel.feedback, panel.history), 20), 14);
       // Subscribes before the first UpdateState so a change raised in between is not missed.
       Host.supportTicketMonitor.Changed += panel.UpdateState;
       try {
@@ -65,7 +65,7 @@ internal sealed partial class WorkspaceViews : IDisposable {
         // Keeps this method running until the token is cancelled, so the finally block removes the
         // Changed handler only when the page goes away. Without this wait, the handler would be
         // removed right after the first render.
-        await Task.Delay(-1, panel.token);
+        await Task.Delay(Timeout.Infinite, panel.token);
       }
       finally {
         Host.supportTicketMonitor.Changed -= panel.UpdateState;

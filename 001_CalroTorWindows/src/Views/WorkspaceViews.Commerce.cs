@@ -264,7 +264,7 @@ internal sealed partial class WorkspaceViews
             SubscriptionPurchaseKind.Renew => plan.Id == purchase.PlanId && period != PanelPeriod.OneTime,
             SubscriptionPurchaseKind.Upgrade => plan.Id != purchase.PlanId &&
                 purchase.CurrentAllowanceBytes is > 0 && plan.TransferGb is int gigabytes &&
-                (long)gigabytes * 1_073_741_824L > purchase.CurrentAllowanceBytes.GetValueOrDefault(),
+                gigabytes * 1_073_741_824L > purchase.CurrentAllowanceBytes.GetValueOrDefault(),
             _ => false
         };
 

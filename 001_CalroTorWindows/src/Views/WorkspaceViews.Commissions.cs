@@ -52,7 +52,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal async Task RunLoadAsync()
         {
-            ((Panel)root).Children.Clear();
+            root.Children.Clear();
             Add(root, Heading(title));
             Add(root, Note(Host.Localize("正在查询佣金设置…", "Loading commission options…")));
             try
@@ -67,7 +67,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // Failures that arrive after cancellation are dropped, because the dialog is
                 // already being dismissed.
                 if (token.IsCancellationRequested) { return; }
-                ((Panel)root).Children.Clear();
+                root.Children.Clear();
                 Add(root, Heading(title));
                 Add(root, Note(Host.ApiMessage(error)));
                 Add(root, Actions(ActionButton(Host.Localize("重试", "Try Again"), RunLoadAsync), ButtonFor(Host.Localize("关闭", "Close"), window.Close)));
@@ -76,7 +76,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal void ShowCommissionForm(PanelCommissionOptions options)
         {
-            ((Panel)root).Children.Clear();
+            root.Children.Clear();
             Add(root, Heading(title));
             Add(root, Card(Across(Note(Host.Localize("可用佣金", "Available commission")), Text(Host.Money(available, options.CurrencyCode), 18, "TextBrush", true)), 14));
             var input = new TextBox();
@@ -223,20 +223,20 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             WorkspaceViews host = Catalog.Host;
             var grid = new PlanGridContext { Host = this, activeClient = activeClient, activeSession = activeSession, plans = plans };
-            ((Panel)root).Children.Clear();
+            root.Children.Clear();
             // Only orders whose effective status is Pending or Processing count as open.
             grid.activeOrders = orders.Where(Catalog.IsActiveOrder).ToArray();
             if (grid.activeOrders.Length > 0)
             {
                 Button action = CommerceAction(ButtonFor(host.Localize("查看订单记录", "Order History"), Catalog.OpenOrderHistory), "\uE8A5");
-                ((Panel)root).Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE916", host.Localize("未结订单", "Open orders"), host.OrderBlock(grid.activeOrders), action), 12));
+                root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE916", host.Localize("未结订单", "Open orders"), host.OrderBlock(grid.activeOrders), action), 12));
             }
             // Periods follow the enum's declaration order, and unpriced ones are dropped.
             PanelPeriod[] periods = Enum.GetValues<PanelPeriod>().Where(grid.HasPricedPeriod).ToArray();
             if (periods.Length == 0)
             {
                 Button action = CommerceAction(ActionButton(host.Localize("刷新", "Refresh"), LoadPlansAsync), "\uE72C");
-                ((Panel)root).Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", host.Localize("暂无可购买的套餐", "No plans available"), host.Localize("有新套餐上架时，会显示在这里。", "New plans will appear here when available."), action), 16));
+                root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", host.Localize("暂无可购买的套餐", "No plans available"), host.Localize("有新套餐上架时，会显示在这里。", "New plans will appear here when available."), action), 16));
                 // Open orders are still rendered even when no plan can be bought.
                 grid.RenderActiveOrders();
                 return;
@@ -254,10 +254,10 @@ internal sealed partial class WorkspaceViews : IDisposable
             grid.picker = Choice(periods.Select(Catalog.PeriodChoice), selectedPeriod.Value);
             var priceLabel = Ui.Gap(Ui.Text(host.Localize("计费周期", "Billing period"), 12, "MutedBrush"), 0, 0, 8, 0);
             AutomationProperties.SetName(grid.picker, host.Localize("计费周期", "Billing period"));
-            ((Panel)root).Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", host.Localize("可选套餐", "Available plans"), renewalUnavailable,
+            root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", host.Localize("可选套餐", "Available plans"), renewalUnavailable,
                 Ui.Row(priceLabel, grid.picker)), 14));
             grid.cards = new UniformGrid { Columns = 2, Margin = new Thickness(-5, 0, -5, 0) };
-            ((Panel)root).Children.Add(grid.cards);
+            root.Children.Add(grid.cards);
             grid.RebuildCards();
             grid.cards.SizeChanged += grid.OnSizeChanged;
             // Handlers are attached only after the picker and cards are built, so the initial

@@ -429,7 +429,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     {
         try
         {
-            return Math.Max(0m, Math.Round(due * method.PercentageFee / 100 + (decimal)method.FixedFee,
+            return Math.Max(0m, Math.Round(due * method.PercentageFee / 100 + method.FixedFee,
                 MidpointRounding.AwayFromZero));
         }
         catch (OverflowException)
