@@ -61,7 +61,7 @@ internal sealed partial class MainWindow : Window
         {
             // The delegate is created once and reused. The returned task lets callers await the
             // UI-thread completion.
-            Action complete = Context.OnTicketReceived ??= new Action(Context.CompleteTicketStep);
+            Action complete = Context.OnTicketReceived ??= Context.CompleteTicketStep;
             ticketCompletion = Context.Owner.Dispatcher.InvokeAsync(complete).Task;
         }
     }
@@ -267,7 +267,7 @@ internal sealed partial class MainWindow : Window
             // them keeps a link sent to the browser from replacing the chat with an error.
             if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
-                Action failure = Host.showNavigationFailure ??= new Action(Host.ShowNavigationFailure);
+                Action failure = Host.showNavigationFailure ??= Host.ShowNavigationFailure;
                 Host.Owner.Dispatcher.BeginInvoke(failure);
             }
         }

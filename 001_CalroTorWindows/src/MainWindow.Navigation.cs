@@ -71,7 +71,7 @@ internal sealed partial class MainWindow
 
             // A new search state per rebuild; the term is trimmed, so an all-space search counts
             // as empty.
-            NodeSearchState searchState = new() { ListPanel = this, term = search.Text.Trim() };
+            NodeSearchState searchState = new() { Dialog = this, term = search.Text.Trim() };
             ProxyNode[] visible = [.. sorted.Where(searchState.MatchesSearch)];
 
             // The key is the content the user actually sees, so a latency
@@ -222,12 +222,12 @@ internal sealed partial class MainWindow
         public string term = "";
         public TextBlock rightHeader = null!;
         public ScrollViewer scroll = null!;
-        public NodeDialogState ListPanel = null!;
+        public NodeDialogState Dialog = null!;
 
         internal bool MatchesSearch(ProxyNode node)
         {
             // An empty term matches every node.
-            return term.Length == 0 || ListPanel.Window.MatchesNode(node, term);
+            return term.Length == 0 || Dialog.Window.MatchesNode(node, term);
         }
 
         internal void OnScrollChanged(object sender, ScrollChangedEventArgs args)

@@ -348,9 +348,9 @@ internal sealed partial class MainWindow : Window {
             // Below 680 px the live panel moves under the modes and both span the two columns.
             var vertical = lower.ActualWidth < 680;
             Grid.SetColumnSpan(modes, vertical ? 2 : 1);
-            Grid.SetColumn(live, vertical is false ? 1 : 0);
+            Grid.SetColumn(live, vertical ? 0 : 1);
             Grid.SetColumnSpan(live, vertical ? 2 : 1);
-            Grid.SetRow(live, vertical is true ? 1 : 0);
+            Grid.SetRow(live, vertical ? 1 : 0);
             live.Margin = vertical ? new Thickness(0, 16, 0, 0) : new Thickness(16, 0, 0, 0);
         };
         // Set up front because SizeChanged has not fired before the first layout.

@@ -13,6 +13,6 @@ internal static class MihomoProfileTransformer
     /// The panel client returns the profile already decrypted from the gateway, so it is parsed as
     /// it is. The state directory is where the core keeps its files; parsing writes nothing there.
     /// </summary>
-    public static MihomoProfile CreateProfile(byte[] encryptedProfile, NodeVisibility visibility, string stateDirectory) =>
-        MihomoProfile.Parse(encryptedProfile, visibility.ShowsShadowsocks, visibility.HiddenNodeIds, null, true);
+    public static MihomoProfile CreateProfile(byte[] profile, NodeVisibility visibility, string stateDirectory) =>
+        MihomoProfile.Parse(profile, visibility.ShowsShadowsocks, visibility.HiddenNodeIds, null, true);
 }

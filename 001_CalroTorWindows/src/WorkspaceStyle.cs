@@ -11,10 +11,10 @@ internal static class WorkspaceStyle
     /// </summary>
     public static Grid WorkspaceSectionHeader(string glyph, string title, string? description = null, UIElement? action = null)
     {
-        var texts = Ui.Text(title, 17, "TextBrush", true);
+        var heading = Ui.Text(title, 17, "TextBrush", true);
         // Marks the title as a level-2 heading for screen-reader heading navigation.
-        AutomationProperties.SetHeadingLevel(texts, AutomationHeadingLevel.Level2);
-        var stack = Ui.Stack(texts);
+        AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
+        var stack = Ui.Stack(heading);
         if (!string.IsNullOrEmpty(description)) stack.Children.Add(Ui.Gap(Ui.Text(description, 12, "MutedBrush"), 4, 0, 0, 0));
         stack.VerticalAlignment = VerticalAlignment.Center;
         var grid = new Grid();

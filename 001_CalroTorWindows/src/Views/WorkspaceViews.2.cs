@@ -395,8 +395,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private string Money(decimal cents, string currency = "CNY")
     {
-        decimal value = cents / 100m;
-        string amount = value.ToString("#,0.##", UiCulture);
+        string amount = (cents / 100m).ToString("#,0.##", UiCulture);
         return currency switch
         {
             "CNY" => "¥" + amount,

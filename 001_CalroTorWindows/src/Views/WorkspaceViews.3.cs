@@ -232,7 +232,6 @@ internal sealed partial class WorkspaceViews : IDisposable
         actions.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         var submitting = false;
         var closed = false;
-        var expired = false;
         var uncertain = false;
         var refreshHistory = false;
 
@@ -296,7 +295,6 @@ internal sealed partial class WorkspaceViews : IDisposable
         // the window; otherwise the sign-in-changed message is shown.
         async Task expire()
         {
-            expired = true;
             SetInProgress(false);
             rememberClosed();
             history.IsEnabled = false;
@@ -483,9 +481,6 @@ internal sealed partial class WorkspaceViews : IDisposable
         };
 
         PanelSupportTicketDetail? detail = null;
-        string? pending = null;
-        var acknowledged = false;
-        var verified = false;
         var reading = false;
         var writing = false;
         var closed = false;
@@ -622,7 +617,6 @@ internal sealed partial class WorkspaceViews : IDisposable
             // object here. A closed ticket still accepts replies.
             if (detail!.Ticket.Status == PanelSupportTicketStatus.Closed)
             {
-                acknowledged = true;
                 resolve.Content = Localize("重新打开工单", "Reopen Ticket");
                 reply.IsEnabled = true;
                 send.IsEnabled = !reading;
@@ -711,7 +705,6 @@ internal sealed partial class WorkspaceViews : IDisposable
                 return;
             }
 
-            pending = normalized;
             SetWriting(true);
             try
             {
@@ -726,7 +719,6 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // The draft is cleared only after the server accepts the reply. On failure restore
                 // puts the raw draft back.
                 reply.Text = "";
-                pending = null;
                 refreshHistory = true;
                 token.ThrowIfCancellationRequested();
                 renderDetail(detail);

@@ -327,13 +327,12 @@ internal sealed partial class WorkspaceViews
 
     private Grid OrderHistorySummary(PanelOrder order, PanelOrderStatus status)
     {
-        var number = order.OrderNumber;
         var orderLabel = Localize("订单号", "Order number");
         // A read-only TextBox, rather than a TextBlock, lets the order number be selected and
         // copied. The visible caret supports keyboard selection.
         var value = new TextBox
         {
-            Text = number,
+            Text = order.OrderNumber,
             IsReadOnly = true,
             IsReadOnlyCaretVisible = true,
             TextWrapping = TextWrapping.Wrap,
