@@ -188,19 +188,19 @@ internal sealed partial class MainWindow : Window
     /// not name a different OS architecture; failing any check returns null. For example,
     /// "setup-arm64" on an x64 OS is rejected, while "setup-1.2" names no architecture and passes.
     /// </summary>
-    private string GetVerifiedInstallerVersion(WindowsUpdateDownload download, WindowsRelease release)
+    private string? GetVerifiedInstallerVersion(WindowsUpdateDownload download, WindowsRelease release)
     {
         var info = FileVersionInfo.GetVersionInfo(download.InstallerPath);
         if (!string.Equals(info.ProductName, brand.DisplayName, StringComparison.Ordinal) ||
             ReleaseVersion.Parse(info.ProductVersion) is not { } installerVersion ||
             ReleaseVersion.Parse(release.Version) is not { } releaseVersion ||
-            installerVersion.CompareTo(releaseVersion) != 0) return null!;
+            installerVersion.CompareTo(releaseVersion) != 0) return null;
         var architecture = Path.GetFileNameWithoutExtension(download.InstallerFileName).Split('-').Last().ToUpperInvariant() switch
         {
             "X64" => System.Runtime.InteropServices.Architecture.X64, "ARM64" => System.Runtime.InteropServices.Architecture.Arm64,
             "X86" => System.Runtime.InteropServices.Architecture.X86, _ => (System.Runtime.InteropServices.Architecture?)null
         };
-        return architecture is not null && architecture != System.Runtime.InteropServices.RuntimeInformation.OSArchitecture ? null! : info.ProductVersion;
+        return architecture is not null && architecture != System.Runtime.InteropServices.RuntimeInformation.OSArchitecture ? null : info.ProductVersion;
     }
 
     /// <summary>

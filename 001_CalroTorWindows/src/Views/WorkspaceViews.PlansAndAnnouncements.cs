@@ -79,11 +79,11 @@ sealed partial class WorkspaceViews : IDisposable
         {
             // Until the grid has been measured, the root width plus 10 stands in. If nothing is
             // laid out yet, that gives 10.
-            var compact = cards.ActualWidth > 0 ? cards.ActualWidth : Host.root.ActualWidth + 10;
+            var width = cards.ActualWidth > 0 ? cards.ActualWidth : Host.root.ActualWidth + 10;
             // At 720 or more there are 3 columns, from 440 to 719 there are 2, and at 10 or less
             // (not laid out) also 2; otherwise 1. The result is capped by the card count, so a
             // 500-wide grid with one card gets 1 column.
-            var columns = Math.Min(compact >= 720 ? 3 : compact >= 440 || compact <= 10 ? 2 : 1, Math.Max(1, cards.Children.Count));
+            var columns = Math.Min(width >= 720 ? 3 : width >= 440 || width <= 10 ? 2 : 1, Math.Max(1, cards.Children.Count));
             // Assigning only on change keeps repeated size events from re-setting the property.
             if (cards.Columns != columns) cards.Columns = columns;
         }

@@ -419,12 +419,12 @@ internal sealed partial class WorkspaceViews : IDisposable
             window,
             pageToken,
             token);
-        void CheckScope() => window.Close();
+        void CloseOnScopeChange() => window.Close();
         // Any account scope change closes the dialog. The handler is removed in finally so it
         // never outlives ShowDialog.
-        AccountScopeChanged += CheckScope;
+        AccountScopeChanged += CloseOnScopeChange;
         try { window.ShowDialog(); }
-        finally { AccountScopeChanged -= CheckScope; }
+        finally { AccountScopeChanged -= CloseOnScopeChange; }
         // True means the caller should refresh ticket history: a ticket was created, or creation
         // may have happened.
         return refreshHistory && !pageToken.IsCancellationRequested;
@@ -744,8 +744,8 @@ internal sealed partial class WorkspaceViews : IDisposable
             window,
             pageToken,
             token);
-        void ValidateScope() => window.Close();
-        AccountScopeChanged += ValidateScope;
+        void CloseOnScopeChange() => window.Close();
+        AccountScopeChanged += CloseOnScopeChange;
         try
         {
             window.ShowDialog();
@@ -754,7 +754,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (refreshHistory && !pageToken.IsCancellationRequested)
                 changed();
         }
-        finally { AccountScopeChanged -= ValidateScope; }
+        finally { AccountScopeChanged -= CloseOnScopeChange; }
     }
 
     /// <summary>
@@ -876,9 +876,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             // Keeps scheme, host and any non-default port and drops path and query. Every URL on
             // one origin shares a file, named by 64 hex characters of SHA-256.
-            var account = origin.GetLeftPart(UriPartial.Authority);
+            var authority = origin.GetLeftPart(UriPartial.Authority);
             var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-                System.Text.Encoding.UTF8.GetBytes(account)));
+                System.Text.Encoding.UTF8.GetBytes(authority)));
             return Path.Combine(App.UserDataDirectory, "credentials", $"{hash}.dpapi");
         }
 
