@@ -78,8 +78,7 @@ public sealed record RemoteConfiguration(
                 gatewayKey ??= localKey;
             }
             catch (Exception exception)
-                when ((ConfigurationFiles.IsReadFailure(exception) || exception is CryptographicException)
-                )
+                when (ConfigurationFiles.IsReadFailure(exception) || exception is CryptographicException)
             {
                 // A stored-key read or decryption failure only aborts when the configuration
                 // supplied no key of its own.
